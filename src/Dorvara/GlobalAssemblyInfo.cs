@@ -1,0 +1,11 @@
+// Version file
+namespace Dorvara
+{
+	internal static class GlobalAssemblyInfo
+	{
+		public const string AssemblyCompany = "Dorvara";
+		public const string AssemblyCompanyFullName = "Dorvara Inc.";
+		public const string AssemblyCopyright = "© Dorvara Inc. 2004-2015";
+		public const string LabVersion = "1.0.6.0";
+	}
+}
