@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Dorvara.Modeling.Utilities;
 using System.Drawing;
 using Dorvara.Gui.Resources;
 

@@ -1,10 +1,11 @@
+extern alias DorvaraMath;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using Dorvara.Math;
+using DorvaraMath::Dorvara.Math;
 using Dorvara.Modeling.Attributes;
 using Dorvara.Utilities.Collections;
 

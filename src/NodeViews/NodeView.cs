@@ -7,7 +7,7 @@ using System.Drawing.Imaging;
 using System.Threading;
 using System.Windows.Forms;
 using Dorvara.Utilities.Collections;
-using Dorvara.Gui.NodeViews.Schematic;
+using static Dorvara.Gui.NodeViews.Schematic;
 using System.Linq;
 using Control = Dorvara.Gui.NodeViews.Controls.Control;
 using Timer = System.Threading.Timer;
@@ -401,13 +401,13 @@ namespace Dorvara.Gui.NodeViews
 			return rect;
 		}
 
-		private TextBox renameTextBox;
+		private System.Windows.Forms.TextBox renameTextBox;
 		protected void StartNodeRename(Node node)
 		{
 			ResetRenaming();
 
 			if (renameTextBox == null) {
-				renameTextBox = new TextBox() {
+				renameTextBox = new System.Windows.Forms.TextBox() {
 					Parent = this,
 					BorderStyle = BorderStyle.None,
 				};
@@ -919,7 +919,7 @@ namespace Dorvara.Gui.NodeViews
 				InvalidateLayout();
 				Invalidate();
 			} catch (Exception e) {
-				MessageBox.Show(e.ToString(), "Node Expand Exception");
+				System.Windows.Forms.MessageBox.Show(e.ToString(), "Node Expand Exception");
 			}
 		}
 		public bool AutoExpandNodes { get; set; }
@@ -1039,7 +1039,7 @@ namespace Dorvara.Gui.NodeViews
 						ShowTooltipUnsafe(obj);
 				}
 			} catch (Exception e) {		// I am sick of those, make sure that they never crash
-				MessageBox.Show(e.ToString(), "ToolTip Exception", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				System.Windows.Forms.MessageBox.Show(e.ToString(), "ToolTip Exception", MessageBoxButtons.OK, MessageBoxIcon.Error);
 			}
 		}
 
@@ -1056,7 +1056,7 @@ namespace Dorvara.Gui.NodeViews
 					// 3 s.
 					ToolTip.Show(str, this, mouse.X + 2, mouse.Y + 20, 3000);
 				} catch(Exception e) {		// This hopefully helps with multi-threaded exceptions
-					MessageBox.Show(e.ToString(), "ToolTip Exception", MessageBoxButtons.OK, MessageBoxIcon.Error);
+					System.Windows.Forms.MessageBox.Show(e.ToString(), "ToolTip Exception", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				}
 			}
 
@@ -2422,7 +2422,7 @@ namespace Dorvara.Gui.NodeViews
 						if (nodeSkin.MaximumWidth != null && nodeSkin.MaximumWidth != string.Empty)
 							Width = Math.Min(nodeSkin.GetMaximumWidth(parameters), Width);
 					} catch (System.Reflection.TargetInvocationException e) {
-						MessageBox.Show(e.ToString(), "Parameter Error");
+						System.Windows.Forms.MessageBox.Show(e.ToString(), "Parameter Error");
 						Width = 0;
 					}
 
@@ -2432,7 +2432,7 @@ namespace Dorvara.Gui.NodeViews
 						if (nodeSkin.MaximumHeight != null && nodeSkin.MaximumHeight != string.Empty)
 							Height = Math.Min(nodeSkin.GetMaximumHeight(parameters), Height);
 					} catch (System.Reflection.TargetInvocationException e) {
-						MessageBox.Show(e.ToString(), "Parameter Error");
+						System.Windows.Forms.MessageBox.Show(e.ToString(), "Parameter Error");
 						Height = 0;
 					}
 
@@ -2746,7 +2746,7 @@ namespace Dorvara.Gui.NodeViews
 					if (Width <= 0 || Height <= 0)
 						return;
 
-					var schematic = (Schematic.Schematic)Owner;
+					var schematic = (Schematic)Owner;
 					// The bitmap is rebuilt only after InvalidateImageBuffer. A later change of
 					// zoom alone does not re-render it; the old bitmap is just scaled.
 					if (!imageBufferValid) {

@@ -15,6 +15,7 @@ namespace Dorvara.Gui.NodeViews {
   using Dorvara.Utilities;
   using Dorvara.Utilities.Serialization;
 
+  using Bitmap = System.Drawing.Bitmap;
   using Color = System.Drawing.Color;
 
 
@@ -683,7 +684,7 @@ namespace Dorvara.Gui.NodeViews {
       [DefaultValue(DefaultSidebarWidth)]
       [LocalizedCategoryAttribute("Layout")]
       [LocalizedDisplayName("SidebarWidth")]
-      [LocalizedDescription("SidebarWidthDescription")]
+      [LocalizedDescription("SideBarWidthDescription")]
       public int SidebarWidth
       { get; set; }
     }
@@ -1550,10 +1551,10 @@ namespace Dorvara.Gui.NodeViews {
 
       // Create internal input and output ports
       view.ShowInternalInputs = true;
-      view.InternalInputs.AddInput("Free", null);
-      view.InternalInputs.AddInput("Connected", null);
-      var hiddenIn = view.InternalInputs.AddInput("Hidden", null);
-      var incompatIn = view.InternalInputs.AddInput("Incompat.", null);
+      view.InternalInputs.AddInput("Free", null, 0);
+      view.InternalInputs.AddInput("Connected", null, 1);
+      var hiddenIn = view.InternalInputs.AddInput("Hidden", null, 2);
+      var incompatIn = view.InternalInputs.AddInput("Incompat.", null, 3);
       // Input ports are laid out before their hidden and incompatible flags are set, so the flags
       // change only how the ports are drawn, not where they are placed.
       view.InternalInputs.LayoutNodes();
@@ -1561,10 +1562,10 @@ namespace Dorvara.Gui.NodeViews {
       incompatIn.IsInputCompatible = false;
 
       view.ShowInternalOutputs = true;
-      view.InternalOutputs.AddOutput("Free", null);
-      view.InternalOutputs.AddOutput("Connected", null);
-      var hiddenOut = view.InternalOutputs.AddOutput("Hidden", null);
-      var incompatOut = view.InternalOutputs.AddOutput("Incompat.", null);
+      view.InternalOutputs.AddOutput("Free", null, 0);
+      view.InternalOutputs.AddOutput("Connected", null, 1);
+      var hiddenOut = view.InternalOutputs.AddOutput("Hidden", null, 2);
+      var incompatOut = view.InternalOutputs.AddOutput("Incompat.", null, 3);
       view.InternalOutputs.LayoutNodes();
       hiddenOut.HasHiddenOutputConnections = true;
       // The incompatible output is never flagged; the hidden output is marked incompatible

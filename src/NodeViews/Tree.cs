@@ -8,7 +8,7 @@ using System.Drawing.Imaging;
 using System.Linq;
 using System.Windows.Forms;
 using Dorvara.Gui.NodeViews.Controls;
-using Dorvara.Gui.NodeViews.Skin;
+using static Dorvara.Gui.NodeViews.Skin;
 using Dorvara.Utilities.Collections;
 using Control = Dorvara.Gui.NodeViews.Controls.Control;
 

@@ -2,16 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using Dorvara.Gui.Skin.NodeSkin;
+using static Dorvara.Gui.NodeViews.Skin;
 using System.Windows.Forms;
-using Dorvara.Gui.Schematic;
+using static Dorvara.Gui.NodeViews.Schematic;
 
 namespace Dorvara.Gui.NodeViews.AreaDrawers
 {
     /// <summary>
     /// Implements a minimal theme for the schematic
     /// </summary>
-    public class MinimalSchematic : DefaultAreaDrawer
+    public class MinimalSchematic : NodeSkin.DefaultAreaDrawer
     {
 		/// <summary>
 		/// Corner radius in pixels shared by the body border lines, the corner ellipses and the
@@ -245,7 +245,7 @@ namespace Dorvara.Gui.NodeViews.AreaDrawers
 						break;
 					case "ResizeGrip":
 						context.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-						Utilities.DrawResizeGrip(context.Graphics, rect, (node.Owner.Selection.Contains(node) ? Color.White : colors.BorderColor), sn.IsImageCollapsed ? Utilities.ResizeGripOrientation.TowardsUpLeft : Utilities.ResizeGripOrientation.TowardsUpRight);
+						Utilities.DrawResizeGrip(context.Graphics, rect, (node.Owner.Selection.Contains(node) ? Color.White : colors.BorderColor), sn.IsImageCollapsed ? Utilities.ResizeGripOrientation.Horizontal : Utilities.ResizeGripOrientation.SouthEast);
 						break;
 					case "HiddenInputs":
 						DrawHiddenInputs(context.Graphics, sn, rect, colors, skin);
@@ -331,7 +331,7 @@ namespace Dorvara.Gui.NodeViews.AreaDrawers
 						{
 							if (vn.IsInputCompatible)
 							{
-								Schematic.Schematic schematic = (Schematic.Schematic)node.Owner;
+								Schematic schematic = (Schematic)node.Owner;
 
 								if (schematic.DraggedInput == node)
 								{
@@ -404,7 +404,7 @@ namespace Dorvara.Gui.NodeViews.AreaDrawers
 					case "OutputTip":
 						if (vn.HasOutputPort)
 						{
-							Schematic.Schematic schematic = (Schematic.Schematic)node.Owner;
+							Schematic schematic = (Schematic)node.Owner;
 							Color color;
 
 							if (vn.WireColor != Color.Empty)

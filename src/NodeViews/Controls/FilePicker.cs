@@ -60,7 +60,7 @@ namespace Dorvara.Gui.NodeViews.Controls
 			using (Pen bevelBorder = new Pen(Owner.Skin.BorderShadowColor))
 			using (Pen bevelBorderHighlight = new Pen(Owner.Skin.BorderHighlightColor))
 			{
-				Dorvara.Gui.NodeViews.Utilities.Draw3DRect(gfx, bevelBorder, bevelBorderHighlight, bodyBounds);
+				Dorvara.Gui.Utilities.Draw3DRect(gfx, bevelBorder, bevelBorderHighlight, bodyBounds);
 			}
 
             // Modify body bounds so we can print an offseted string.

@@ -41,12 +41,12 @@ namespace Dorvara.Gui.NodeViews.Controls
 			using (Pen bevelBorder = new Pen(Owner.Skin.BorderShadowColor))
 			using (Pen bevelBorderHighlight = new Pen(Owner.Skin.BorderHighlightColor))
 			{
-				Dorvara.Gui.NodeViews.Utilities.Draw3DRect(gfx, bevelBorder, bevelBorderHighlight, BodyBounds);
+				Dorvara.Gui.Utilities.Draw3DRect(gfx, bevelBorder, bevelBorderHighlight, BodyBounds);
 			}
 			
 			if (Icon != null)
 			{
-				Dorvara.Gui.NodeViews.Utilities.Draw(gfx, Icon, Owner.Skin.IconColorMatrix, 0, 0, Height, Height, true);
+				Dorvara.Gui.Utilities.Draw(gfx, Icon, Owner.Skin.IconColorMatrix, 0, 0, Height, Height, true);
 			}
 
 			// An index past the end is tolerated here so drawing never throws after Items shrinks.

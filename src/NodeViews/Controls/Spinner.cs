@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using Dorvara.Utilities;
+using DateTime = System.DateTime;
 
 namespace Dorvara.Gui.NodeViews.Controls
 {
@@ -94,7 +95,7 @@ namespace Dorvara.Gui.NodeViews.Controls
 			
 			using (Pen bevelBorder = new Pen(Owner.Skin.BorderShadowColor))
 			using (Pen bevelBorderHighlight = new Pen(Owner.Skin.BorderHighlightColor))
-				Dorvara.Gui.NodeViews.Utilities.Draw3DRect(gfx, bevelBorder, bevelBorderHighlight, bodyBounds);
+				Dorvara.Gui.Utilities.Draw3DRect(gfx, bevelBorder, bevelBorderHighlight, bodyBounds);
 			
 			if (HighlightBorder)
 			{

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 
 namespace Dorvara.Gui.NodeViews.Controls
 {
-	public class TabDetectingTextBox : TextBox
+	public class TabDetectingTextBox : System.Windows.Forms.TextBox
 	{
 		public TabDetectingTextBox()
 		{

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Dorvara.Drawing;
 using Drawing = System.Drawing;
 
 namespace Dorvara.Gui.NodeViews.Controls {
@@ -185,7 +184,7 @@ namespace Dorvara.Gui.NodeViews.Controls {
 			
 			// With Once the commit reports Done; with BeginUpdateEndCancel it closes the Begin
 			// sent when editing started by reporting End.
-			ControlNodeValueChanged(ValueChangeBehaviour == ControlValueChangeBehaviour.Once ? ChangeState.Done : ChangeState.End);
+			ControlNodeValueChanged(ValueChangeBehaviour == ControlValueChangeBehaviour.Once ? ChangeState.Once : ChangeState.End);
 		}
 
 		/// <summary>
