@@ -163,12 +163,14 @@ namespace Dorvara.Gui {
 				this.Window.Start = min;
 				this.Window.End = max;
 			}
+			Invalidate();
 		}
 
 		public TimeWindow Window {
-			get;
-			set;
+			get { return window; }
+			set { window = value; Invalidate(); }
 		}
+		TimeWindow window;
 
 		private AxisScaleType AxisScale {
 			get {
@@ -273,10 +275,11 @@ namespace Dorvara.Gui {
 			// gives log5 ≈ 2.86, then power 1, then a step of 5.
 			int power = (int)(System.Math.Log(ya) / System.Math.Log(scaleFactor)) - 1;
 			double step = System.Math.Pow(scaleFactor, power);
-			// Grid lines start and end on multiples of step that enclose the data range.
+			// Grid lines start and end on multiples of step that enclose the data range. Each value
+			// is recomputed as a whole multiple of step, so the zero line is exactly 0.
 			double firstScaleValue = step * System.Math.Floor(minimumGraphValue[graphIndex] / step);
 			double lastScaleValue = step * (System.Math.Floor(maximumGraphValue[graphIndex] / step) + 1);
-			for (double curVal = firstScaleValue; curVal <= lastScaleValue; curVal += step) {
+			for (double curVal = firstScaleValue; curVal <= lastScaleValue; curVal = step * System.Math.Round(curVal / step + 1)) {
 				double yPos = (float)graphBounds.Height - ((curVal - (float)minimumGraphValue[graphIndex]) * (float)currentVerticalScale[graphIndex] + (float)graphVertMargin);
 				// The zero line is drawn darker than the other grid lines.
 				bool curIsAxis = (curVal == 0);
@@ -401,11 +404,11 @@ namespace Dorvara.Gui {
 					break;
 				case AxisScaleType.HoursScale:
 					upperScaleFormat = "dd MMM yyyy";
-					curScaleFormat = "HH tt dd MMM";
+					curScaleFormat = "hh tt dd MMM";
 					break;
 				case AxisScaleType.DayQuartersScale:
 					upperScaleFormat = "dd MMM yyyy";
-					curScaleFormat = "HH tt";
+					curScaleFormat = "hh tt";
 					break;
 				case AxisScaleType.DaysScale:
 				case AxisScaleType.WeeksScale:
@@ -628,14 +631,17 @@ namespace Dorvara.Gui {
 
 		public void SelectionAdd(string name) {
 			Selection.Add(name);
+			Invalidate();
 		}
 
 		public void SelectionRemove(string name) {
 			Selection.Remove(name);
+			Invalidate();
 		}
 
 		public void SelectionClear() {
 			Selection.Clear();
+			Invalidate();
 		}
 
 		private static readonly Color[] graphColors = new[] { Color.DarkRed, Color.DarkGreen, Color.DarkBlue, Color.DarkCyan };
@@ -662,13 +668,13 @@ namespace Dorvara.Gui {
 				return graphs.Count > 0 ? new[]{graphs[0].Function} : null;
 			}
 			// value must not be null. Every graph is named "Main" and coloured by its position in
-			// graphColors, which holds four entries.
+			// graphColors, whose four entries repeat from the fifth graph on.
 			set {
 				Clear();
 				foreach (var f in value) {
 					var graph = AddGraph("Main");
 					graph.Function = f;
-					graph.Color = graphColors[graphs.Count - 1];
+					graph.Color = graphColors[(graphs.Count - 1) % graphColors.Length];
 				}
 				// Fits the window to the new functions' input ranges.
 				ZoomAll();
