@@ -131,8 +131,9 @@ namespace Dorvara.Gui
 			metaXPathBox.ForeColor = metaXPathForeground;
 			InstanceXPathTextboxBackgroundColor = instanceXPathBackground;
 			instanceXPathBox.ForeColor = instanceXPathForeground;
-			backButton.BackColor = background;
-			forwardButton.BackColor = background;
+			backButton.BackColor = buttonBackground;
+			forwardButton.BackColor = buttonBackground;
+			metaXPathButton.BackColor = metaXPathButtonDropDown.BackColor = instanceXPathButton.BackColor = buttonBackground;
 			splitContainer.BackColor = background;
 			metaXPathBox.BackColor = MetaXPathTextboxBackgroundColor;
 			instanceXPathBox.BackColor = InstanceXPathTextboxBackgroundColor;
@@ -456,7 +457,8 @@ namespace Dorvara.Gui
 			}
 
 			UpdateNavigationButtons();
-			UpdateMetaXPathButtons();
+			// Lays the meta buttons out again, keeping those the subclass set.
+			UpdateMetaXPathButtons(CurrentMetaXPathButtons ?? new ButtonDescription[0]);
 		}
 		
 		private void UpdateNavigationButtons()
