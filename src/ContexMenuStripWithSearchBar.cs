@@ -33,6 +33,7 @@ namespace Dorvara.Gui
 			listbox.Visible = false; // Don't show it since we are adding it to the tool-window
 			
 			listbox.SelectedIndexChanged += Listbox_SelectedIndexChanged;
+			listbox.MouseClick += Listbox_MouseClick;
 			listbox.MouseMove += Listbox_MouseMove;
 			
 			Margin = Padding.Empty;
@@ -82,6 +83,8 @@ namespace Dorvara.Gui
 				// again keeps the current entries.
 				if(value && !showSearchBox)
 				{
+					// Set first, as ClearItems adds the box only while it is shown.
+					showSearchBox = true;
 					SearchBox.Visible = true;
 					ClearItems();
 				}
@@ -134,7 +137,8 @@ namespace Dorvara.Gui
 					SearchItemSelected(searchItem);
 				}
 			}
-			SearchBox.Text = String.Empty;
+			// The list is hidden below rather than refilled for the empty text.
+			SetSearchTextValue(String.Empty, false);
 			listbox.Visible = false;
 			Close(ToolStripDropDownCloseReason.ItemClicked);
 		}
@@ -192,8 +196,17 @@ namespace Dorvara.Gui
 		void Listbox_SelectedIndexChanged(object sender, EventArgs e)
 		{
 			// Any selection change not made by this class, such as a click, counts as picking an
-			// entry and closes the menu.
-			if(!changingSelectedIndex) {
+			// entry and closes the menu. Once a pick has hidden the list, a late change is ignored.
+			if(!changingSelectedIndex && listbox.Visible) {
+				ClosePopupMenu(true);
+			}
+		}
+
+		void Listbox_MouseClick(object sender, MouseEventArgs e)
+		{
+			// A click on the row that is already selected changes no selection, so it is picked
+			// here. Whichever of the click and the selection change comes first picks the row.
+			if(listbox.Visible) {
 				ClosePopupMenu(true);
 			}
 		}
@@ -225,6 +238,11 @@ namespace Dorvara.Gui
 		{
 			if(!updateListBox)
 				return;
+			// Mono's ListBox throws when its items are cleared with a row selected, so the
+			// selection goes first, under the pick guard.
+			changingSelectedIndex = true;
+			listbox.ClearSelected();
+			changingSelectedIndex = false;
 			listbox.Items.Clear();
 			if(SearchBox.Text != String.Empty)
 			{
