@@ -104,8 +104,8 @@ namespace Dorvara.Gui.NodeViews
 		private void UpdateHorizontalScrollBarFromSkin()
 		{
 			if (HorizontalScrollBar != null)
-				if (HorizontalScrollBar.Width != Skin.ScrollBar.Width)
-					HorizontalScrollBar.Width = Skin.ScrollBar.Width;
+				if (HorizontalScrollBar.Height != Skin.ScrollBar.Width)
+					HorizontalScrollBar.Height = Skin.ScrollBar.Width;
 		}
 
 		protected virtual void OnVerticalScroll(object sender, ScrollEventArgs e)
@@ -252,9 +252,10 @@ namespace Dorvara.Gui.NodeViews
 			public bool Remove(Node item, bool sendNotifications)
 			{
 				nodeSet.Remove(item);
+				bool removed = nodes.Remove(item);
 				if (sendNotifications)
 					owner.OnNodeSelectionChanged();
-				return nodes.Remove(item);
+				return removed;
 			}
 
 			#endregion
@@ -445,13 +446,13 @@ namespace Dorvara.Gui.NodeViews
 		{
 			switch (e.KeyChar) {
 				case '\r':
-					renameTextBox.Hide();
+					EndNodeRename(renameTextBox.Tag as Node, renameTextBox.Text);
 					e.Handled = true;
 					break;
 				case (char)27:
 					// The flag makes the LostFocus caused by Hide skip EndNodeRename, so Escape
-					// throws away the typed text. Enter only hides the box, and the LostFocus
-					// handler then commits the name.
+					// throws away the typed text. Enter commits the name itself, as a hidden box
+					// need not lose the focus.
 					hidingRenameTextBox = true;
 					renameTextBox.Hide();
 					hidingRenameTextBox = false;
@@ -745,7 +746,7 @@ namespace Dorvara.Gui.NodeViews
 			node.Owner = this;
 			needEnumerateNodes = true;
 			OrderedNodes.Add(node);
-			NeedLayout = true;
+			InvalidateOrder();
 		}
 
 		protected virtual void OnNodeRemoved(Node node)
@@ -1602,15 +1603,11 @@ namespace Dorvara.Gui.NodeViews
 		}
 
 		/// <summary>
-		/// The tooltip is disposed when focus leaves and is recreated in OnEnter.
+		/// The tooltip is hidden when focus leaves; it shows again on the next hover.
 		/// </summary>
 		protected override void OnLeave(EventArgs e)
 		{
-			if (ToolTip != null) {
-				ResetToolTip();
-				ToolTip.Dispose();
-				ToolTip = null;
-			}
+			ResetToolTip();
 
 			base.OnLeave(e);
 		}

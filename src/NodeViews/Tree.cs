@@ -190,7 +190,7 @@ namespace Dorvara.Gui.NodeViews
                 Tree owner = (Tree)Owner;
 
                 int firstColumnControlNodesWidth = 0;
-                if(ControlColumns!=null)
+                if(ControlColumns!=null && ControlColumns.Count > 0)
                 {
                     foreach (Control controlNode in ControlColumns.First())
                     {
@@ -292,6 +292,21 @@ namespace Dorvara.Gui.NodeViews
             }
 
             public Color BackgroundColor { get; set; }
+
+            /// <summary>
+            /// The rows below move when a child comes or goes, so the whole tree is laid out again.
+            /// </summary>
+            protected override void OnNodeAdded(Node node)
+            {
+                base.OnNodeAdded(node);
+                Owner?.InvalidateLayout();
+            }
+
+            protected override void OnNodeRemoved(Node node)
+            {
+                base.OnNodeRemoved(node);
+                Owner.InvalidateLayout();
+            }
 
             public override void OnDraw(GraphicsContext context)
             {
@@ -956,7 +971,6 @@ namespace Dorvara.Gui.NodeViews
         private Node initiallySelectedNode;
         private bool selecting = false;
         private bool selectionChanged = false;
-        private Control nodeMouseCapture;
 
         private Color paneSizerBackColor = Color.DarkGray;
         private Color paneSizerForeColor = Color.DarkGray;
@@ -1002,7 +1016,8 @@ namespace Dorvara.Gui.NodeViews
             if (CurrentDropTarget != null && CurrentDropTarget is TreeNode)
             {
                 TreeNode target = (TreeNode) CurrentDropTarget;
-                Point localPosition = position;
+                // The node bounds below are in view coordinates, so the pixel is taken there.
+                Point localPosition = Point.Round(ClientToView(position));
                 if (target.LocalToView(target.LocalBounds(TreeNode.Area.Head)).Contains(localPosition))
                 {
                     Rectangle bounds;
@@ -1110,9 +1125,11 @@ namespace Dorvara.Gui.NodeViews
                             }
                             foreach (TreeNode node in pane.Nodes)
                             {
-                                if (node.GlobalOffset.Count > 0)
+                                // A node that straddles two panes is in both, each drawing it at
+                                // its own offset.
+                                foreach (PointF globalOffset in node.GlobalOffset.Where(offset => GetPaneIndex(offset.X) == paneIndex))
                                 {
-                                    using (graphicsContext.SetLocalTransform(node.GlobalOffset[0]))
+                                    using (graphicsContext.SetLocalTransform(globalOffset))
                                     {
                                         node.OnDraw(graphicsContext, false, false, ref drawIndex);
                                     }
@@ -1265,8 +1282,10 @@ namespace Dorvara.Gui.NodeViews
                 return;
 
             CancelNodeDrag = false;
+            // A control holding the mouse gets the press from the view, and nothing else does.
+            bool captured = NodeMouseCapture != null;
             base.OnMouseDown(e);
-            if (HitTestTopMenuBar(e.Location))
+            if (captured || HitTestTopMenuBar(e.Location))
                 return;
 
             Node node;
@@ -1316,14 +1335,10 @@ namespace Dorvara.Gui.NodeViews
             if (WaitMode)
                 return;
 
-            if (nodeMouseCapture != null)
+            // The view routes the move to the control holding the mouse.
+            if (NodeMouseCapture != null)
             {
-                var arguments = new Control.ControlArguments { Capture = true, Invalidate = false };
-                nodeMouseCapture.OnMouseMove(e, arguments);
-                if (!arguments.Capture)
-                    nodeMouseCapture = null;
-                if (arguments.Invalidate)
-                    Invalidate();
+                base.OnMouseMove(e);
                 return;
             }
 
@@ -1415,12 +1430,12 @@ namespace Dorvara.Gui.NodeViews
             Node node;
             string areaName;
 
-            if (nodeMouseCapture != null)
+            if (NodeMouseCapture != null)
             {
                 var arguments = new Control.ControlArguments { Capture = true, Invalidate = false };
-                nodeMouseCapture.OnMouseUp(e, arguments);
+                NodeMouseCapture.OnMouseUp(e, arguments);
                 if (!arguments.Capture)
-                    nodeMouseCapture = null;
+                    NodeMouseCapture = null;
                 if (arguments.Invalidate)
                     Invalidate();
             }
@@ -1525,10 +1540,10 @@ namespace Dorvara.Gui.NodeViews
             if (control != null)
             {
                 // A control that already holds capture keeps it unless its handler clears Capture.
-                var arguments = new Control.ControlArguments { Capture = nodeMouseCapture != null, Invalidate = false };
+                var arguments = new Control.ControlArguments { Capture = NodeMouseCapture != null, Invalidate = false };
                 control.OnMouseDown(e, arguments);
                 if (arguments.Capture)
-                    nodeMouseCapture = control;
+                    NodeMouseCapture = control;
                 if (arguments.Invalidate)
                     Invalidate();
                 return;
@@ -1599,10 +1614,10 @@ namespace Dorvara.Gui.NodeViews
             var control = node as Control;
             if (control != null)
             {
-                var arguments = new Control.ControlArguments { Capture = nodeMouseCapture != null, Invalidate = false };
+                var arguments = new Control.ControlArguments { Capture = NodeMouseCapture != null, Invalidate = false };
                 control.OnMouseDoubleClick(e, arguments);
                 if (arguments.Capture)
-                    nodeMouseCapture = control;
+                    NodeMouseCapture = control;
                 if (arguments.Invalidate)
                     Invalidate();
             }
