@@ -41,6 +41,7 @@ namespace Dorvara.Gui.Example
 			};
 			Controls.Add(ask);
 
+			AddTab("Tree", new FolderTree(folder));
 			AddTab("Graph", GraphTab.Create(folder));
 			AddTab("XPath", new FolderXPathView(folder));
 
