@@ -1547,7 +1547,9 @@ namespace Dorvara.Gui.NodeViews
 
 		protected override void OnMouseClick(MouseEventArgs e)
 		{
-			Focus();
+			// A click on a control node leaves the focus to the editor the control may have opened.
+			if (!(HitTest(e.Location) is Control))
+				Focus();
 
 			base.OnMouseClick(e);
 

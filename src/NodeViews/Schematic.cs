@@ -2248,7 +2248,8 @@ namespace Dorvara.Gui.NodeViews
 
         public override void OnControlNodeValueChange(Controls.Control node, ChangeState changeState)
         {
-            if (changeState == ChangeState.Once)
+            // The node's picture is drawn again once a change is final.
+            if (changeState == ChangeState.Once || changeState == ChangeState.End)
             {
                 if (node.Parent != null && node.Parent is ValueNode)
                     (node.Parent as ValueNode).Root.InvalidateImageBuffer();

@@ -18,6 +18,7 @@ namespace Dorvara.Gui.NodeViews.Controls
 		/// while no edit is open.
 		/// </summary>
 		static System.Windows.Forms.DateTimePicker control;
+		DateTime valueBeforeEdit;
 
 		public Image Icon
 		{
@@ -145,7 +146,7 @@ namespace Dorvara.Gui.NodeViews.Controls
 		public override void OnMouseDown(MouseEventArgs e, Control.ControlArguments args)
 		{
 			// Clicks on the icon area only raise IconMouseDown and never open the editor.
-			if (LocalToView(IconBounds).Contains(e.Location))
+			if (((RectangleF)LocalToView(IconBounds)).Contains(Owner.ClientToView(e.Location)))
 			{
 				if (IconMouseDown != null)
 					IconMouseDown(this, e, args);
@@ -160,6 +161,7 @@ namespace Dorvara.Gui.NodeViews.Controls
 					
 					// DateTime.MinValue is treated as "no value"; copying it could fall below the
 					// picker's supported minimum.
+					valueBeforeEdit = DateTimeValue;
 					if (DateTimeValue > DateTime.MinValue)
 						control.Value = DateTimeValue;
 					
@@ -195,11 +197,14 @@ namespace Dorvara.Gui.NodeViews.Controls
 					RemoveTextBox();
 					OnLeave(e);
 					break;
-				// Escape (27) closes the editor without the End notification that Enter sends.
+				// Escape (27) closes the editor and puts back the value it had, which the live
+				// updates changed, reporting Cancel instead of the End that Enter sends.
 				case (char)27:
 					e.Handled = true;
 					RemoveTextBox();
 					OnLeave(e);
+					DateTimeValue = valueBeforeEdit;
+					ControlNodeValueChanged(ChangeState.Cancel);
 					break;
 			}
 		}
@@ -214,7 +219,7 @@ namespace Dorvara.Gui.NodeViews.Controls
 
 		void RemoveTextBox()
 		{
-			control.TextChanged -= new EventHandler(Control_ValueChanged);
+			control.ValueChanged -= new EventHandler(Control_ValueChanged);
 			control.LostFocus -= new EventHandler(TextBoxEditLabel_LostFocus);
 			control.KeyPress -= new KeyPressEventHandler(TextBox_KeyPress);
 			control.Dispose();

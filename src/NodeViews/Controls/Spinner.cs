@@ -188,6 +188,7 @@ namespace Dorvara.Gui.NodeViews.Controls
 					
 					if(Owner != null)
 						ControlNodeValueChanged(ChangeState.Once);
+					args.Invalidate = true;
 					break;
 			}
 			
@@ -238,7 +239,7 @@ namespace Dorvara.Gui.NodeViews.Controls
 					// 100 times more so they step. E.g. float 5 with ValueScale 0.001 gives 0.005
 					// per pixel; int 5 gives 0.5.
 					if (isInt) scale *= 100;
-					scale *= Math.Abs(Math.Max(valueMouseDownFloat, 0.1f));
+					scale *= Math.Max(Math.Abs(valueMouseDownFloat), 0.1f);
 				}
 				
 				// Ctrl makes steps ten times coarser and Alt ten times finer; Ctrl wins when both
@@ -445,7 +446,7 @@ namespace Dorvara.Gui.NodeViews.Controls
 				// The current value's runtime type decides how the text is parsed, so Value must
 				// be set before text is assigned.
 				if (Value.GetType() == typeof(float) || Value.GetType() == typeof(double) || Value.GetType() == typeof(int) || Value.GetType() == typeof(byte))
-					Value = ParseValueFromExpression(stringValue, ValueString, Value.GetType());
+					Value = ParseValueFromExpression(stringValue, Value, Value.GetType());
 				else if (Value is TimeSpan)
 					Value = TimeSpan.Parse(stringValue, Globalization.EnUsFormatter);
 				else if (Value is DateTime)

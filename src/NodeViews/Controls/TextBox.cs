@@ -13,6 +13,7 @@ namespace Dorvara.Gui.NodeViews.Controls {
 		
 		bool beginKeyboardEditForNextNode = false;
 		private string value = string.Empty;
+		private string valueBeforeEdit;
 		
 		public Control.ControlValueChangeBehaviour ValueChangeBehaviour { get; set; }
 		
@@ -104,7 +105,7 @@ namespace Dorvara.Gui.NodeViews.Controls {
 		public override void OnMouseDown(MouseEventArgs e, ControlArguments args) {
 			// A press inside the icon area goes only to IconMouseDown and does not open the edit
 			// box.
-			if (LocalToView(IconBounds).Contains(e.Location)) {
+			if (((Drawing.RectangleF)LocalToView(IconBounds)).Contains(Owner.ClientToView(e.Location))) {
 				if (IconMouseDown != null)
 					IconMouseDown(this, e, args);
 			} else {
@@ -119,7 +120,7 @@ namespace Dorvara.Gui.NodeViews.Controls {
 				
 				SetupAndShowTextbox();
 			
-				editLabel.Text = value;
+				editLabel.Text = valueBeforeEdit = value;
 				editLabel.SelectAll();
 				editLabel.Parent = Owner;
 				editLabel.Focus();
@@ -169,9 +170,10 @@ namespace Dorvara.Gui.NodeViews.Controls {
 					break;
 				case '\x1b':
 					e.Handled = true;
-					// Escape disposes the box without reading its text, although TextChanged has
-					// already copied each keystroke into the value.
+					// Escape disposes the box and puts back the value that TextChanged has been
+					// overwriting with each keystroke.
 					RemoveTextBox();
+					value = valueBeforeEdit;
 					OnLeave(e);
 					if (ValueChangeBehaviour == ControlValueChangeBehaviour.BeginUpdateEndCancel)
 						ControlNodeValueChanged(ChangeState.Cancel);
