@@ -847,12 +847,13 @@ namespace Dorvara.Gui.NodeViews
 
         protected override bool HitTest(PointF position, out Node node, out string areaName)
         {
-            if (ShowInternalOutputs)
+            // Docked panels are in control pixels; undocked ones are ordinary nodes found below.
+            if (ShowInternalOutputs && InternalOutputs.IsDockedToView)
             {
                 if (HitTest(InternalOutputs, position, out node, out areaName, InternalOutputs.Offset))
                     return true;
             }
-            if (ShowInternalInputs)
+            if (ShowInternalInputs && InternalInputs.IsDockedToView)
             {
                 if (HitTest(InternalInputs, position, out node, out areaName, InternalInputs.Offset))
                     return true;
@@ -1846,7 +1847,7 @@ namespace Dorvara.Gui.NodeViews
                         NodeMouseCapture = null;
                     if (args.Invalidate)
                     {
-                        ((ValueNode)NodeMouseCapture.Parent).Root.InvalidateImageBuffer();
+                        ((ValueNode)control.Parent).Root.InvalidateImageBuffer();
                         Invalidate();
                     }
                     return;
@@ -2253,6 +2254,8 @@ namespace Dorvara.Gui.NodeViews
             {
                 if (node.Parent != null && node.Parent is ValueNode)
                     (node.Parent as ValueNode).Root.InvalidateImageBuffer();
+                else if (node.Parent is SchematicNode)
+                    ((SchematicNode)node.Parent).InvalidateImageBuffer();
             }
         }
 
@@ -4479,7 +4482,7 @@ namespace Dorvara.Gui.NodeViews
                 }
             }
 
-            public int OutputIndex { get; private set; }
+            public int OutputIndex { get { return Array.IndexOf(Root.Outputs, this); } }
 
             public bool HasOutputPort { get; set; }
 

@@ -1533,8 +1533,10 @@ namespace Dorvara.Gui.NodeViews {
     public void InitializeSchematicNodeSkinFromBoilerPlateBitmaps(Bitmap[] boilerPlateBitmaps) {
       // A throwaway sample schematic is built with this skin, and the captured templates come from
       // its layout.
+      bool showGrid = Schematic.ShowGrid;
       Schematic view = this.CreateBoilerPlateSchematicView();
       BoilerPlateBitmaps.CaptureBoilerPlateBitmap(view, boilerPlateBitmaps);
+      Schematic.ShowGrid = showGrid;
     }
 
     /// <summary>
@@ -1545,8 +1547,8 @@ namespace Dorvara.Gui.NodeViews {
       view.Skin = this;
       view.EnableRadar = false;
       view.FillBackground = false;
-      // Writes to the skin itself, not only to the view, so this skin's grid is switched off
-      // permanently after a boiler plate is built.
+      // Writes to the skin itself, not only to the view; InitializeSchematicNodeSkinFromBoilerPlateBitmaps
+      // puts the grid back after the capture.
       Schematic.ShowGrid = false;
 
       // Create internal input and output ports
@@ -1568,9 +1570,7 @@ namespace Dorvara.Gui.NodeViews {
       var incompatOut = view.InternalOutputs.AddOutput("Incompat.", null, 3);
       view.InternalOutputs.LayoutNodes();
       hiddenOut.HasHiddenOutputConnections = true;
-      // The incompatible output is never flagged; the hidden output is marked incompatible
-      // instead.
-      hiddenOut.IsOutputCompatible = false;
+      incompatOut.IsOutputCompatible = false;
 
       // Node order in view.Nodes matters: UpdateBoilerPlateSchematicViewNodeLayout reads the nodes
       // back by index 0 to 3.
@@ -1586,11 +1586,11 @@ namespace Dorvara.Gui.NodeViews {
 
       var rollup = new Schematic.RollupNode("Expanded Rollup");
       var collapsedRollup = new Schematic.RollupNode("Collapsed Rollup");
-      var freePort = new Schematic.ValueNode("Free ports",null);
-      var connectedPort = new Schematic.ValueNode("Connected ports", null);
-      var hiddenPort = new Schematic.ValueNode("Hidden ports",null);
-      var incompatPort = new Schematic.ValueNode("Incompat. ports", null);
-      var selected = new Schematic.ValueNode("Selected",null);
+      var freePort = new Schematic.ValueNode("Free ports",null, true, true);
+      var connectedPort = new Schematic.ValueNode("Connected ports", null, true, true);
+      var hiddenPort = new Schematic.ValueNode("Hidden ports",null, true, true);
+      var incompatPort = new Schematic.ValueNode("Incompat. ports", null, true, true);
+      var selected = new Schematic.ValueNode("Selected",null, true, true);
       
       // Connect these up
       hiddenPort.HasHiddenInputConnection = true;
@@ -1736,7 +1736,7 @@ namespace Dorvara.Gui.NodeViews {
           if (useSkin)
             view.OnDraw(context, false);
           else 
-            view.OnDraw(context);
+            view.OnDraw(context, true);
         }
       }
 

@@ -631,11 +631,9 @@ namespace Dorvara.Gui.NodeViews.AreaDrawers
 					bounds.X += 3;
 					bounds.Width -= 3;
 					Font font = skin.Font != null ? skin.Font.Font : node.Owner.Font;
-					// Graphics.Transform returns a copy of the matrix, so these Scale calls change
-					// only that copy and leave the drawn text size unchanged.
-					graphics.Transform.Scale(0.7f, 0.7f);
-					graphics.DrawString("+" + total, font, b, bounds, NodeView.GlobalStringFormat);
-					graphics.Transform.Scale(1, 1);
+					// The counter is drawn at 0.7 of the font size, in place.
+					using (Font small = new Font(font.FontFamily, font.Size * 0.7f, font.Style, font.Unit))
+						graphics.DrawString("+" + total, small, b, bounds, NodeView.GlobalStringFormat);
 				}
 			}
 		}
