@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Linq;
 using System.Windows.Forms;
 using Dorvara.Utilities;
 using Color = System.Drawing.Color;
@@ -302,10 +303,7 @@ namespace Dorvara.Gui.NodeViews
 				Skin.CategoryListSkin listSkin = Owner.Skin.CategoryList;
 				bool isDropMode = categoryList.DropMode;
 
-				if (isDropMode)
-				{
-					dropTargets.Clear();
-				}
+				dropTargets.Clear();
 				
 				PointF position = new PointF(0, 0);
 				Height = (int)position.Y;
@@ -489,8 +487,9 @@ namespace Dorvara.Gui.NodeViews
 					// The list view tint keeps the hue but is nearly unsaturated (0.06), dark in a
 					// dark theme and light otherwise. The header shades are the same hue at
 					// brightness 0.4 and 0.2, and the selected shades at 0.6 and 0.3.
-					float listViewBrightness = Owner.Skin.IsDarkTheme ? 0.1f : 0.9f;
-					listViewForegroundColor = Owner.Skin.IsDarkTheme ? Color.White : Color.Black;
+					bool isDarkTheme = Owner != null && Owner.Skin.IsDarkTheme;
+					float listViewBrightness = isDarkTheme ? 0.1f : 0.9f;
+					listViewForegroundColor = isDarkTheme ? Color.White : Color.Black;
 
 					listViewBackgroundColor = Dorvara.Utilities.Color.ConvertHsvToRgb(hue, 0.06f, listViewBrightness);
 					colorMainGrad1 = Dorvara.Utilities.Color.ConvertHsvToRgb(hue, saturation, 0.4f);
@@ -707,12 +706,14 @@ namespace Dorvara.Gui.NodeViews
 
 				Category catDrop = null;
 				// Moving onto itself does nothing. Otherwise the category is inserted in front of
-				// the category that currently occupies newIndex, located again by reference after
-				// removal, because removal shifts the indices when the parent stays the same. When
-				// newIndex is past the end, it is appended.
-				if (newIndex < newParentContainer.Nodes.Count)
+				// the category that currently occupies newIndex among the categories, as the drop
+				// targets count them, located again by reference after removal, because removal
+				// shifts the indices when the parent stays the same. When newIndex is past the
+				// end, it is appended.
+				var categories = newParentContainer.Nodes.OfType<Category>().ToList();
+				if (newIndex < categories.Count)
 				{
-					catDrop = (Category)newParentContainer.Nodes[newIndex]; // The category we are going to move over
+					catDrop = categories[newIndex]; // The category we are going to move over
 				}
 				
 				if (catDrop == this)
@@ -720,8 +721,11 @@ namespace Dorvara.Gui.NodeViews
 					return; // Don't do anything
 				}
 
-				// Remove from old
+				// Remove from old, keeping the list views
+				CategoryList categoryList = (CategoryList)Owner;
+				categoryList.reparenting = true;
 				ParentContainer.Nodes.Remove(this);
+				categoryList.reparenting = false;
 
 				// Add at right place
 				if (catDrop != null)
@@ -751,7 +755,7 @@ namespace Dorvara.Gui.NodeViews
 						catParent.RemoveListView();
 					}
 				}
-				else
+				else if (!((CategoryList)Owner).reparenting)
 				{
 					CategoryList.ListViewRemovePropagate((Category)node);
 				}

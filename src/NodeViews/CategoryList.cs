@@ -23,13 +23,17 @@ namespace Dorvara.Gui.NodeViews
             set;
         }
 
+        /// <summary>Set while a category moves, so that leaving its old place keeps its list views.</summary>
+        bool reparenting;
+
         /// <summary>
         /// Detaches the embedded list views of the removed category and of every category nested
         /// under it before the base removal runs.
         /// </summary>
         protected override void OnNodeRemoved(Node node)
         {
-            CategoryList.ListViewRemovePropagate(node as Category);
+            if (!reparenting)
+                CategoryList.ListViewRemovePropagate(node as Category);
             base.OnNodeRemoved(node);
         }
 
@@ -443,16 +447,11 @@ namespace Dorvara.Gui.NodeViews
 			}
 		}
 
-		void InvalidateLayout(bool invalidateChildren)
-		{
-			base.InvalidateLayout();
-			if (invalidateChildren) Nodes.Do(node => node.InvalidateLayout());
-		}
-
 		/// <summary>
 		/// The first pass is run with the scrollbar visible, so widths leave room for it. If that
 		/// content fits, the scrollbar hides and a second pass lays out at full width. Category
-		/// heights can change with width because the list views wrap.
+		/// heights can change with width because the list views wrap. The flag is cleared first:
+		/// showing or hiding the scrollbar may repaint, and so lay out, at once.
 		/// </summary>
 		public override void LayoutNodes()
 		{
@@ -460,6 +459,7 @@ namespace Dorvara.Gui.NodeViews
 			{
 				return;
 			}
+			NeedLayout = false;
 
 			InvalidateNodesLayout();
 			SuspendLayout();
@@ -469,11 +469,10 @@ namespace Dorvara.Gui.NodeViews
 			if (!VerticalScrollBar.Visible)
 			{
 				// Try one more time
-				InvalidateLayout(true);
+				InvalidateNodesLayout();
 				LayoutNodesPass();
 			}
 			ResumeLayout();
-			NeedLayout = false;
 		}
 
 		protected override void OnMouseDown(MouseEventArgs e)
