@@ -42,6 +42,12 @@ namespace Dorvara.Gui.Example
 			Controls.Add(ask);
 
 			AddTab("Tree", new FolderTree(folder));
+			AddTab("Schematic", new SkinSchematic());
+			AddTab("Categories", new FileCategories(folder));
+			var nested = new NestedView();
+			nested.GetViewFromNode += (caller, node) => node.Tag is DirectoryInfo ? new FolderTree(((DirectoryInfo)node.Tag).FullName) { Text = ((DirectoryInfo)node.Tag).Name } : null;
+			AddTab("Nested", nested);
+			nested.CurrentView = new FolderTree(folder) { Text = Path.GetFileName(folder) };
 			AddTab("Graph", GraphTab.Create(folder));
 			AddTab("XPath", new FolderXPathView(folder));
 
