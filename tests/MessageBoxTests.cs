@@ -3,6 +3,9 @@ using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
+// WinForms controls are driven from one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Dorvara.Gui.Tests
 {
 	public class MessageBoxTests
