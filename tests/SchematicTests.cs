@@ -142,6 +142,28 @@ namespace Dorvara.Gui.Tests
 		}
 
 		[Fact]
+		public void TabCommitsAValueAndOpensTheNextValuesEditor()
+		{
+			var first = new Dorvara.Gui.NodeViews.Controls.TextBox { Value = "a" };
+			var second = new Spinner { Value = 2f };
+			view.Name.Add(first);
+			view.Size.Add(second);
+			var form = new Form();
+			form.Controls.Add(view);
+			form.Show();
+			view.Paint().Dispose();
+			first.BeginKeyboardEdit();
+			var editor = view.Controls.OfType<TabDetectingTextBox>().Single();
+			editor.Text = "b";
+			var message = Message.Create(editor.Handle, 0x0100, (IntPtr)Keys.Tab, IntPtr.Zero);
+			typeof(System.Windows.Forms.TextBox).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(editor, new object[] { message, Keys.Tab });
+			typeof(System.Windows.Forms.Control).GetMethod("OnLostFocus", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(editor, new object[] { EventArgs.Empty });
+			Assert.Equal("b", first.Value);
+			Assert.Equal("2.0", view.Controls.OfType<TabDetectingTextBox>().Single().Text);
+			form.Dispose();
+		}
+
+		[Fact]
 		public void WheelZoomsWithinItsLimitsMiddleDragPansAndTheRadarMovesTheView()
 		{
 			view.MaximumZoom = 1.5f;
