@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Dorvara.Gui.NodeViews;
 using Dorvara.Gui.NodeViews.Controls;
@@ -49,15 +48,10 @@ namespace Dorvara.Gui.Tests
 
 		System.Windows.Forms.TextBox Editor { get { return tree.Controls.OfType<System.Windows.Forms.TextBox>().Single(); } }
 
-		static void Raise(System.Windows.Forms.Control control, string method, EventArgs e)
-		{
-			typeof(System.Windows.Forms.Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { e.GetType() }, null).Invoke(control, new object[] { e });
-		}
-
 		static void Type(System.Windows.Forms.Control box, string text, char key)
 		{
 			box.Text = text;
-			Raise(box, "OnKeyPress", new KeyPressEventArgs(key));
+			User.Raise(box, "OnKeyPress", new KeyPressEventArgs(key));
 		}
 
 		[Fact]
@@ -158,7 +152,7 @@ namespace Dorvara.Gui.Tests
 			Assert.Equal(new DateTime(2024, 6, 1), picker.Value);
 			Assert.Equal("Update", tree.Changes.Last());
 
-			Raise(editor, "OnKeyPress", new KeyPressEventArgs((char)27));
+			User.Raise(editor, "OnKeyPress", new KeyPressEventArgs((char)27));
 			Assert.Equal(new DateTime(2024, 5, 1), picker.Value);
 			Assert.Empty(tree.Controls.OfType<System.Windows.Forms.DateTimePicker>());
 		}
@@ -194,9 +188,7 @@ namespace Dorvara.Gui.Tests
 			var box = new TabDetectingTextBox();
 			int tabs = 0;
 			box.TabKeyDown += sender => tabs++;
-			var message = Message.Create(box.Handle, 0x0100, (IntPtr)Keys.Tab, IntPtr.Zero);
-			var arguments = new object[] { message, Keys.Tab };
-			typeof(System.Windows.Forms.TextBox).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, arguments);
+			User.PressTab(box);
 			Assert.Equal(1, tabs);
 		}
 	}

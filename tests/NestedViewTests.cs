@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Dorvara.Gui.NodeViews;
 using Xunit;
@@ -34,7 +33,7 @@ namespace Dorvara.Gui.Tests
 			Assert.Equal(new[] { "Folders", "src" }, links.Select(link => link.Text));
 			Assert.False(links[1].Enabled);
 
-			typeof(System.Windows.Forms.Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(links[0], new object[] { EventArgs.Empty });
+			User.Raise(links[0], "OnClick", EventArgs.Empty);
 			Assert.Same(folders, nested.CurrentView);
 			Assert.Equal(Color.DarkGray, nested.Controls.OfType<LinkLabel>().Last().LinkColor);
 

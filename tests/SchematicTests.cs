@@ -155,9 +155,8 @@ namespace Dorvara.Gui.Tests
 			first.BeginKeyboardEdit();
 			var editor = view.Controls.OfType<TabDetectingTextBox>().Single();
 			editor.Text = "b";
-			var message = Message.Create(editor.Handle, 0x0100, (IntPtr)Keys.Tab, IntPtr.Zero);
-			typeof(System.Windows.Forms.TextBox).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(editor, new object[] { message, Keys.Tab });
-			typeof(System.Windows.Forms.Control).GetMethod("OnLostFocus", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(editor, new object[] { EventArgs.Empty });
+			User.PressTab(editor);
+			User.Raise(editor, "OnLostFocus", EventArgs.Empty);
 			Assert.Equal("b", first.Value);
 			Assert.Equal("2.0", view.Controls.OfType<TabDetectingTextBox>().Single().Text);
 			form.Dispose();
@@ -267,9 +266,9 @@ namespace Dorvara.Gui.Tests
 			other.Drop += (e, context) => dropped = context.DraggedNodes[0].Name + " on " + other.CurrentDropTarget.Name;
 			var screen = other.PointToScreen(other.Pixel(other.Target, NodeView.Node.BodyAreaName));
 			var args = new DragEventArgs(new DataObject(new DragContext(view, view.Source)), 0, screen.X, screen.Y, DragDropEffects.All, DragDropEffects.None);
-			typeof(System.Windows.Forms.Control).GetMethod("OnDragOver", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(other, new object[] { args });
+			User.Raise(other, "OnDragOver", args);
 			Assert.Equal(DragDropEffects.Move, args.Effect);
-			typeof(System.Windows.Forms.Control).GetMethod("OnDragDrop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(other, new object[] { args });
+			User.Raise(other, "OnDragDrop", args);
 			Assert.Equal("Source on Target", dropped);
 			form.Dispose();
 		}

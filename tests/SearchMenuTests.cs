@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -28,23 +27,18 @@ namespace Dorvara.Gui.Tests
 
 		ListBox List { get { return (ListBox)((ToolStripControlHost)menu.Items[1]).Control; } }
 
-		static void Raise(System.Windows.Forms.Control control, string method, EventArgs e)
-		{
-			typeof(System.Windows.Forms.Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { e });
-		}
-
 		void Type(string text) { menu.SearchBox.ComboBox.Text = text; }
 
-		void Key(Keys key) { Raise(menu.SearchBox.ComboBox, "OnKeyDown", new KeyEventArgs(key)); }
+		void Key(Keys key) { User.Raise(menu.SearchBox.ComboBox, "OnKeyDown", new KeyEventArgs(key)); }
 
-		void Press(char key) { Raise(menu.SearchBox.ComboBox, "OnKeyPress", new KeyPressEventArgs(key)); }
+		void Press(char key) { User.Raise(menu.SearchBox.ComboBox, "OnKeyPress", new KeyPressEventArgs(key)); }
 
 		void Click(int row)
 		{
 			var point = List.GetItemRectangle(row).Location + new Size(2, 2);
-			Raise(List, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, point.X, point.Y, 0));
-			Raise(List, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, point.X, point.Y, 0));
-			Raise(List, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, point.X, point.Y, 0));
+			User.Raise(List, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, point.X, point.Y, 0));
+			User.Raise(List, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, point.X, point.Y, 0));
+			User.Raise(List, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, point.X, point.Y, 0));
 		}
 
 		[Fact]

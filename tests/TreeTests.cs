@@ -178,7 +178,7 @@ namespace Dorvara.Gui.Tests
 
 		static void Type(System.Windows.Forms.Control box, char key)
 		{
-			typeof(System.Windows.Forms.Control).GetMethod("OnKeyPress", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(box, new object[] { new KeyPressEventArgs(key) });
+			User.Raise(box, "OnKeyPress", new KeyPressEventArgs(key));
 		}
 
 		[Fact]

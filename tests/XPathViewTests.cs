@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading.Tasks;
@@ -48,7 +47,7 @@ namespace Dorvara.Gui.Tests
 			public void Key(bool meta, Keys key)
 			{
 				var box = meta ? MetaXPathBox : InstanceXPathBox;
-				typeof(System.Windows.Forms.Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { new KeyEventArgs(key) });
+				User.Raise(box, "OnKeyDown", new KeyEventArgs(key));
 			}
 
 			public TextBox Meta { get { return MetaXPathBox; } }
