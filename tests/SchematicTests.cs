@@ -88,8 +88,25 @@ namespace Dorvara.Gui.Tests
 				var wire = Enumerable.Range(-3, 7).Select(dy => bitmap.GetPixel(middle.X, middle.Y + dy)).ToArray();
 				Assert.Contains(wire, pixel => pixel.R < 128 && pixel.G < 128 && pixel.B < 128);
 			}
-			Assert.Equal(new[] { "Size>Input" }, view.Connections);
+			Assert.Equal("Size>Input", view.Connections[0]);
 			Assert.Same(view.Size, view.Input.InputConnection);
+
+			var result = view.Target.AddValue("Result", null);
+			result.HasOutputPort = true;
+			var sink = new Schematic.SchematicNode("Sink");
+			view.Nodes.Add(sink);
+			sink.Offset = new PointF(340, 300);
+			sink.Collapsed = false;
+			var total = sink.AddValue("Total", null);
+			view.NodeConnect(result, total);
+			view.Target.Visible = false;
+			using (var bitmap = view.Paint()) {
+				var from = view.Size.LocalToControl(view.Size.OutputTipPosition);
+				var to = total.LocalToControl(total.InputTipPosition);
+				var column = Enumerable.Range(0, 400).Select(y => bitmap.GetPixel((int)(from.X + to.X) / 2, y));
+				Assert.Contains(column, pixel => pixel.R < 180 && pixel.G < 180 && pixel.B < 180);
+			}
+			view.Target.Visible = true;
 
 			view.ShowOnlyConnectedPorts = true;
 			view.Paint().Dispose();

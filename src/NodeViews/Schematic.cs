@@ -1054,14 +1054,19 @@ namespace Dorvara.Gui.NodeViews
                         if (node is SchematicRootNode)
                         {
                             SchematicRootNode schematicRootNode = (SchematicRootNode)node;
-                            List<ValueNode> visibleOutputConnections = new List<ValueNode>();
-                            GetAllVisibleOutputs(schematicRootNode, visibleOutputConnections);
-                            foreach (ValueNode visibleOutput in visibleOutputConnections)
+                            // A wire that passes through hidden nodes starts at this node's output
+                            // that leads into them.
+                            foreach (ValueNode output in schematicRootNode.Outputs ?? new ValueNode[0])
                             {
-                                // When the connected input is hidden, the wire starts at the
-                                // node's first output instead of at a hidden port.
-                                ValueNode from = schematicRootNode.Outputs.Length > 0 && !visibleOutput.Visible ? schematicRootNode.Outputs[0] : visibleOutput.InputConnection;
-                                DrawWire(graphics, from, visibleOutput);
+                                List<ValueNode> visibleOutputConnections = new List<ValueNode>();
+                                GetAllVisibleOutputs(output, visibleOutputConnections);
+                                foreach (ValueNode visibleOutput in visibleOutputConnections)
+                                {
+                                    // When the connected input is hidden, the wire starts at the
+                                    // node's first output instead of at a hidden port.
+                                    ValueNode from = schematicRootNode.Outputs.Length > 0 && !visibleOutput.Visible ? schematicRootNode.Outputs[0] : output;
+                                    DrawWire(graphics, from, visibleOutput);
+                                }
                             }
                         }
                     }
