@@ -104,7 +104,7 @@ namespace Dorvara.Gui.NodeViews.Controls
 				return;
 
 			var container = Parent as IControlNodeContainer;
-			var bounds = container != null ? Parent.LocalToControl(container.RectBodyControlNode(this)) : LocalToControl((RectangleF)BodyBounds);
+			var bounds = container != null ? Parent.LocalToControl(container.RectBodyControlNode(this)) : LocalToView((RectangleF)BodyBounds);
 			float zoom = Owner.Zoom;
 			editor = new TabDetectingTextBox() {
 				BorderStyle = BorderStyle.None,
