@@ -287,6 +287,16 @@ namespace Dorvara.Gui.Tests
 			Assert.Equal(DragDropEffects.Move, args.Effect);
 			User.Raise(other, "OnDragDrop", args);
 			Assert.Equal("Source on Target", dropped);
+
+			other.Drop += (e, context) => dropped = other.CurrentDropTargetArea.ToString();
+			var fields = other.Source.Nodes[0];
+			var top = fields.LocalToControl(fields.TopInsertDropTargetBounds);
+			screen = other.PointToScreen(new Point(top.X + top.Width / 2, top.Bottom - 2));
+			args = new DragEventArgs(new DataObject(new DragContext(view, view.Target)), 0, screen.X, screen.Y, DragDropEffects.All, DragDropEffects.None);
+			User.Raise(other, "OnDragOver", args);
+			Assert.Equal(NodeView.DropTargetArea.Above, other.CurrentDropTargetArea);
+			User.Raise(other, "OnDragDrop", args);
+			Assert.Equal("Above", dropped);
 			form.Dispose();
 		}
 

@@ -1383,9 +1383,9 @@ namespace Dorvara.Gui.NodeViews
 				string areaName;
 				var mouse = PointToClient(new Point(drgevent.X, drgevent.Y));
 				HitTest(mouse, out targetNode, out areaName);
+				CurrentDropTarget = targetNode;
 				if (targetNode != null)
 					UpdateDropArea(mouse);
-				CurrentDropTarget = targetNode;
 				OnDrop(drgevent, context);
 			}
 			// Dropping ends auto-panning for every view.
