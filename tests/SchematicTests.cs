@@ -112,6 +112,11 @@ namespace Dorvara.Gui.Tests
 			view.Paint().Dispose();
 			Assert.Equal(new[] { view.Name }, view.Source.InvisibleOutputs);
 			Assert.Equal(string.Format("Click for {0} hidden outputs", 1), view.Source.GetToolTipText(Schematic.SchematicRootNode.HiddenOutputsAreaName));
+			int hiddenInputs = view.Target.InvisibleInputs.Count;
+			view.Input.InputConnection = null;
+			view.Paint().Dispose();
+			Assert.Contains(view.Input, view.Target.InvisibleInputs);
+			Assert.Equal(string.Format("Click for {0} hidden inputs", hiddenInputs + 1), view.Target.GetToolTipText(Schematic.SchematicRootNode.HiddenInputsAreaName));
 		}
 
 		[Fact]

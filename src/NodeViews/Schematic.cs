@@ -4571,6 +4571,8 @@ namespace Dorvara.Gui.NodeViews
                         // A real connection replaces any hidden-connection marker.
                         HasHiddenInputConnection = false;
                     }
+                    if (((Schematic)Owner).ShowOnlyConnectedPorts)
+                        Root.InvalidateLayout();
                     Root.InvalidateImageBuffer();
                     ((Schematic)Owner).AutoLayoutInvalidate();
                 }
