@@ -45,7 +45,6 @@ namespace Dorvara.Gui.Example
 			RequestImage += (node, size) => Swatch(node, size);
 			ShowInternalOutputs = true;
 			InternalOutputs.AddOutput("Skin.Default", null, 0);
-			AlwaysAutoLayout = true;
 			LayoutNodes();
 		}
 
