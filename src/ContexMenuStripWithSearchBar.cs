@@ -265,8 +265,9 @@ namespace Dorvara.Gui
 				listbox.SelectedIndex = 0;
 				changingSelectedIndex = false;
 				
-				// Height is capped at 200 pixels, so longer result lists scroll.
-				listbox.Height = System.Math.Min(200, listbox.PreferredHeight);
+				// Height is capped at 200 pixels, so longer result lists scroll. Mono's PreferredHeight
+				// leaves out the border, so it is added, or the list snaps to one row too few.
+				listbox.Height = System.Math.Min(200, listbox.PreferredHeight + listbox.Height - listbox.ClientSize.Height);
 				listbox.Width = listbox.PreferredSize.Width;
 				listbox.Visible = true;
 			}

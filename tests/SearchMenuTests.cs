@@ -44,8 +44,12 @@ namespace Dorvara.Gui.Tests
 		[Fact]
 		public void TypingListsTheMatchesAndKeysMoveCopyAndPick()
 		{
+			Type("Ta");
+			Type("Tab");
+			Assert.Equal(List.ItemHeight, List.ClientSize.Height);
 			Type("fo");
 			Assert.Equal(new[] { "Folder", "Font", "Form", "Format" }, List.Items.Cast<string>());
+			Assert.Equal(4 * List.ItemHeight, List.ClientSize.Height);
 			Assert.True(List.Height <= 200);
 
 			Key(Keys.Down);
