@@ -132,7 +132,7 @@ namespace Dorvara.Gui {
 
 			scrollBarBounds = new Rectangle(0, ClientRectangle.Height - scrollBarHeight,
 				ClientRectangle.Width, scrollBarHeight);
-			timeAxisBounds = new Rectangle(0, ClientRectangle.Height - timeAxisHeigh - scrollBarHeight,
+			timeAxisBounds = new Rectangle(0, ClientRectangle.Height - timeAxisHeigh,
 				ClientRectangle.Width, timeAxisHeigh);
 			graphBounds = new Rectangle(0, 0,
 				ClientRectangle.Width, ClientRectangle.Height - timeAxisHeigh);

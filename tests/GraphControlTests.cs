@@ -98,6 +98,10 @@ namespace Dorvara.Gui.Tests
 				graph.Window = new GraphControl.TimeWindow(Start, Start + span);
 				Assert.True(graph.Count(Color.Black, new Rectangle(0, 280, 400, 20)) > 20, span.ToString());
 			}
+
+			var unsized = new Graph { Window = graph.Window };
+			unsized.AddGraph("line").Function = new Function(h => (float)h);
+			Assert.True(unsized.Count(Color.Black, new Rectangle(0, unsized.Height - 20, unsized.Width, 20)) > 20);
 		}
 
 		[Fact]
