@@ -122,7 +122,9 @@ namespace Dorvara.Gui
 
 		private void ViewButton_Click(object sender, EventArgs e)
 		{
-			CurrentView = (NodeView)((LinkLabel)sender).Tag;
+			// Changing the view disposes the clicked link, so it waits until the link's own mouse
+			// handling has returned.
+			BeginInvoke((Action<NodeView>)(view => CurrentView = view), ((LinkLabel)sender).Tag);
 		}
 
 		protected override void OnResize(EventArgs e)

@@ -24,6 +24,8 @@ namespace Dorvara.Gui.Tests
 			var files = new JumpTree { Text = "src" };
 			nested.GetViewFromNode += (caller, node) => node == folder ? files : null;
 			nested.CurrentView = folders;
+			var form = new Form { Width = 500, Height = 600, Controls = { nested } };
+			form.Show();
 			folders.Paint().Dispose();
 
 			folders.DoubleClick(HostTree.Center(folder, Tree.TreeNode.HeadAreaName));
@@ -33,12 +35,14 @@ namespace Dorvara.Gui.Tests
 			Assert.Equal(new[] { "Folders", "src" }, links.Select(link => link.Text));
 			Assert.False(links[1].Enabled);
 
-			User.Raise(links[0], "OnClick", EventArgs.Empty);
+			User.Click(links[0], new Point(5, 5));
+			Application.DoEvents();
 			Assert.Same(folders, nested.CurrentView);
 			Assert.Equal(Color.DarkGray, nested.Controls.OfType<LinkLabel>().Last().LinkColor);
 
 			nested.Height = 500;
 			Assert.Equal(480, folders.Height);
+			form.Dispose();
 		}
 	}
 }
