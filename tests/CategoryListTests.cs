@@ -69,6 +69,15 @@ namespace Dorvara.Gui.Tests
 			list.Release(Header(text));
 			Assert.True(text.Collapsed);
 			Assert.Equal(new[] { "down Text", "up Text" }, events);
+
+			list.ExpandOnSingleClick = false;
+			list.Press(Header(code));
+			Assert.False(code.Collapsed);
+			Rectangle button = code.RectLocal(CategoryList.Category.Area.ExpandCollapseButton);
+			list.Press(code.LocalToControl(new Point(button.X + 5, button.Y + 5)));
+			Assert.True(code.Collapsed);
+			list.Press(code.LocalToControl(new Point(button.X + 5, button.Y + 5)));
+			Assert.False(code.Collapsed);
 		}
 
 		[Fact]

@@ -377,6 +377,8 @@ namespace Dorvara.Gui.NodeViews
 				}
 
 				Height = (int)position.Y - Height;
+				// The hit test finds the +/- button and the other areas only once they are filled.
+				Areas = Enumerable.Range(0, AreaCount).Select(i => new Node.Area(GetAreaName(i), GetAreaBounds(i), new Rectangle())).ToArray();
 				
 				// Child layout can move the list views, so the owner repositions them on its next
 				// draw.
