@@ -101,6 +101,18 @@ namespace Dorvara.Gui.Tests
 			Assert.Equal(2, code.ListView.Items.Count);
 			text.Nodes.Remove(text.Nodes[0]);
 			Assert.Null(text.ListView);
+			list.Paint();
+			var laidOut = new[] { code.Height, text.Height };
+			list.InvalidateLayout();
+			list.Paint();
+			Assert.Equal(new[] { code.Height, text.Height }, laidOut);
+
+			var subView = sub.ListView;
+			code.Nodes.Clear();
+			list.Paint();
+			Assert.DoesNotContain(subView, list.Controls.Cast<Control>());
+			var skin = list.Skin.CategoryList;
+			Assert.Equal(skin.HeaderSize + skin.DropRectangleHeight + skin.FooterSize, code.Height);
 		}
 
 		[Fact]

@@ -626,10 +626,10 @@ namespace Dorvara.Gui.NodeViews
 
 			protected override void OnNodesCleared()
 			{
-				if (ListView != null)
-                {
-                    ListView.Items.Clear();
-                }
+				// As when the last item is removed, the list views of this category and of the
+				// categories under it go, and the list is laid out again.
+				CategoryList.ListViewRemovePropagate(this);
+				Owner?.InvalidateLayout();
 				base.OnNodesCleared();
 			}
 
@@ -762,6 +762,7 @@ namespace Dorvara.Gui.NodeViews
 					CategoryList.ListViewRemovePropagate((Category)node);
 				}
 
+				Owner.InvalidateLayout();
 				base.OnNodeRemoved(node);
 			}
 		}
