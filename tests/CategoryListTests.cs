@@ -118,6 +118,11 @@ namespace Dorvara.Gui.Tests
 		[Fact]
 		public void WheelAndMiddleDragScrollALongList()
 		{
+			list.Paint();
+			Assert.False(list.VerticalScrollBar.Visible);
+			list.Wheel(-120);
+			Assert.Equal(0, list.Offset.Y);
+
 			for (int i = 0; i < 15; i++)
 				list.Nodes.Add(new CategoryList.Category("Extra " + i) { Color = Color.Gray });
 			list.Paint();

@@ -590,13 +590,16 @@ namespace Dorvara.Gui.NodeViews
 		protected override void OnMouseWheel(MouseEventArgs e)
 		{
 			// One wheel notch has a delta of 120, so each notch scrolls 120 px, clamped to the
-			// scrollbar range.
-			int newScrollValue = VerticalScrollBar.Value - e.Delta;
-			VerticalScrollBar.Value = Math.Min(VerticalScrollBar.Maximum, Math.Max(VerticalScrollBar.Minimum, newScrollValue));
-			Offset = new PointF(Offset.X, -VerticalScrollBar.Value);
-			needUpdateListViewPositions = true;
-			UpdateListViewPositions();
-			Invalidate();
+			// scrollbar range. As in PanView, the list scrolls only while the scrollbar shows.
+			if (VerticalScrollBar.Visible)
+			{
+				int newScrollValue = VerticalScrollBar.Value - e.Delta;
+				VerticalScrollBar.Value = Math.Min(VerticalScrollBar.Maximum, Math.Max(VerticalScrollBar.Minimum, newScrollValue));
+				Offset = new PointF(Offset.X, -VerticalScrollBar.Value);
+				needUpdateListViewPositions = true;
+				UpdateListViewPositions();
+				Invalidate();
+			}
 			base.OnMouseWheel(e);
 		}
 
