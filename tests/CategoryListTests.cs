@@ -145,6 +145,13 @@ namespace Dorvara.Gui.Tests
 			list.DragCategory = sub;
 			list.DropMode = true;
 			list.InvalidateLayout();
+			list.Height = 100;
+			list.Paint();
+			list.Wheel(-40);
+			var scrolled = list.TargetAt(code.LocalToControl(new Point(50, code.Height + 1)));
+			Assert.Equal(1, scrolled.Index);
+			Assert.Null(scrolled.Parent);
+			list.Height = 200;
 			list.Paint();
 
 			var strip = list.TargetAt(new Point(50, 3));

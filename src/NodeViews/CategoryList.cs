@@ -609,10 +609,11 @@ namespace Dorvara.Gui.NodeViews
 		/// </summary>
 		protected DropTarget FindDropTarget(Point pointClient)
 		{
-			// First drop targets
+			// First drop targets. They are drawn shifted by the scroll offset, which RectGlobal
+			// leaves out for them.
 			foreach (DropTarget dropTarget in dropTargets)
 			{
-				if (dropTarget.RectGlobal.Contains(pointClient))
+				if (dropTarget.RectGlobal.Contains(pointClient.X - Offset.X, pointClient.Y - Offset.Y))
 				{
 					return dropTarget;
 				}
@@ -677,7 +678,8 @@ namespace Dorvara.Gui.NodeViews
 
 			/// <summary>
 			/// Rect is stored in the coordinates of the parent category, and converted here to
-			/// control coordinates for hit testing.
+			/// control coordinates for hit testing. A top-level strip is returned as it is, without
+			/// the list's scroll offset.
 			/// </summary>
 			public RectangleF RectGlobal
 			{
