@@ -165,6 +165,8 @@ namespace Dorvara.Gui.Tests
 				box.Text = "Aleph";
 				Type(box, '\r');
 				HostTree.Pump(100);
+				tree.Click(new Point(150, 190));
+				HostTree.Pump(100);
 				Assert.Equal("Aleph", alpha.Name);
 				Assert.Equal(new[] { "Aleph" }, tree.Renamed);
 
@@ -172,7 +174,10 @@ namespace Dorvara.Gui.Tests
 				box.Text = "Other";
 				Type(box, (char)27);
 				HostTree.Pump(100);
+				tree.Click(new Point(150, 190));
+				HostTree.Pump(100);
 				Assert.Equal("Aleph", alpha.Name);
+				Assert.Equal(new[] { "Aleph" }, tree.Renamed);
 			}
 		}
 

@@ -438,7 +438,7 @@ namespace Dorvara.Gui.NodeViews
 		private bool hidingRenameTextBox = false;
 		private void TextBoxRename_LostFocus(object sender, EventArgs e)
 		{
-			if (!hidingRenameTextBox)
+			if (!hidingRenameTextBox && renameTextBox.Visible)
 				EndNodeRename(renameTextBox.Tag as Node, renameTextBox.Text);
 		}
 
@@ -451,8 +451,8 @@ namespace Dorvara.Gui.NodeViews
 					break;
 				case (char)27:
 					// The flag makes the LostFocus caused by Hide skip EndNodeRename, so Escape
-					// throws away the typed text. Enter commits the name itself, as a hidden box
-					// need not lose the focus.
+					// throws away the typed text. A hidden box may keep the focus (Mono) and lose
+					// it later; LostFocus commits only while the box is shown.
 					hidingRenameTextBox = true;
 					renameTextBox.Hide();
 					hidingRenameTextBox = false;
