@@ -266,6 +266,12 @@ namespace Dorvara.Gui.Tests
 			Assert.Equal(NodeView.DropTargetArea.Above, tree.CurrentDropTargetArea);
 			tree.Drag(context, new Point(head.X + 40, head.Y + head.Height / 2), true);
 			Assert.Equal(new[] { "Alpha Middle Row 20" }, dropped);
+
+			var alpha = Child("Alpha");
+			tree.Drop += (e, c) => { root.Nodes.Remove(alpha); tree.Nodes.Add(alpha); };
+			tree.Drag(context, new Point(head.X + 40, head.Y + 1), true);
+			tree.Paint().Dispose();
+			Assert.Same(alpha, tree.HitTest(HostTree.Center(alpha)));
 		}
 
 		[Fact]

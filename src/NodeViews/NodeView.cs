@@ -743,6 +743,7 @@ namespace Dorvara.Gui.NodeViews
 		#region Container events
 		protected virtual void OnNodeAdded(Node node)
 		{
+			node.Parent = null;
 			node.Owner = this;
 			needEnumerateNodes = true;
 			OrderedNodes.Add(node);
