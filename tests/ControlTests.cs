@@ -38,9 +38,9 @@ namespace Dorvara.Gui.Tests
 
 		public void Dispose() { form.Dispose(); }
 
-		Point Add(Control control)
+		Point Add(Control control, int column = 0)
 		{
-			row.Add(control, 0);
+			row.Add(control, column);
 			tree.Paint().Dispose();
 			var bounds = row.LocalToControl(control.LocalToView(control.BodyBounds));
 			return new Point(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2);
@@ -72,6 +72,7 @@ namespace Dorvara.Gui.Tests
 			spinner.Units = Spinner.UnitsType.Percent;
 			spinner.Value = 50f;
 			tree.DoubleClick(center);
+			Assert.True(Editor.Bounds.Contains(center));
 			Assert.Equal("50.0%", Editor.Text);
 			Type(Editor, "+=2", '\r');
 			Assert.Equal(52f, spinner.Value);
@@ -105,9 +106,12 @@ namespace Dorvara.Gui.Tests
 		public void TextBoxEditsCommitOnEnterCancelOnEscAndReportEachStep()
 		{
 			var box = new Dorvara.Gui.NodeViews.Controls.TextBox { Value = "old" };
-			var center = Add(box);
+			tree.Columns.Add("Name", 150);
+			tree.Columns.Add("Type", 100);
+			var center = Add(box, 1);
 
 			tree.Click(center);
+			Assert.True(Editor.Bounds.Contains(center));
 			Type(Editor, "new", '\r');
 			Assert.Equal("new", box.Value);
 			Assert.Equal("Once", tree.Changes.Last());
@@ -146,8 +150,12 @@ namespace Dorvara.Gui.Tests
 		public void DateTimePickerReportsChangesAndEscPutsTheDateBack()
 		{
 			var picker = new Dorvara.Gui.NodeViews.Controls.DateTimePicker { Value = new DateTime(2024, 5, 1) };
-			tree.Press(Add(picker));
+			tree.Columns.Add("Name", 150);
+			tree.Columns.Add("Modified", 160);
+			var center = Add(picker, 1);
+			tree.Press(center);
 			var editor = tree.Controls.OfType<System.Windows.Forms.DateTimePicker>().Single();
+			Assert.True(editor.Bounds.Contains(center));
 			editor.Value = new DateTime(2024, 6, 1);
 			Assert.Equal(new DateTime(2024, 6, 1), picker.Value);
 			Assert.Equal("Update", tree.Changes.Last());

@@ -869,19 +869,14 @@ namespace Dorvara.Gui.NodeViews
 
             RectangleF IControlNodeContainer.RectBodyControlNode(Control nodeControl)
             {
-                var tree = (Tree) Owner;
-
                 var controlNodes = ((IControlNodeContainer)this).Controls;
 
                 if (controlNodes == null)
                     return new RectangleF();
 
-                // The X offset is the sum of widths plus controlNodePadding of all controls before
-                // this one, across every column in order.
-                var controlNodesXOffset = controlNodes.TakeWhile(node => !ReferenceEquals(nodeControl, node)).Sum(node => node.Width + tree.controlNodePadding);
-                Rectangle controlNodesArea = LocalBounds(Area.ControlNodes);
+                // The X is the control's Offset, which the layout sets in the control's own column.
                 Rectangle nodeBodyBounds = nodeControl.BodyBounds;
-                nodeBodyBounds.X = controlNodesArea.X + controlNodesXOffset;
+                nodeBodyBounds.X = (int)nodeControl.Offset.X;
                 
                 return nodeBodyBounds;
             }
@@ -991,7 +986,6 @@ namespace Dorvara.Gui.NodeViews
         private int expandCollapseButtonSize = 10;
         private int expandCollapseButtonSignPadding = 2;
         private int iconIndent = 4;
-        private int controlNodePadding = 2;
         private int ensureVisibleOffsetFromTopFraction = 4;
         #endregion
 
