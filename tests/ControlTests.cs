@@ -66,6 +66,14 @@ namespace Dorvara.Gui.Tests
 			Assert.InRange((float)spinner.Value, -4.95f, -4.85f);
 			Assert.Equal(new[] { "Begin", "Update", "End" }, tree.Changes);
 
+			var before = spinner.Value;
+			tree.Press(center);
+			tree.Move(new Point(center.X, center.Y - 20));
+			tree.Press(center, MouseButtons.Right);
+			tree.Move(new Point(center.X, center.Y - 30));
+			tree.Release(new Point(center.X, center.Y - 30), MouseButtons.Right);
+			Assert.Equal(before, spinner.Value);
+
 			tree.Press(center, MouseButtons.Right);
 			Assert.Equal(1f, spinner.Value);
 

@@ -201,8 +201,8 @@ namespace Dorvara.Gui.NodeViews.Controls
 			int deltaY = pointMouseDown.Y + WrapPixels - e.Location.Y;
 
 			// The drag starts only after 6 pixels of vertical movement; once started, every move
-			// updates the value.
-			if(!initialLeftMouseDown || deltaY > 5 || deltaY < -5)
+			// updates the value until the release or a right-click cancel.
+			if(dragging || initialLeftMouseDown && (deltaY > 5 || deltaY < -5))
 			{
 				if(initialLeftMouseDown)
 				{
