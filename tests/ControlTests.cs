@@ -102,8 +102,18 @@ namespace Dorvara.Gui.Tests
 			tree.Release(new Point(center.X, center.Y + 100));
 			Assert.Equal(0, count.Value);
 
-			count.Value = new DateTime(2024, 1, 1);
+			count.Value = (byte)250;
 			count.ValueMinimum = null;
+			tree.Press(center);
+			tree.Move(new Point(center.X, center.Y - 6));
+			tree.Release(new Point(center.X, center.Y - 6));
+			Assert.Equal((byte)255, count.Value);
+			tree.Press(center);
+			tree.Move(new Point(center.X, center.Y + 20));
+			tree.Release(new Point(center.X, center.Y + 20));
+			Assert.Equal((byte)0, count.Value);
+
+			count.Value = new DateTime(2024, 1, 1);
 			tree.Press(center);
 			tree.Move(new Point(center.X, center.Y - 10));
 			tree.Release(new Point(center.X, center.Y - 10));

@@ -295,7 +295,7 @@ namespace Dorvara.Gui.NodeViews.Controls
 					else if (Value is byte)
 					{
 						if(Increment == null)
-							Value = (byte)((byte)valueMouseDown + deltaY * scale);
+							Value = (byte)Math.Max(byte.MinValue, Math.Min(byte.MaxValue, (byte)valueMouseDown + deltaY * scale));
 						
 						if (ValueMinimum != null)
 							Value = Math.Max((byte)ValueMinimum, (byte)Value);
