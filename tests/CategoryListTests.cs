@@ -86,6 +86,13 @@ namespace Dorvara.Gui.Tests
 			list.Paint();
 			Assert.Equal(new[] { "Tree.cs", "Schematic.cs", "Skin.cs" }, code.ListView.Items.Cast<ListViewItem>().Select(item => item.Text));
 			Assert.True(code.ListView.Visible);
+			for (int i = 0; i < 12; i++)
+				code.AddListViewNode("More" + i + ".cs", null);
+			list.Paint();
+			var added = new[] { code.Height, text.LocalToControl(Point.Empty).Y };
+			list.InvalidateLayout();
+			list.Paint();
+			Assert.Equal(new[] { code.Height, text.LocalToControl(Point.Empty).Y }, added);
 
 			var sub = new CategoryList.Category("Tests");
 			code.Nodes.Add(sub);
@@ -98,7 +105,7 @@ namespace Dorvara.Gui.Tests
 			Assert.Equal(1, changes);
 
 			code.Nodes.Remove(code.Nodes[0]);
-			Assert.Equal(2, code.ListView.Items.Count);
+			Assert.Equal(14, code.ListView.Items.Count);
 			text.Nodes.Remove(text.Nodes[0]);
 			Assert.Null(text.ListView);
 			list.Paint();

@@ -698,6 +698,7 @@ namespace Dorvara.Gui.NodeViews
 				lvNode.Item = lvItem;
 				lvNode.Name = name;
 				lvNode.Tag = tag;
+				Owner.InvalidateLayout();
 				
 				return lvNode;
 			}
