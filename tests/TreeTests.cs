@@ -289,6 +289,13 @@ namespace Dorvara.Gui.Tests
 
 			Child("Alpha").RemoveAllColumnControls(0);
 			tree.Paint().Dispose();
+
+			tree.Columns.Add("Size", 60);
+			tree.Columns.RemoveAt(0);
+			tree.Press(new Point(161, 150));
+			tree.Move(new Point(171, 150));
+			tree.Release(new Point(171, 150));
+			Assert.Equal(new[] { 100, 70 }, tree.Columns.Select(column => column.Width));
 		}
 
 		[Fact]

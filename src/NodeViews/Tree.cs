@@ -1180,7 +1180,7 @@ namespace Dorvara.Gui.NodeViews
                     foreach (TreeColumn column in Columns)
                     {
                         x += column.Width;
-                        Pen pen = column.Index == draggedColumnIndex ? draggedSizerPen : sizerPen;
+                        Pen pen = Columns.IndexOf(column) == draggedColumnIndex ? draggedSizerPen : sizerPen;
                         if (column.IsResizable)
                             graphics.DrawLine(pen, new Point(x, 0), new Point(x, Height));
                         if (column.VerticalSeparatorPosition != -1)
@@ -2280,8 +2280,9 @@ namespace Dorvara.Gui.NodeViews
         public bool CancelNodeDrag { get; set; }
 
         /// <summary>
-        /// Returns the index of the resizable column whose right edge is within ColumnSizerWidth
-        /// pixels to the right of X, or -1. Only used when there are at least two columns.
+        /// Returns the position in Columns of the resizable column whose right edge is within
+        /// ColumnSizerWidth pixels to the right of X, or -1. Only used when there are at least two
+        /// columns.
         /// </summary>
         private int IsCoordinateInsideColumnSizer(PointF coordinate)
         {
@@ -2293,7 +2294,7 @@ namespace Dorvara.Gui.NodeViews
                     x += column.Width;
 
                     if (column.IsResizable && coordinate.X >= x && coordinate.X <= x + ColumnSizerWidth)
-                        return column.Index;
+                        return Columns.IndexOf(column);
                 }
             }
             return -1;
