@@ -1099,6 +1099,7 @@ namespace Dorvara.Gui.NodeViews
                         else
                         {
                             drawIndex++;
+                            drawIndex += node.Collapsed ? 0 : node.DescendantCount;
                         }
                     }
                 }
@@ -1833,13 +1834,15 @@ namespace Dorvara.Gui.NodeViews
             if (allFullyVisible)
                 return;
 
-            // The starting Height of Int32.MinValue makes the first Max take the real span. Y
-            // starts at MaxValue, so the first point sets it.
+            // The span runs from the highest to the lowest top, in whatever order the nodes were
+            // selected. Y starts at MaxValue and bottom at MinValue, so the first point sets both.
             Rectangle selectionBounds = new Rectangle(0, Int32.MaxValue, Width, Int32.MinValue);
+            int bottom = Int32.MinValue;
             foreach (Point point in Selection.Cast<TreeNode>().Select(selectedNode => selectedNode.LocalToControl(new Point(0, 0))))
             {
                 selectionBounds.Y = Math.Min(selectionBounds.Y, point.Y);
-                selectionBounds.Height = Math.Max(selectionBounds.Height, point.Y - selectionBounds.Y);
+                bottom = Math.Max(bottom, point.Y);
+                selectionBounds.Height = bottom - selectionBounds.Y;
             }
 
             // If the selection is taller than the view, the result is negative and it is aligned
@@ -2143,15 +2146,17 @@ namespace Dorvara.Gui.NodeViews
                     if (contentHeight > ClientRectangle.Height)
                     {
                         if (VerticalScrollBar == null)
+                        {
                             InitializeVerticalScrollBar();
+
+                            // Hide Cursor over the MenuStrip to avoid visual glitches
+                            VerticalScrollBar.MouseEnter += HorizontalScrollBar_MouseEnter;
+                        }
                         VerticalScrollBar.Show();
                         VerticalScrollBar.Minimum = 0;
                         VerticalScrollBar.Maximum = contentHeight - ClientRectangle.Height;
                         VerticalScrollBar.SmallChange = ClientRectangle.Height / (IconSize + iconIndent * 2);
                         VerticalScrollBar.LargeChange = VerticalScrollBar.SmallChange * 4;
-
-                        // Hide Cursor over the MenuStrip to avoid visual glitches
-                        VerticalScrollBar.MouseEnter += HorizontalScrollBar_MouseEnter;
 
                         // Maximum is the number plus the large change minus one
                         VerticalScrollBar.Maximum += VerticalScrollBar.LargeChange;
