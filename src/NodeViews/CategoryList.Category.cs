@@ -133,7 +133,7 @@ namespace Dorvara.Gui.NodeViews
 				bool isSelected = categoryList.Selection.Contains(this);
 				
 				Color colorMainGrad1 = isSelected ? this.colorSelectedGrad1 : this.colorMainGrad1;
-				Color colorMainGrad2 = isSelected ? this.colorSelectedGrad1 : this.colorMainGrad2;
+				Color colorMainGrad2 = isSelected ? this.colorSelectedGrad2 : this.colorMainGrad2;
 				bool isDropMode = categoryList.DropMode;
 
 				using (SolidBrush solidBrushTitle = new SolidBrush(colorMainGrad1))
