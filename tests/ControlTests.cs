@@ -162,6 +162,10 @@ namespace Dorvara.Gui.Tests
 			Assert.Equal(1, list.SelectedItemIndex);
 			Assert.Equal(2, list.Value);
 			Assert.Equal("Once", tree.Changes.Last());
+
+			list.Items.RemoveAt(1);
+			tree.Paint().Dispose();
+			Assert.Null(list.Value);
 		}
 
 		[Fact]

@@ -200,7 +200,7 @@ namespace Dorvara.Gui.NodeViews.Controls
 		{
 			get
 			{
-				return SelectedItemIndex != -1 ? Items[SelectedItemIndex].Item2 : null;
+				return SelectedItemIndex != -1 && SelectedItemIndex < Items.Count ? Items[SelectedItemIndex].Item2 : null;
 			}
 			set
 			{
