@@ -126,9 +126,15 @@ namespace Dorvara.Gui.Tests
 			var box = new Dorvara.Gui.NodeViews.Controls.TextBox { Value = "old" };
 			tree.Columns.Add("Name", 150);
 			tree.Columns.Add("Type", 100);
+			var other = new Tree.TreeNode("Second");
+			tree.Nodes.Add(other);
+			other.Add(new Dorvara.Gui.NodeViews.Controls.TextBox(), 1);
 			var center = Add(box, 1);
 
 			tree.Click(center);
+			Assert.True(Editor.Bounds.Contains(center));
+			tree.Width += 40;
+			tree.Paint().Dispose();
 			Assert.True(Editor.Bounds.Contains(center));
 			Type(Editor, "new", '\r');
 			Assert.Equal("new", box.Value);
@@ -174,9 +180,15 @@ namespace Dorvara.Gui.Tests
 			var picker = new Dorvara.Gui.NodeViews.Controls.DateTimePicker { Value = new DateTime(2024, 5, 1) };
 			tree.Columns.Add("Name", 150);
 			tree.Columns.Add("Modified", 160);
+			var other = new Tree.TreeNode("Second");
+			tree.Nodes.Add(other);
+			other.Add(new Dorvara.Gui.NodeViews.Controls.DateTimePicker(), 1);
 			var center = Add(picker, 1);
 			tree.Press(center);
 			var editor = tree.Controls.OfType<System.Windows.Forms.DateTimePicker>().Single();
+			Assert.True(editor.Bounds.Contains(center));
+			tree.Width += 40;
+			tree.Paint().Dispose();
 			Assert.True(editor.Bounds.Contains(center));
 			editor.Value = new DateTime(2024, 6, 1);
 			Assert.Equal(new DateTime(2024, 6, 1), picker.Value);

@@ -15,7 +15,7 @@ namespace Dorvara.Gui.NodeViews.Controls
 		const int DefaultWidth = 50;
 		/// <summary>
 		/// Static, so only one editing picker exists at a time across all instances; it stays null
-		/// while no edit is open.
+		/// while no edit is open, and its Tag is the instance being edited.
 		/// </summary>
 		static System.Windows.Forms.DateTimePicker control;
 		DateTime valueBeforeEdit;
@@ -94,7 +94,7 @@ namespace Dorvara.Gui.NodeViews.Controls
 
 		void UpdateControlPosition()
 		{
-			if (control != null)
+			if (control != null && control.Tag == this)
 			{
 				IControlNodeContainer controlNodeParent = Parent as IControlNodeContainer;
 				// When a container parent exists, its body rectangle for this control is used
@@ -125,10 +125,10 @@ namespace Dorvara.Gui.NodeViews.Controls
 		{
 			set
 			{
-				// The overlay is repositioned before the base offset is stored, so it follows the
-				// previous offset value.
-				UpdateControlPosition();
+				// The base offset is stored before the overlay is repositioned, so it follows the
+				// new offset value.
 				base.Offset = value;
+				UpdateControlPosition();
 			}
 		}
 
@@ -155,7 +155,7 @@ namespace Dorvara.Gui.NodeViews.Controls
 			{
 				if (control == null)
 				{
-					control = new System.Windows.Forms.DateTimePicker();
+					control = new System.Windows.Forms.DateTimePicker { Tag = this };
 					
 					SetupAndShowControl();
 					

@@ -7,7 +7,7 @@ namespace Dorvara.Gui.NodeViews.Controls {
 		private const int DefaultWidth = 80;
 		/// <summary>
 		/// One edit box is shared by every instance; a null field means no field in the whole view
-		/// is being edited, so only one can be edited at a time.
+		/// is being edited, so only one can be edited at a time. Its Tag is the field being edited.
 		/// </summary>
 		private static TabDetectingTextBox editLabel;
 		
@@ -68,7 +68,7 @@ namespace Dorvara.Gui.NodeViews.Controls {
 		}
 		
 		void UpdateTextboxPosition() {
-			if (editLabel != null) {
+			if (editLabel != null && editLabel.Tag == this) {
 				var container = Parent as IControlNodeContainer;
 				
 				// The rectangle is built in unzoomed coordinates and scaled by Zoom below; at zoom
@@ -91,8 +91,8 @@ namespace Dorvara.Gui.NodeViews.Controls {
 		
 		public override Drawing.PointF Offset {
 			set {
-				UpdateTextboxPosition();
 				base.Offset = value;
+				UpdateTextboxPosition();
 			}
 		}
 		
@@ -116,7 +116,7 @@ namespace Dorvara.Gui.NodeViews.Controls {
 
 		public override void BeginKeyboardEdit() {
 			if (editLabel == null) {
-				editLabel = new TabDetectingTextBox();
+				editLabel = new TabDetectingTextBox { Tag = this };
 				
 				SetupAndShowTextbox();
 			
