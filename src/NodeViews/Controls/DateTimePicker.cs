@@ -54,7 +54,7 @@ namespace Dorvara.Gui.NodeViews.Controls
 			Rectangle bodyBounds = BodyBounds;
 			
 			// Erase background
-			gfx.FillRectangle(new SolidBrush(Owner.Skin.BackgroundColor), bodyBounds);
+			using (SolidBrush brushBack = new SolidBrush(Owner.Skin.BackgroundColor)) { gfx.FillRectangle(brushBack, bodyBounds); }
 			
 			using (Pen bevelBorder = new Pen(Owner.Skin.BorderShadowColor))
 			using (Pen bevelBorderHighlight = new Pen(Owner.Skin.BorderHighlightColor))
@@ -146,7 +146,7 @@ namespace Dorvara.Gui.NodeViews.Controls
 		public override void OnMouseDown(MouseEventArgs e, Control.ControlArguments args)
 		{
 			// Clicks on the icon area only raise IconMouseDown and never open the editor.
-			if (((RectangleF)LocalToView(IconBounds)).Contains(Owner.ClientToView(e.Location)))
+			if (Icon != null && ((RectangleF)LocalToView(IconBounds)).Contains(Owner.ClientToView(e.Location)))
 			{
 				if (IconMouseDown != null)
 					IconMouseDown(this, e, args);
@@ -222,7 +222,9 @@ namespace Dorvara.Gui.NodeViews.Controls
 			control.ValueChanged -= new EventHandler(Control_ValueChanged);
 			control.LostFocus -= new EventHandler(TextBoxEditLabel_LostFocus);
 			control.KeyPress -= new KeyPressEventHandler(TextBox_KeyPress);
+			Font font = control.Font;
 			control.Dispose();
+			font.Dispose();
 			control = null;
 		}
 		

@@ -56,7 +56,10 @@ namespace Dorvara.Gui.NodeViews.Controls
 			Rectangle bodyBounds = BodyBounds;
 
 			// Erase background
-			gfx.FillRectangle(new SolidBrush(Owner.Skin.BackgroundColor), bodyBounds);
+			using (SolidBrush brushBack = new SolidBrush(Owner.Skin.BackgroundColor))
+			{
+				gfx.FillRectangle(brushBack, bodyBounds);
+			}
 			using (Pen bevelBorder = new Pen(Owner.Skin.BorderShadowColor))
 			using (Pen bevelBorderHighlight = new Pen(Owner.Skin.BorderHighlightColor))
 			{

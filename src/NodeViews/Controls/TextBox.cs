@@ -38,7 +38,8 @@ namespace Dorvara.Gui.NodeViews.Controls {
 			
 			var bounds = BodyBounds;
 			
-			graphics.FillRectangle(new Drawing.SolidBrush(Owner.Skin.BackgroundColor), bounds);
+			using (var backBrush = new Drawing.SolidBrush(Owner.Skin.BackgroundColor))
+				graphics.FillRectangle(backBrush, bounds);
 			using (var shadowPen = new Drawing.Pen(Owner.Skin.BorderShadowColor))
 			using (var hillPen = new Drawing.Pen(Owner.Skin.BorderHighlightColor))
 				Utilities.Draw3DRect(graphics, shadowPen, hillPen, bounds);
@@ -105,7 +106,7 @@ namespace Dorvara.Gui.NodeViews.Controls {
 		public override void OnMouseDown(MouseEventArgs e, ControlArguments args) {
 			// A press inside the icon area goes only to IconMouseDown and does not open the edit
 			// box.
-			if (((Drawing.RectangleF)LocalToView(IconBounds)).Contains(Owner.ClientToView(e.Location))) {
+			if (Icon != null && ((Drawing.RectangleF)LocalToView(IconBounds)).Contains(Owner.ClientToView(e.Location))) {
 				if (IconMouseDown != null)
 					IconMouseDown(this, e, args);
 			} else {
@@ -198,7 +199,9 @@ namespace Dorvara.Gui.NodeViews.Controls {
 			editLabel.LostFocus -= TextBoxEditLabel_LostFocus;
 			editLabel.KeyPress -= TextBox_KeyPress;
 			
+			var font = editLabel.Font;
 			editLabel.Dispose();
+			font.Dispose();
 			editLabel = null;
 		}
 
