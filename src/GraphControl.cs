@@ -523,7 +523,7 @@ namespace Dorvara.Gui {
 			// the curves.
 			if ((dirtyBits & DirtyBits.TimeAxis) != 0 || (dirtyBits & DirtyBits.Graph) != 0) {
 				PaintGraphsPrepare();
-				if (graphs.Count == 0 || !IndividualFunctionScales) {
+				if (!IndividualFunctionScales) {
 					PaintValueAxis(e.Graphics, 0);
 				}
 				PaintTimeAxis(e.Graphics);

@@ -40,6 +40,15 @@ namespace Dorvara.Gui.Tests
 
 			public void Wheel(int delta) { OnMouseWheel(new MouseEventArgs(MouseButtons.None, 0, 200, 100, delta)); }
 
+			/// <summary>A left double-click at x, sent as the window messages a user's two clicks give.</summary>
+			public void DoubleClick(int x)
+			{
+				foreach (int msg in new[] { 0x0201, 0x0202, 0x0203, 0x0202 }) {
+					var message = Message.Create(Handle, msg, (IntPtr)(msg == 0x0202 ? 0 : 1), (IntPtr)(100 << 16 | x));
+					WndProc(ref message);
+				}
+			}
+
 			public int Count(Color color, Rectangle area)
 			{
 				using (var bitmap = new Bitmap(Width, Height)) {
@@ -121,6 +130,24 @@ namespace Dorvara.Gui.Tests
 			graph.ZoomAll();
 			Assert.Equal(Start.AddDays(1), graph.Window.Start);
 			Assert.Equal(Start.AddDays(3), graph.Window.End);
+		}
+
+		[Fact]
+		public void DoubleClickSwitchesToIndividualScales()
+		{
+			var graph = NewGraph();
+			graph.DoubleClick(200);
+			Assert.True(graph.IndividualFunctionScales);
+			Assert.True(graph.Count(Color.Black, new Rectangle(0, 280, 400, 20)) > 20);
+
+			var small = graph.AddGraph("small");
+			small.Function = new Function(h => (float)(10 - h));
+			small.Color = Color.DarkRed;
+			graph.AddGraph("large").Function = new Function(h => (float)h * 100);
+			Assert.True(graph.Count(Color.DarkRed, new Rectangle(0, 0, 400, 140)) > 50);
+			graph.DoubleClick(200);
+			Assert.False(graph.IndividualFunctionScales);
+			Assert.Equal(0, graph.Count(Color.DarkRed, new Rectangle(0, 0, 400, 140)));
 		}
 
 		[Fact]
