@@ -39,20 +39,26 @@ namespace Dorvara.Gui {
 				Start = Start.Add(ts);
 				End = End.Add(ts);
 			}
+			// A shift back past the first date a DateTime holds leaves the window where it is.
 			public void Substract(TimeSpan ts) {
+				if (ts > Start - DateTime.MinValue)
+					return;
 				Start = Start.Subtract(ts);
 				End = End.Subtract(ts);
 			}
 			/// <summary>
 			/// Keeps the midpoint fixed and multiplies the half-span by |value|, or by 1/|value|
 			/// when value is negative. A 10 h window with 1.6 becomes 16 h, and with -1.6 becomes
-			/// 6.25 h.
+			/// 6.25 h. A window that would reach past the first or last date a DateTime holds is
+			/// left as it is.
 			/// </summary>
 			public void Scale(float value) {
 				double zoomOut = System.Math.Abs(value < 0 ? 1d / value : value);
 				TimeSpan diff = End.Subtract(Start);
 				TimeSpan halfDiff = TimeSpan.FromMinutes(diff.TotalMinutes / 2);
 				DateTime mid = Start.Add(halfDiff);
+				if (halfDiff.TotalMinutes * zoomOut > System.Math.Min((mid - DateTime.MinValue).TotalMinutes, (DateTime.MaxValue - mid).TotalMinutes))
+					return;
 				TimeSpan scaledHalfDiff = TimeSpan.FromMinutes(halfDiff.TotalMinutes * zoomOut);
 				Start = mid.Subtract(scaledHalfDiff);
 				End = mid.Add(scaledHalfDiff);
@@ -157,9 +163,9 @@ namespace Dorvara.Gui {
 				if (timeRange.Maximum > max)
 					max = timeRange.Maximum;
 			}
-			// The window is only moved when the combined range is under 2000 days. Otherwise the
-			// current window is kept.
-			if ((max - min).TotalDays < 2000) {
+			// The window is only moved when the graphs give a range longer than an instant and
+			// under 2000 days. Otherwise the current window is kept.
+			if (min < max && (max - min).TotalDays < 2000) {
 				this.Window.Start = min;
 				this.Window.End = max;
 			}

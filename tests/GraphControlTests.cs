@@ -130,6 +130,24 @@ namespace Dorvara.Gui.Tests
 			graph.ZoomAll();
 			Assert.Equal(Start.AddDays(1), graph.Window.Start);
 			Assert.Equal(Start.AddDays(3), graph.Window.End);
+
+			// Nothing to fit, or a single instant, leaves the window as it is.
+			graph.Functions = new IFunction<DateTime, float>[0];
+			graph.AddGraph("instant").Function = new Function(h => 1f, new Range<DateTime>(Start, Start));
+			graph.ZoomAll();
+			Assert.Equal(Start.AddDays(1), graph.Window.Start);
+			Assert.Equal(Start.AddDays(3), graph.Window.End);
+
+			// Zooming out stops before the window leaves the dates a DateTime holds, and so does a drag.
+			for (int i = 0; i < 40; i++)
+				graph.Wheel(-120);
+			var widest = graph.Window;
+			Assert.True((widest.End - widest.Start).TotalDays > 2000 * 365);
+			Assert.Equal(2, (widest.Start + TimeSpan.FromTicks((widest.End - widest.Start).Ticks / 2) - Start).TotalDays, 1);
+			var start = widest.Start;
+			graph.Drag(100, 300);
+			Assert.Equal(start, graph.Window.Start);
+			Assert.True(graph.Count(Color.Black, new Rectangle(0, 280, 400, 20)) > 20);
 		}
 
 		[Fact]
