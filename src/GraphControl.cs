@@ -230,7 +230,8 @@ namespace Dorvara.Gui {
 					var yPos = graphBounds.Height - ((currentYValue + (nextYValue - currentYValue) * frac - (float)minimumGraphValue[scaleIndex]) * (float)currentVerticalScale[scaleIndex] + graphVertMargin);
 					// A NaN neighbour sample makes yPos NaN, so no marker is drawn inside a gap.
 					if (!float.IsNaN(yPos))
-						graphics.FillEllipse(new SolidBrush(graph.Color), actualPos - 3, (int)yPos - 3, 6, 6);
+						using (var brush = new SolidBrush(graph.Color))
+							graphics.FillEllipse(brush, actualPos - 3, (int)yPos - 3, 6, 6);
 				}
 				i++;
 			}
@@ -265,7 +266,8 @@ namespace Dorvara.Gui {
 						if (float.IsNaN(valueAtPos))
 							continue;
 						var print = graph.Name + ":\t " + valueAtPos.ToString("f6");
-						gc.DrawString(print, font, new SolidBrush(graph.Color), mRect.X, mRect.Y + y);
+						using (var brush = new SolidBrush(graph.Color))
+							gc.DrawString(print, font, brush, mRect.X, mRect.Y + y);
 						y += font.Height;
 					}
 				}
@@ -292,6 +294,7 @@ namespace Dorvara.Gui {
 				Pen pen = new Pen(curIsAxis ? Color.DarkGray : Color.FromArgb(200, 200, 200), curIsAxis ? 1 : 1);
 				pen.DashStyle = DashStyle.Dash;
 				gc.DrawLine(pen, new Point(0, (int)yPos), new Point(Width - valueAxisWidth, (int)yPos));
+				pen.Dispose();
 				gc.DrawString(curVal.ToString(), font, Brushes.Gray, Width - valueAxisWidth + 2, (int)yPos - 8);
 			}
 		}
@@ -385,7 +388,8 @@ namespace Dorvara.Gui {
 						yvalue2 = graphBounds.Height - ((yvalue2 - (float)minimumGraphValue[scaleIndex]) * (float)currentVerticalScale[scaleIndex] + graphVertMargin);
 
 						// Selection is matched by graph Name. Selected curves are drawn 2 px wide.
-						graphics.DrawLine(new Pen(graph.Color, selected ? 2 : 1), xpos1, yvalue1, xpos2, yvalue2);
+						using (var pen = new Pen(graph.Color, selected ? 2 : 1))
+							graphics.DrawLine(pen, xpos1, yvalue1, xpos2, yvalue2);
 					}
 				}
 				i++;
