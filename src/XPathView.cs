@@ -720,6 +720,8 @@ namespace Dorvara.Gui
 					metaXPathButtonDropDown.Show();
 					metaXPathButtonDropDown.Location = new Point(metaXPathBox.Width + metaXPathButton.Width, 0);
 				}
+				else
+					metaXPathButtonDropDown.Hide();
 			}
 			
 			// Kept so that Enter and the drop-down menu use the same set the layout was built

@@ -44,6 +44,8 @@ namespace Dorvara.Gui.Tests
 
 			public void Colors(Color background, Color button) { SetColors(background, button, Color.White, Color.Black, Color.Beige, Color.Black); }
 
+			public void MetaButtons(params ButtonDescription[] buttons) { UpdateMetaXPathButtons(buttons); }
+
 			public void Key(bool meta, Keys key)
 			{
 				var box = meta ? MetaXPathBox : InstanceXPathBox;
@@ -137,6 +139,15 @@ namespace Dorvara.Gui.Tests
 			view.Key(true, Keys.Return);
 			view.PressInstanceXPathButton();
 			Assert.Equal(new[] { "meta button Open", "meta button Open", "instance button Select" }, view.Calls.GetRange(view.Calls.Count - 3, 3));
+
+			using (var form = new Form { Controls = { view } }) {
+				form.Show();
+				var dropDown = view.Meta.Parent.Controls.OfType<Button>().Single(button => button.Name == "metaXPathButtonDropDown");
+				Assert.True(dropDown.Visible);
+				view.MetaButtons(view.Close);
+				Assert.False(dropDown.Visible);
+				Assert.Same(view.Close, view.MetaXPathButton.Tag);
+			}
 		}
 
 		[Fact]
