@@ -65,13 +65,15 @@ namespace Dorvara.Gui
 		{
 			if (!messageStates.ContainsKey(message))
 			{
-				MessageBox msgBox = new MessageBox(message, title);
-				DialogResult result = msgBox.ShowDialog();
-				if (msgBox.doNotShowAgain.Checked && !messageStates.ContainsKey(message))
+				using (MessageBox msgBox = new MessageBox(message, title))
 				{
-					messageStates.Add(message, result);
+					DialogResult result = msgBox.ShowDialog();
+					if (msgBox.doNotShowAgain.Checked && !messageStates.ContainsKey(message))
+					{
+						messageStates.Add(message, result);
+					}
+					return result;
 				}
-				return result;
 			}
 			else
 			{
@@ -83,16 +85,18 @@ namespace Dorvara.Gui
 		{
 			if (!messageStates.ContainsKey(message))
 			{
-				MessageBox msgBox = new MessageBox(message, title);
-				// Child controls that do not set their own colours follow these.
-				msgBox.BackColor = backColor;
-				msgBox.ForeColor = foreColor;
-				DialogResult result = msgBox.ShowDialog();
-				if (msgBox.doNotShowAgain.Checked && !messageStates.ContainsKey(message))
+				using (MessageBox msgBox = new MessageBox(message, title))
 				{
-					messageStates.Add(message, result);
+					// Child controls that do not set their own colours follow these.
+					msgBox.BackColor = backColor;
+					msgBox.ForeColor = foreColor;
+					DialogResult result = msgBox.ShowDialog();
+					if (msgBox.doNotShowAgain.Checked && !messageStates.ContainsKey(message))
+					{
+						messageStates.Add(message, result);
+					}
+					return result;
 				}
-				return result;
 			}
 			else
 			{
