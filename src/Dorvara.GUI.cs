@@ -270,8 +270,9 @@ namespace Dorvara.Gui
 
 		internal static void DrawExpandCollapseButton(System.Drawing.Graphics gfx, System.Drawing.Pen pen, System.Drawing.Pen penRectangle, System.Drawing.Rectangle rectExpandCollapse, int padding, bool collapsed, bool drawOutlineBox)
 		{
-			// Antialiasing is turned on for this glyph, then set to HighSpeed at the end instead
-			// of back to the caller's earlier mode.
+			// Antialiasing is turned on for this glyph, then set back to the caller's earlier mode
+			// at the end.
+			System.Drawing.Drawing2D.SmoothingMode oldSmoothingMode = gfx.SmoothingMode;
 			gfx.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
 			if (drawOutlineBox)
 				gfx.DrawRectangle(penRectangle, rectExpandCollapse);
@@ -289,7 +290,7 @@ namespace Dorvara.Gui
 					new Point(rectExpandCollapse.X + rectExpandCollapse.Width / 2, rectExpandCollapse.Y + padding),
 					new Point(rectExpandCollapse.X + rectExpandCollapse.Width / 2, rectExpandCollapse.Y + rectExpandCollapse.Height - padding));
 			}
-			gfx.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighSpeed;
+			gfx.SmoothingMode = oldSmoothingMode;
 		}
 
 		internal static bool ControlPressed
@@ -482,6 +483,7 @@ namespace Dorvara.Gui
 					imgAttribute);
 			}
 
+			imgAttribute.Dispose();
 			graphics.InterpolationMode = oldInterpolationMode;
 		}
 
@@ -679,9 +681,9 @@ namespace Dorvara.Gui
 					InterpolationMode oldInterpolationMode = graphics.InterpolationMode;
 					graphics.InterpolationMode = InterpolationMode.High;
 					attributes.SetColorMatrix(colorMatrix);
-					// The drawn area is always fitted to the image's aspect ratio inside the
-					// target, whatever constrainProportions is set to.
-					Rectangle insideBounds = Utilities.FitBoundsInside(new Rectangle(x, y, width, height), new Rectangle(0, 0, image.Width, image.Height));
+					// With constrainProportions the drawn area is fitted to the image's aspect
+					// ratio inside the target; without it the image fills the target.
+					Rectangle insideBounds = constrainProportions ? Utilities.FitBoundsInside(new Rectangle(x, y, width, height), new Rectangle(0, 0, image.Width, image.Height)) : new Rectangle(x, y, width, height);
 					graphics.DrawImage(
 						image,
 						insideBounds,
