@@ -84,6 +84,7 @@ namespace Dorvara.Gui
 			// The new matrix replaces the previous one instead of multiplying it. Points are
 			// translated first, then scaled, then rotated about newRotationAt. Scale 2 with
 			// translation (10, 10) maps (0, 0) to (20, 20).
+			currentTransform?.Dispose();
 			currentTransform = new Matrix();
 			currentTransform.RotateAt(newRotation, newRotationAt);
 			currentTransform.Scale(newScaleX, newScaleY);
@@ -173,7 +174,9 @@ namespace Dorvara.Gui
 		public void PopTransform()
 		{
 			// Must match an earlier push. Pop throws InvalidOperationException on an empty stack.
-			graphics.Transform = transformStack.Pop();
+			using (Matrix saved = transformStack.Pop())
+				graphics.Transform = saved;
+			currentTransform?.Dispose();
 			currentTransform = graphics.Transform;
 		}
 
