@@ -307,11 +307,11 @@ namespace Dorvara.Gui {
 			axisX1 = 0;
 			axisX2 = axisX1 + graphWidth;
 			pointCount = 0;
-			// The arrays have one slot per graph when scales are individual, otherwise one shared
-			// slot. Slot j always belongs to graph j, including hidden graphs.
-			maximumGraphValue = new double[IndividualFunctionScales ? graphs.Count : 1];
-			minimumGraphValue = new double[IndividualFunctionScales ? graphs.Count : 1];
-			currentVerticalScale = new double[IndividualFunctionScales ? graphs.Count : 1];
+			// The arrays have one slot per graph when scales are individual, otherwise (or with no
+			// graphs) one shared slot. Slot j always belongs to graph j, including hidden graphs.
+			maximumGraphValue = new double[IndividualFunctionScales && graphs.Count > 0 ? graphs.Count : 1];
+			minimumGraphValue = new double[IndividualFunctionScales && graphs.Count > 0 ? graphs.Count : 1];
+			currentVerticalScale = new double[IndividualFunctionScales && graphs.Count > 0 ? graphs.Count : 1];
 
 			// Seeded with the opposite extremes so the first finite sample sets both bounds.
 			maximumGraphValue.Fill(double.MinValue);
@@ -533,7 +533,7 @@ namespace Dorvara.Gui {
 			// the curves.
 			if ((dirtyBits & DirtyBits.TimeAxis) != 0 || (dirtyBits & DirtyBits.Graph) != 0) {
 				PaintGraphsPrepare();
-				if (!IndividualFunctionScales) {
+				if (graphs.Count == 0 || !IndividualFunctionScales) {
 					PaintValueAxis(e.Graphics, 0);
 				}
 				PaintTimeAxis(e.Graphics);

@@ -65,15 +65,14 @@ namespace Dorvara.Gui
 		{
 			if (!messageStates.ContainsKey(message))
 			{
-				using (MessageBox msgBox = new MessageBox(message, title))
+				MessageBox msgBox = new MessageBox(message, title);
+				DialogResult result = msgBox.ShowDialog();
+				if (msgBox.doNotShowAgain.Checked && !messageStates.ContainsKey(message))
 				{
-					DialogResult result = msgBox.ShowDialog();
-					if (msgBox.doNotShowAgain.Checked && !messageStates.ContainsKey(message))
-					{
-						messageStates.Add(message, result);
-					}
-					return result;
+					messageStates.Add(message, result);
 				}
+				msgBox.Dispose();
+				return result;
 			}
 			else
 			{
@@ -85,18 +84,17 @@ namespace Dorvara.Gui
 		{
 			if (!messageStates.ContainsKey(message))
 			{
-				using (MessageBox msgBox = new MessageBox(message, title))
+				MessageBox msgBox = new MessageBox(message, title);
+				// Child controls that do not set their own colours follow these.
+				msgBox.BackColor = backColor;
+				msgBox.ForeColor = foreColor;
+				DialogResult result = msgBox.ShowDialog();
+				if (msgBox.doNotShowAgain.Checked && !messageStates.ContainsKey(message))
 				{
-					// Child controls that do not set their own colours follow these.
-					msgBox.BackColor = backColor;
-					msgBox.ForeColor = foreColor;
-					DialogResult result = msgBox.ShowDialog();
-					if (msgBox.doNotShowAgain.Checked && !messageStates.ContainsKey(message))
-					{
-						messageStates.Add(message, result);
-					}
-					return result;
+					messageStates.Add(message, result);
 				}
+				msgBox.Dispose();
+				return result;
 			}
 			else
 			{
