@@ -117,6 +117,13 @@ namespace Dorvara.Gui.Tests
 			view.Paint().Dispose();
 			Assert.Contains(view.Input, view.Target.InvisibleInputs);
 			Assert.Equal(string.Format("Click for {0} hidden inputs", hiddenInputs + 1), view.Target.GetToolTipText(Schematic.SchematicRootNode.HiddenInputsAreaName));
+
+			// An undocked port panel is one of the view's nodes when the setting changes.
+			view.ShowInternalInputs = true;
+			view.InternalInputs.IsDockedToView = false;
+			view.ShowOnlyConnectedPorts = false;
+			view.Paint().Dispose();
+			Assert.DoesNotContain(view.Input, view.Target.InvisibleInputs);
 		}
 
 		[Fact]
@@ -161,6 +168,39 @@ namespace Dorvara.Gui.Tests
 
 			view.DoubleClick(view.Pixel(view.Target, NodeView.Node.TextAreaName));
 			Assert.Single(view.Controls.OfType<System.Windows.Forms.TextBox>());
+
+			// The lasso also takes an undocked port panel; the buttons of a selected node still act
+			// on all the selected nodes.
+			view.ShowInternalInputs = true;
+			view.InternalInputs.AddInput("Graph input", null, 0);
+			view.InternalInputs.IsDockedToView = false;
+			view.InternalInputs.Offset = new PointF(200, 250);
+			view.Paint().Dispose();
+			view.Press(new Point(5, 5));
+			view.Move(new Point(590, 390));
+			view.Release(new Point(590, 390));
+			Assert.Contains(view.InternalInputs, view.Selection);
+			view.Press(view.Pixel(view.Source, Schematic.SchematicRootNode.ExpandCollapseButtonAreaName));
+			Assert.False(view.Source.Collapsed);
+			Assert.False(view.Target.Collapsed);
+			view.Paint().Dispose();
+			width = view.Target.Width;
+			view.Drag(view.Pixel(view.Source, Schematic.SchematicNode.ResizeGripAreaName), view.Pixel(view.Source, Schematic.SchematicNode.ResizeGripAreaName) + new Size(30, 0));
+			Assert.Equal(width + 30, view.Target.Width);
+			bool imageCollapsed = view.Source.IsImageCollapsed;
+			view.Press(view.Pixel(view.Source, Schematic.SchematicNode.ImageExpandCollapseButtonAreaName));
+			Assert.Equal(!imageCollapsed, view.Source.IsImageCollapsed);
+			Assert.Equal(!imageCollapsed, view.Target.IsImageCollapsed);
+
+			// A sticky node fed by a port panel is dragged; the panel is left where it is docked.
+			view.ShowInternalOutputs = true;
+			view.NodeConnect(view.InternalOutputs.AddOutput("Graph output", null, 0), view.Input);
+			view.Target.StickyHierarchy = true;
+			view.Paint().Dispose();
+			var offset = view.Target.Offset;
+			body = view.Pixel(view.Target, NodeView.Node.BodyAreaName);
+			view.Drag(body, new Point(body.X + 20, body.Y + 10));
+			Assert.Equal(new PointF(offset.X + 20, offset.Y + 10), view.Target.Offset);
 		}
 
 		[Fact]
@@ -223,6 +263,14 @@ namespace Dorvara.Gui.Tests
 			view.Selection.Set(true, view.Target);
 			view.LayoutSelectedNodes();
 			Assert.True(view.Target.Offset.X > view.Source.Offset.X);
+
+			// An undocked port panel is among the nodes, here also among the selected ones.
+			view.ShowInternalInputs = true;
+			view.InternalInputs.IsDockedToView = false;
+			view.Target.Offset = new PointF(0, 0);
+			view.Selection.Set(true, view.Source, view.Target, view.InternalInputs);
+			view.LayoutSelectedNodes();
+			Assert.True(view.Target.Offset.X > view.Source.Offset.X + view.Source.Width);
 		}
 
 		[Fact]

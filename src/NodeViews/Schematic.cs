@@ -58,7 +58,7 @@ namespace Dorvara.Gui.NodeViews
             set
             {
                 showOnlyConnectedPorts = value;
-                foreach (SchematicNode node in Nodes)
+                foreach (Node node in Nodes)
                 {
                     node.InvalidateLayout();
                     node.InvalidateImageBuffer();
@@ -388,10 +388,10 @@ namespace Dorvara.Gui.NodeViews
                     y = node.Offset.Y;
             }
 
-            HashSet<SchematicNode> selectedNodes = new HashSet<SchematicNode>(Selection.Select(node => (SchematicNode)node));
+            HashSet<SchematicNode> selectedNodes = new HashSet<SchematicNode>(Selection.OfType<SchematicNode>());
             // Every unselected node is ignored so the layout never pulls it into the selection's
             // columns.
-            HashSet<SchematicNode> ignoredNodes = new HashSet<SchematicNode>(Nodes.Select(node => (SchematicNode)node));
+            HashSet<SchematicNode> ignoredNodes = new HashSet<SchematicNode>(Nodes.OfType<SchematicNode>());
             ignoredNodes.ExceptWith(selectedNodes);
 
             HashSet<SchematicNode> selectedNodesCopy = new HashSet<SchematicNode>(selectedNodes);
@@ -1765,7 +1765,7 @@ namespace Dorvara.Gui.NodeViews
 
             if (zoomingNodes)
             {
-                foreach (SchematicNode node in Nodes)
+                foreach (Node node in Nodes)
                 {
                     node.InvalidateImageBuffer();
                 }
@@ -1868,7 +1868,7 @@ namespace Dorvara.Gui.NodeViews
             node.IsImageCollapsed = newValue;
             if (Selection.Contains(node))
             {
-                foreach (SchematicNode selectedNode in Selection)
+                foreach (SchematicNode selectedNode in Selection.OfType<SchematicNode>())
                 {
                     if (selectedNode != node && selectedNode.IsImageCollapsable)
                     {
@@ -2136,8 +2136,9 @@ namespace Dorvara.Gui.NodeViews
 
         public void RestoreConnection(SchematicNodeConnection connection)
         {
-            // Throws ArgumentException when either saved path no longer resolves.
-            SchematicNode outputNode = GetDescendant(new List<int> { connection.OutputNodeIndex }) as SchematicNode;
+            // Throws ArgumentException when either saved path no longer resolves. Index -1 is the
+            // docked internal outputs panel, which is not in Nodes.
+            SchematicRootNode outputNode = GetDescendant(new List<int> { connection.OutputNodeIndex }) as SchematicNode;
             ValueNode inputNode = GetDescendant(new List<int>(connection.InputIndex)) as ValueNode;
             if (outputNode == null || inputNode == null)
                 throw new ArgumentException("Connection cannot be restored because specified output or input wasn't found");
@@ -3689,11 +3690,11 @@ namespace Dorvara.Gui.NodeViews
                         if (childNode is ValueNode)
                         {
                             ValueNode valueNode = (ValueNode)childNode;
-                            if (valueNode.InputConnection != null)
+                            if (valueNode.InputConnection != null && valueNode.InputConnection.Root is SchematicNode)
                             {
                                 // Follows each wired input to the node feeding it, recursively, so
-                                // a sticky node drags its whole upstream tree. A cycle in the
-                                // wiring would not end.
+                                // a sticky node drags its whole upstream tree; a port panel feeding
+                                // it stays. A cycle in the wiring would not end.
                                 SchematicNode connectedNode = (SchematicNode)valueNode.InputConnection.Root;
                                 destination.Add(connectedNode);
                                 CollectHierarchyDescendants(connectedNode, destination);
@@ -3767,7 +3768,7 @@ namespace Dorvara.Gui.NodeViews
                                     Collapsed = newCollapse;
                                     if (Owner.Selection.Contains(this))
                                     {
-                                        Node[] nodes = Owner.Selection.ToArray();
+                                        Node[] nodes = Owner.Selection.OfType<SchematicNode>().ToArray();
                                         for (int i = 0; i < nodes.Length; i++)
                                         {
                                             SchematicNode node = (SchematicNode)nodes[i];
@@ -3803,7 +3804,7 @@ namespace Dorvara.Gui.NodeViews
                                     // selection, with its start size recorded each time.
                                     if (Owner.Selection.Contains(this))
                                     {
-                                        foreach (SchematicNode nextNode in Owner.Selection)
+                                        foreach (SchematicNode nextNode in Owner.Selection.OfType<SchematicNode>())
                                         {
                                             selectedNodes.Add(nextNode);
                                             selectedNodeSizes.Add(new Size(nextNode.Width, nextNode.HeadHeight));
