@@ -289,6 +289,17 @@ namespace Dorvara.Gui.Tests
 
 			view.Drag(panel.LocalToControl(new Point(panel.Width / 2, panel.Height - 2)), new Point(595, 200));
 			Assert.True(panel.IsDockedToView);
+
+			// A skin may leave the panel's width to its ports; collapsed, the panel keeps its
+			// place at the right edge.
+			var skin = Skin.Minimalistic;
+			skin.Schematic.Node.InternalInputs.MinimumWidth = null;
+			view.Skin = skin;
+			view.Paint().Dispose();
+			view.Press(view.Pixel(panel, Schematic.SchematicRootNode.ExpandCollapseButtonAreaName));
+			view.Paint().Dispose();
+			Assert.True(panel.Collapsed);
+			Assert.InRange(panel.Offset.X, 0, view.Width);
 		}
 
 		[Fact]

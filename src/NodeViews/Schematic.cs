@@ -2962,7 +2962,7 @@ namespace Dorvara.Gui.NodeViews
             {
                 if (!NeedLayout)
                     return;
-                int childWidth = int.MinValue;
+                int childWidth = 0;
                 Schematic owner = (Schematic)Owner;
 
                 ChildrenHeight = 0;
@@ -4125,7 +4125,7 @@ namespace Dorvara.Gui.NodeViews
             {
                 if (!NeedLayout)
                     return;
-                int childWidth = int.MinValue;
+                int childWidth = 0;
                 Schematic owner = (Schematic)Owner;
 
                 ChildrenHeight = 0;
