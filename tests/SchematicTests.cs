@@ -332,6 +332,19 @@ namespace Dorvara.Gui.Tests
 			((NodeControlDisplayState)serializer.Deserialize(new StringReader(text.ToString()))).RestoreTo(view);
 			Assert.Equal(new PointF(40, 40), view.Source.Offset);
 			Assert.False(view.Source.Collapsed);
+
+			// A wire from the second output of the graph's port panel, docked and undocked.
+			view.ShowInternalOutputs = true;
+			view.InternalOutputs.AddOutput("First", null, 0);
+			var second = view.InternalOutputs.AddOutput("Second", null, 1);
+			foreach (bool docked in new[] { true, false }) {
+				view.InternalOutputs.IsDockedToView = docked;
+				view.NodeConnect(second, view.Input);
+				view.CollectConnections(view.Target, out saved);
+				view.Input.InputConnection = null;
+				view.RestoreConnections(saved);
+				Assert.Same(second, view.Input.InputConnection);
+			}
 		}
 
 		[Fact]

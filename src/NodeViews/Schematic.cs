@@ -2138,7 +2138,7 @@ namespace Dorvara.Gui.NodeViews
         {
             // Throws ArgumentException when either saved path no longer resolves. Index -1 is the
             // docked internal outputs panel, which is not in Nodes.
-            SchematicRootNode outputNode = GetDescendant(new List<int> { connection.OutputNodeIndex }) as SchematicNode;
+            SchematicRootNode outputNode = (connection.OutputNodeIndex == -1 ? InternalOutputs : GetDescendant(new List<int> { connection.OutputNodeIndex })) as SchematicRootNode;
             ValueNode inputNode = GetDescendant(new List<int>(connection.InputIndex)) as ValueNode;
             if (outputNode == null || inputNode == null)
                 throw new ArgumentException("Connection cannot be restored because specified output or input wasn't found");
