@@ -73,6 +73,19 @@ namespace Dorvara.Gui.Tests
 		}
 	}
 
+	/// <summary>A host's control that lets the mouse go and asks for a repaint when double-clicked.</summary>
+	class RepaintingControl : Dorvara.Gui.NodeViews.Controls.Control
+	{
+		public int DoubleClicks;
+		public override object Value { get; set; }
+		public override void OnMouseDoubleClick(MouseEventArgs e, ControlArguments args)
+		{
+			DoubleClicks++;
+			args.Capture = false;
+			args.Invalidate = true;
+		}
+	}
+
 	public class SchematicTests
 	{
 		readonly HostSchematic view = new HostSchematic();
@@ -222,6 +235,22 @@ namespace Dorvara.Gui.Tests
 			Assert.Equal("b", first.Value);
 			Assert.Equal("2.0", view.Controls.OfType<TabDetectingTextBox>().Single().Text);
 			form.Dispose();
+		}
+
+		[Fact]
+		public void DoubleClickingAControlOfARowOrOfANodeRepaintsThatNode()
+		{
+			var onRow = new RepaintingControl();
+			var onNode = new RepaintingControl();
+			view.Name.Add(onRow);
+			view.Source.Add(onNode);
+			view.Paint().Dispose();
+			foreach (var control in new[] { onRow, onNode }) {
+				var bounds = control.LocalToControl(new Rectangle(0, 0, control.Width, control.Height));
+				view.DoubleClick(new Point(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2));
+				Assert.Equal(1, control.DoubleClicks);
+			}
+			view.Paint().Dispose();
 		}
 
 		[Fact]

@@ -1852,7 +1852,7 @@ namespace Dorvara.Gui.NodeViews
                         NodeMouseCapture = null;
                     if (args.Invalidate)
                     {
-                        ((ValueNode)control.Parent).Root.InvalidateImageBuffer();
+                        ((SchematicViewNode)control.Parent).Root.InvalidateImageBuffer();
                         Invalidate();
                     }
                     return;
