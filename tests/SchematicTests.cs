@@ -410,6 +410,11 @@ namespace Dorvara.Gui.Tests
 		public void SkinsLoadAndTheirColoursReachTheView()
 		{
 			Assert.True(Skin.Default.Schematic.ShowGrid);
+			var plate = Skin.Minimalistic.CreateBoilerPlateSchematicView();
+			Assert.Equal(new[] { true, true, true, false }, plate.InternalOutputs.Outputs.Select(output => output.IsOutputCompatible));
+			var minimalistic = Skin.Minimalistic;
+			minimalistic.GenerateBoilerPlateSchematicNodeBitmap(true).Dispose();
+			Assert.True(minimalistic.Schematic.ShowGrid);
 			Assert.NotNull(System.ComponentModel.TypeDescriptor.GetProperties(typeof(Skin.CategoryListSkin))["SidebarWidth"].Description);
 			var folder = Path.Combine(Path.GetTempPath(), "dorvara-skin-" + Guid.NewGuid());
 			Directory.CreateDirectory(folder);

@@ -7,6 +7,7 @@ namespace Dorvara.Gui.NodeViews {
   using System.Drawing.Drawing2D;
   using System.Drawing.Imaging;
   using System.IO;
+  using System.Linq;
   using System.Reflection;
   using System.Xml;
   using System.Xml.Serialization;
@@ -1511,13 +1512,13 @@ namespace Dorvara.Gui.NodeViews {
       if (loadBoilerPlates) {
         var bitmaps = new List<Bitmap>();
         // The pattern fileName*.png also matches fileName.png itself as well as numbered variants.
-        foreach (var path in Directory.GetFiles(directoryPath, fileName + "*.png")) 
+        // Directory.GetFiles does not guarantee order, so the names are sorted first.
+        foreach (var path in Directory.GetFiles(directoryPath, fileName + "*.png").OrderBy(path => path, StringComparer.Ordinal)) 
           bitmaps.Add((Bitmap)Bitmap.FromFile(path));
 
         if (bitmaps.Count > 0) {
-          // The file listing is reversed so the bitmaps line up with the order used by Default
-          // (highest-suffixed first). Directory.GetFiles does not guarantee order, so this depends
-          // on the file system's listing.
+          // The sorted listing is reversed so the bitmaps line up with the order used by Default
+          // (highest-suffixed first).
           bitmaps.Reverse();
           returnedSkin.InitializeSchematicNodeSkinFromBoilerPlateBitmaps(bitmaps.ToArray());
         }
@@ -1548,7 +1549,7 @@ namespace Dorvara.Gui.NodeViews {
       view.EnableRadar = false;
       view.FillBackground = false;
       // Writes to the skin itself, not only to the view; InitializeSchematicNodeSkinFromBoilerPlateBitmaps
-      // puts the grid back after the capture.
+      // and GenerateBoilerPlateSchematicNodeBitmap put the grid back after the capture or drawing.
       Schematic.ShowGrid = false;
 
       // Create internal input and output ports
@@ -1726,6 +1727,7 @@ namespace Dorvara.Gui.NodeViews {
     /// Useful for clicking and saving the resulting images for default purposes.
     /// </summary>
     public Bitmap GenerateBoilerPlateSchematicNodeBitmap(bool useSkin) {
+      bool showGrid = Schematic.ShowGrid;
       var view = CreateBoilerPlateSchematicView();
       // The bitmap is in ARGB so transparent areas survive, since the background is not filled.
       Bitmap bitmap = new Bitmap(view.Width, view.Height, PixelFormat.Format32bppArgb);
@@ -1739,6 +1741,7 @@ namespace Dorvara.Gui.NodeViews {
             view.OnDraw(context, true);
         }
       }
+      Schematic.ShowGrid = showGrid;
 
 
       return bitmap;
