@@ -144,6 +144,8 @@ namespace Dorvara.Gui.NodeViews.AreaDrawers
                                 // image may supply that state.
                                 if (!Dorvara.Utilities.Bitmap.IsFullyTransparent(specialBitmap, 1))
                                     stateToSpecialBounds.Add(state, specialBitmap);
+                                else
+                                    specialBitmap.Dispose();
                             }
                         }
 

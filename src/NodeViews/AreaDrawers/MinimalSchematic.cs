@@ -383,11 +383,11 @@ namespace Dorvara.Gui.NodeViews.AreaDrawers
 									// quadrant in the darker border color and the top quadrant in
 									// the highlight, matching the body's light-top, dark-right
 									// edges.
-									context.Graphics.DrawArc(penBorderBottomRight, rect, -90, 90);
+									context.Graphics.DrawArc(penBorderBottomRight, rect, 0, 90);
 								}
 								using (Pen penBorderTopLeft = new Pen(colors.BorderColorHighlight))
 								{
-									context.Graphics.DrawArc(penBorderTopLeft, rect, 0, 90);
+									context.Graphics.DrawArc(penBorderTopLeft, rect, -90, 90);
 								}
 							}
 							else if (vn.InputConnection != null)
@@ -586,9 +586,11 @@ namespace Dorvara.Gui.NodeViews.AreaDrawers
 						break;
 					case "Body":
 						{
-							// X is set as an absolute coordinate of RoundedCornerSize and not as
-							// an offset from the area's left edge.
-							rect.X = RoundedCornerSize;
+							// Mirror of the outputs strip: it starts RoundedCornerSize right of
+							// the area's left edge, where the rounded corner ends, and stops at
+							// the right edge.
+							rect.X += RoundedCornerSize;
+							rect.Width -= RoundedCornerSize;
 							rect.Height = RoundedCornerSize;
 							int alpha = 200;
 
