@@ -178,6 +178,10 @@ namespace Dorvara.Gui.Tests
 				HostTree.Pump(100);
 				Assert.Equal("Aleph", alpha.Name);
 				Assert.Equal(new[] { "Aleph" }, tree.Renamed);
+
+				tree.NodeRename(alpha, "Alef");
+				Assert.Equal("Alef", alpha.Name);
+				Assert.Equal(new[] { "Aleph", "Alef" }, tree.Renamed);
 			}
 		}
 

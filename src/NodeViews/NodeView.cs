@@ -734,7 +734,8 @@ namespace Dorvara.Gui.NodeViews
 		private void NodeRenameUnsafe(Node node, string newName)
 		{
 			OnNodeBeginRename(node);
-			OnNodeRenamed(node, newName);
+			// The Name setter raises OnNodeRenamed.
+			node.Name = newName;
 		}
 		#endregion
 
