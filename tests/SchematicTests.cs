@@ -277,6 +277,12 @@ namespace Dorvara.Gui.Tests
 			view.Press(new Point(500, 60));
 			view.Release(new Point(500, 60));
 			Assert.NotEqual(offset, view.Offset);
+
+			view.MinimumZoom = 0.005f;
+			for (int i = 0; i < 30; i++)
+				view.Wheel(new Point(300, 200), -120);
+			Assert.Equal(0.005f, view.Zoom);
+			view.Paint().Dispose();
 		}
 
 		[Fact]

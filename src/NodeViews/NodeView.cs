@@ -2753,9 +2753,9 @@ namespace Dorvara.Gui.NodeViews
 					if (!imageBufferValid) {
 						ResetImageBuffer();
 						imageBufferZoom = UseDoubleBufferZoom ? schematic.Zoom : 1f;
-						// The bitmap size is the node size times the buffer zoom, truncated. For
-						// example, 101x41 at zoom 1.5 gives 151x61.
-						imageBuffer = new Bitmap((int)(Width * imageBufferZoom), (int)(Height * imageBufferZoom), PixelFormat.Format32bppArgb);
+						// The bitmap size is the node size times the buffer zoom, truncated, and at
+						// least 1 px. For example, 101x41 at zoom 1.5 gives 151x61.
+						imageBuffer = new Bitmap(Math.Max(1, (int)(Width * imageBufferZoom)), Math.Max(1, (int)(Height * imageBufferZoom)), PixelFormat.Format32bppArgb);
 						using (var graphics = Graphics.FromImage(imageBuffer)) {
 							var bufferContext = new GraphicsContext(graphics);
 							using (bufferContext.SetTransform(imageBufferZoom, new PointF(0f, 0f))) {
