@@ -432,7 +432,9 @@ namespace Dorvara.Gui.Tests
 			var loaded = Skin.Load(folder, "Mine");
 			Assert.Equal(25, loaded.Schematic.GridSpacing);
 
+			loaded.BackgroundColor = Color.Teal;
 			view.Skin = loaded;
+			Assert.Equal(Color.Teal, view.BackColor);
 			int changes = 0;
 			loaded.ColorChanged += () => changes++;
 			loaded.BackgroundColor = Color.Navy;

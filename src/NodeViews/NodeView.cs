@@ -1161,7 +1161,8 @@ namespace Dorvara.Gui.NodeViews
 		#region Skins
 		public Skin Skin {
 			get { return skin; }
-			// Null is rejected. The colour-change handler moves from the old skin to the new one.
+			// Null is rejected. The colour-change handler moves from the old skin to the new one,
+			// and the view takes the new skin's colours and scroll bar widths at once.
 			set {
 				if (value == null) {
 					throw new NullReferenceException("Cannot assign null skins");
@@ -1171,6 +1172,7 @@ namespace Dorvara.Gui.NodeViews
 				skin = value;
 				if (skin != null)
 					skin.ColorChanged += OnSkinChanged;
+				OnSkinChanged();
 			}
 		}
 		Skin skin = new Skin();
