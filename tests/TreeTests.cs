@@ -137,6 +137,12 @@ namespace Dorvara.Gui.Tests
 
 			tree.Click(HostTree.Center(Child("Alpha")));
 			Assert.Equal(new[] { "Alpha" }, reported.Last());
+			var moves = new List<string>();
+			root.NodeRemoved += (parent, node) => moves.Add("removed " + node.Name);
+			root.NodeAdded += (parent, node) => moves.Add("added " + node.Name);
+			Child("Alpha").BringToFront();
+			Assert.Equal(new[] { "Alpha" }, tree.Selection.Select(node => node.Name));
+			Assert.Empty(moves);
 
 			tree.Press(HostTree.Center(Child("Beta")));
 			tree.Move(HostTree.Center(Child("Gamma")));

@@ -2370,10 +2370,15 @@ namespace Dorvara.Gui.NodeViews
 			public virtual void BringToFront()
 			{
 				if (Parent != null) {
-					// Removing and re-adding moves the node to the end of the list. Root nodes are
-					// reordered only in OrderedNodes, not in Nodes.
-					Parent.Nodes.Remove(this);
-					Parent.Nodes.Add(this);
+					// The node moves to the end of its parent's list without a removal and an
+					// addition, so it stays selected and no NodeRemoved or NodeAdded is raised.
+					// Root nodes are reordered only in OrderedNodes, not in Nodes.
+					var siblings = ((NodeCollection)Parent.Nodes).Nodes;
+					siblings.Remove(this);
+					siblings.Add(this);
+					Parent.needEnumerateChildren = true;
+					Parent.InvalidateOrder();
+					Owner.InvalidateLayout();
 				} else {
 					Owner.OrderedNodes.Remove(this);
 					Owner.OrderedNodes.Add(this);
