@@ -91,6 +91,7 @@ namespace Dorvara.Gui.Tests
 		{
 			tree.Paint().Dispose();
 			Assert.Equal(new[] { "Alpha", "Beta", "Gamma" }, root.Nodes.Select(node => node.Name));
+			Assert.Same(root, tree.GetPreviousVisibleNode(Child("Alpha")));
 			float gammaTop = Child("Gamma").Offset.Y;
 
 			tree.Nodes.Add(new Tree.TreeNode("Archive"));

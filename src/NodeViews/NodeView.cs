@@ -577,7 +577,7 @@ namespace Dorvara.Gui.NodeViews
 		{
 			// The first child's previous node is its parent. Otherwise it is the deepest expanded
 			// last descendant of the preceding sibling.
-			if (node.Parent != null && node.InternalParentIndex == 0)
+			if (node.Parent != null && node.ParentIndex == 0)
 				return node.Parent;
 			else if (node.Parent != null && node.ParentIndex > 0)
 				return GetLastVisibleDescendant(node.Parent.Nodes[node.ParentIndex - 1]);
