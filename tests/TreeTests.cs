@@ -343,6 +343,22 @@ namespace Dorvara.Gui.Tests
 			tree.Move(new Point(20, -40));
 			tree.Release(new Point(20, -40));
 			Assert.True((int)spinner.Value > 3);
+
+			var wide = new Spinner { Value = 5, Width = 300 };
+			tree.AddTopMenuControl(wide, false);
+			tree.Height = 120;
+			for (int i = 0; i < 12; i++)
+				tree.Nodes.Add(new Tree.TreeNode("Row " + i.ToString("00")));
+			tree.PaneLayout = PaneLayoutType.MultipleDynamic;
+			tree.PaneWidth = 140;
+			tree.Paint().Dispose();
+			Assert.True(tree.HorizontalScrollBar.Visible);
+			var bounds = wide.LocalToView(wide.BodyBounds);
+			var top = new Point(bounds.X + 20, bounds.Y + 3);
+			tree.Press(top);
+			tree.Move(new Point(top.X, top.Y - 40));
+			tree.Release(new Point(top.X, top.Y - 40));
+			Assert.True((int)wide.Value > 5);
 		}
 	}
 }

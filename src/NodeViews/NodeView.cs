@@ -1822,7 +1822,7 @@ namespace Dorvara.Gui.NodeViews
 				return true;
 
 			if (!TopToolbarFitsHorizontally) {
-				rect.Y = Height - rect.Height;
+				rect.Y = Height - HorizontalScrollbarHeight - rect.Height;
 				rect.Width = Width;
 
 				if (rect.Contains(location))
