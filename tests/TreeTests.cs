@@ -253,6 +253,21 @@ namespace Dorvara.Gui.Tests
 			tree.Move(new Point(100, 60), MouseButtons.Middle);
 			tree.Release(new Point(100, 60), MouseButtons.Middle);
 			Assert.Equal(-240, tree.Offset.Y);
+
+			using (var form = new Form { Width = 400, Height = 300 }) {
+				form.Controls.Add(tree);
+				form.Show();
+				HostTree.Pump(100);
+				var pointer = Cursor.Position;
+				var edge = new Point(100, tree.Height - 2);
+				Cursor.Position = tree.PointToScreen(edge);
+				tree.Press(HostTree.Center(row));
+				tree.Move(edge);
+				HostTree.Pump(400);
+				tree.Release(edge);
+				Cursor.Position = pointer;
+				Assert.True(tree.Offset.Y < -240);
+			}
 		}
 
 		[Fact]

@@ -1714,6 +1714,10 @@ namespace Dorvara.Gui.NodeViews
 			LastMousePosition = PointToClient(Cursor.Position);
 			PointF offset = GetPointOutsideViewOffset(LastMousePosition);
 			if (offset.X != 0 || offset.Y != 0) {
+				// Scroll bars take whole pixels, so a step is rounded away from zero; truncated, a
+				// sub-pixel step would never pan down or right.
+				if (HasLimitedScrollRange)
+					offset = new PointF((float)(Math.Sign(offset.X) * Math.Ceiling(Math.Abs(offset.X))), (float)(Math.Sign(offset.Y) * Math.Ceiling(Math.Abs(offset.Y))));
 				// ScrollTo takes a scroll position, which is the negated Offset. So the new offset
 				// (Offset + pan step) is negated before the call.
 				ScrollTo(Subtract(new PointF(0, 0), Add(Offset, offset)));
