@@ -298,6 +298,24 @@ namespace Dorvara.Gui.Tests
 			tree.Drag(context, new Point(head.X + 40, head.Y + 1), true);
 			tree.Paint().Dispose();
 			Assert.Same(alpha, tree.HitTest(HostTree.Center(alpha)));
+
+			using (var form = new Form { Width = 400, Height = 300 }) {
+				form.Controls.Add(tree);
+				form.Show();
+				HostTree.Pump(100);
+				var pointer = Cursor.Position;
+				var edge = tree.PointToScreen(new Point(100, 2));
+				var e = new DragEventArgs(new DataObject(context), 0, edge.X, edge.Y, DragDropEffects.All, DragDropEffects.None);
+				Cursor.Position = edge;
+				User.Raise(tree, "OnDragEnter", e);
+				User.Raise(tree, "OnDragLeave", EventArgs.Empty);
+				float offset = tree.Offset.Y;
+				User.Raise(tree, "OnDragEnter", e);
+				HostTree.Pump(400);
+				User.Raise(tree, "OnDragLeave", EventArgs.Empty);
+				Cursor.Position = pointer;
+				Assert.True(tree.Offset.Y > offset);
+			}
 		}
 
 		[Fact]

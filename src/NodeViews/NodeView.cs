@@ -1375,6 +1375,9 @@ namespace Dorvara.Gui.NodeViews
 			CurrentDropTarget = null;
 			Invalidate();
 			EndAutomaticViewPanning();
+			// Cleared too, so that entering again starts panning again.
+			if (CurrentlyAutoPannedNodeView == this)
+				CurrentlyAutoPannedNodeView = null;
 
 			base.OnDragLeave(e);
 		}
