@@ -61,6 +61,7 @@ namespace Dorvara.Gui.NodeViews
 				toolTipTimer = null;
 			}
 			ShowToolTips = false;
+			ResetExpansionTimer();
 			if (VerticalScrollBar != null)
 				VerticalScrollBar.Scroll -= OnVerticalScroll;
 			if (HorizontalScrollBar != null)
@@ -422,7 +423,11 @@ namespace Dorvara.Gui.NodeViews
 
 			// The font height equals the box height in pixels, so the text fills the box at any
 			// zoom.
+			var previousFont = renameTextBox.Font;
 			renameTextBox.Font = new Font("Myriad", bounds.Height, GraphicsUnit.Pixel);
+			// The box's first font is the view's own, which stays; later ones were made here.
+			if (previousFont != Font)
+				previousFont.Dispose();
 			renameTextBox.SetBounds((int)bounds.X, (int)bounds.Y, (int)bounds.Width, (int)bounds.Height);
 			
 			renameTextBox.Text = node.RenameType ? node.TypeName : node.Name;
@@ -2101,7 +2106,7 @@ namespace Dorvara.Gui.NodeViews
 			public bool IsAncestorOf(Node descendant)
 			{
 				foreach (Node child in Nodes)
-					if (child.GetHashCode() == descendant.GetHashCode() || child.IsAncestorOf(descendant))
+					if (child == descendant || child.IsAncestorOf(descendant))
 						return true;
 				return false;
 			}
