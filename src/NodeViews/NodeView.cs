@@ -906,19 +906,19 @@ namespace Dorvara.Gui.NodeViews
 			}
 		}
 
-		private void ExpandNode(object obj)
+		private void ExpandNode(object state)
 		{
 			// Runs on the timer thread, so the expansion is marshalled onto the UI thread.
-			Invoke(new TimerCallback(ExpandNodeUnsafe), obj);
+			Invoke(new TimerCallback(ExpandNodeUnsafe), state);
 		}
 
 		Timer expansionTimer;
 		Node expansionTimerNode;
 
-		private void ExpandNodeUnsafe(object obj)
+		private void ExpandNodeUnsafe(object state)
 		{
 			try {
-				var node = (Node)obj;
+				var node = (Node)state;
 				if (node.IsDisposed)
 					return;
 				node.Collapsed = false;
@@ -1036,22 +1036,22 @@ namespace Dorvara.Gui.NodeViews
 		Timer toolTipTimer;
 		object toolTipObject;
 
-		private void ShowTooltip(object obj)
+		private void ShowTooltip(object state)
 		{
 			try {
 				if (!IsDisposed) {
 					if (InvokeRequired)
 						lock (this)
-							Invoke(new Action<object>(ShowTooltipUnsafe), obj);
+							Invoke(new Action<object>(ShowTooltipUnsafe), state);
 					else
-						ShowTooltipUnsafe(obj);
+						ShowTooltipUnsafe(state);
 				}
 			} catch (Exception e) {		// I am sick of those, make sure that they never crash
 				System.Windows.Forms.MessageBox.Show(e.ToString(), "ToolTip Exception", MessageBoxButtons.OK, MessageBoxIcon.Error);
 			}
 		}
 
-		private void ShowTooltipUnsafe(object obj)
+		private void ShowTooltipUnsafe(object state)
 		{
 			if (!ShowToolTips)
 				return;
@@ -1059,10 +1059,10 @@ namespace Dorvara.Gui.NodeViews
 			if (toolTipObject != null) {
 				Point mouse = PointToClient(Cursor.Position);
 				try {
-					string str = toolTipObject != null ? OnRequestToolTipText(toolTipObject) : string.Empty;
+					string text = toolTipObject != null ? OnRequestToolTipText(toolTipObject) : string.Empty;
 					// The tip is placed just below and to the right of the cursor and hides after
 					// 3 s.
-					ToolTip.Show(str, this, mouse.X + 2, mouse.Y + 20, 3000);
+					ToolTip.Show(text, this, mouse.X + 2, mouse.Y + 20, 3000);
 				} catch(Exception e) {		// This hopefully helps with multi-threaded exceptions
 					System.Windows.Forms.MessageBox.Show(e.ToString(), "ToolTip Exception", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				}
@@ -1096,8 +1096,8 @@ namespace Dorvara.Gui.NodeViews
 					return (string)obj == (string)toolTipObject;
 				else if (obj is NodeAndArea && toolTipObject is NodeAndArea) {
 					var nodeAndArea = (NodeAndArea)obj;
-					var currentNode = (NodeAndArea)toolTipObject;
-					return currentNode.Node == nodeAndArea.Node && currentNode.AreaName == nodeAndArea.AreaName;
+					var currentNodeAndArea = (NodeAndArea)toolTipObject;
+					return currentNodeAndArea.Node == nodeAndArea.Node && currentNodeAndArea.AreaName == nodeAndArea.AreaName;
 				} else
 					return obj == toolTipObject;
 			else
