@@ -976,8 +976,8 @@ namespace Dorvara.Gui.NodeViews
 		}
 		public static float Distance(PointF a, PointF b)
 		{
-			float x = (float)(b.X - a.X);
-			float y = (float)(b.Y - a.Y);
+			float x = b.X - a.X;
+			float y = b.Y - a.Y;
 			return (float)Math.Sqrt(x * x + y * y);
 		}
 
