@@ -1888,7 +1888,7 @@ namespace Dorvara.Gui.NodeViews
 			get {
 				// The pin sits 4 px from the top and 4 px left of the bar's right end. For
 				// example, Width 300 gives X 286.
-				return new Rectangle(Width - TopMenuOffsetLeft - TopMenuBarPinButtonWidth - TopMenuBarPinButtonPadding, 4, TopMenuBarPinButtonWidth, TopMenuBarPinButtonHeight);
+				return new Rectangle(Width - TopMenuOffsetLeft - TopMenuBarPinButtonWidth - TopMenuBarPinButtonPadding, TopMenuBarPinButtonPadding, TopMenuBarPinButtonWidth, TopMenuBarPinButtonHeight);
 			}
 		}
 
