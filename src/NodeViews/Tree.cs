@@ -528,10 +528,10 @@ namespace Dorvara.Gui.NodeViews
 
                         if (Expandable)
                         {
-                            using (var borderPen = new Pen(Color.FromArgb((int) (Opacity*255), Owner.Skin.ForegroundColor)))
-                            using (var bornerPen = new Pen(Color.FromArgb((int) (Opacity*255), ExpandCollapseButtonBornerPen.Color)))
+                            using (var signPen = new Pen(Color.FromArgb((int) (Opacity*255), Owner.Skin.ForegroundColor)))
+                            using (var borderPen = new Pen(Color.FromArgb((int) (Opacity*255), ExpandCollapseButtonBorderPen.Color)))
                             {
-                                Utilities.DrawExpandCollapseButton(graphics, borderPen, bornerPen, expandCollapseBounds, tree.expandCollapseButtonSignPadding, Collapsed, true);
+                                Utilities.DrawExpandCollapseButton(graphics, signPen, borderPen, expandCollapseBounds, tree.expandCollapseButtonSignPadding, Collapsed, true);
                             }
                         }
 
@@ -949,7 +949,7 @@ namespace Dorvara.Gui.NodeViews
             #endregion
             
             // Performance
-            private static readonly Pen ExpandCollapseButtonBornerPen = new Pen(Color.Gray);
+            private static readonly Pen ExpandCollapseButtonBorderPen = new Pen(Color.Gray);
             private static readonly Pen IndirectHierarchyLinePen = new Pen(Color.Gray);
         }
 
