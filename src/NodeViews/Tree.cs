@@ -1286,8 +1286,8 @@ namespace Dorvara.Gui.NodeViews
             Node node;
             string areaName;
             PointF viewLocation = ClientToView(new PointF(e.Location.X, e.Location.Y));
-            draggedColumnIndex = IsCoordinateInsideColumnSizer(viewLocation);
-            draggingPaneIndex = IsPointInSizerBounds(new Point((int) viewLocation.X, (int) viewLocation.Y));
+            draggedColumnIndex = GetColumnSizerIndex(viewLocation);
+            draggingPaneIndex = GetPaneSizerIndex(new Point((int) viewLocation.X, (int) viewLocation.Y));
 
             // Mouse-down priority is pane sizer, then column sizer, then middle-button scroll,
             // then node hit. A left click on empty space clears the selection.
@@ -1400,9 +1400,9 @@ namespace Dorvara.Gui.NodeViews
             else
             {
                 PointF viewLocation = ClientToView(e.Location);
-                if (AllowPaneView && (draggingPane || IsPointInSizerBounds(new Point((int) viewLocation.X, (int) viewLocation.Y)) != -1))
+                if (AllowPaneView && (draggingPane || GetPaneSizerIndex(new Point((int) viewLocation.X, (int) viewLocation.Y)) != -1))
                     Cursor = Cursors.SizeWE;
-                else if (IsCoordinateInsideColumnSizer(viewLocation) != -1)
+                else if (GetColumnSizerIndex(viewLocation) != -1)
                     Cursor.Current = Cursors.SizeWE;
                 else
                     Cursor = DefaultCursor;
@@ -1629,7 +1629,7 @@ namespace Dorvara.Gui.NodeViews
         /// Example: with PaneWidth 200 and PaneSizerWidth 8, x 205 gives stride 208, position 205
         /// and distance 3, so the result is 1.
         /// </summary>
-        private int IsPointInSizerBounds(Point pt)
+        private int GetPaneSizerIndex(Point pt)
         {
             if (PaneWidth == 0 || !AllowPaneView)
                 return -1;
@@ -1865,7 +1865,7 @@ namespace Dorvara.Gui.NodeViews
             ScrollTo(newPosition);
         }
 
-        private static void HorizontalScrollBar_MouseEnter(object sender, EventArgs e)
+        private static void ScrollBar_MouseEnter(object sender, EventArgs e)
         {
             ((System.Windows.Forms.Control)sender).Cursor = Cursors.Default;
         }
@@ -2150,7 +2150,7 @@ namespace Dorvara.Gui.NodeViews
                             InitializeVerticalScrollBar();
 
                             // Hide Cursor over the MenuStrip to avoid visual glitches
-                            VerticalScrollBar.MouseEnter += HorizontalScrollBar_MouseEnter;
+                            VerticalScrollBar.MouseEnter += ScrollBar_MouseEnter;
                         }
                         VerticalScrollBar.Show();
                         VerticalScrollBar.Minimum = 0;
@@ -2187,7 +2187,7 @@ namespace Dorvara.Gui.NodeViews
                             InitializeHorizontalScrollBar();
 
                             // Hide Cursor over the MenuStrip to avoid visual glitches
-                            HorizontalScrollBar.MouseEnter += HorizontalScrollBar_MouseEnter;
+                            HorizontalScrollBar.MouseEnter += ScrollBar_MouseEnter;
                         }
 
                         HorizontalScrollBar.Show();
@@ -2289,7 +2289,7 @@ namespace Dorvara.Gui.NodeViews
         /// ColumnSizerWidth pixels to the right of X, or -1. Only used when there are at least two
         /// columns.
         /// </summary>
-        private int IsCoordinateInsideColumnSizer(PointF coordinate)
+        private int GetColumnSizerIndex(PointF coordinate)
         {
             if (Columns.Count > 1)
             {
