@@ -723,7 +723,7 @@ namespace Dorvara.Gui.NodeViews
                 {
                     foreach (Node node in Nodes)
                     {
-                        node.Offset = (PointF) (node.Visible ? localOffset : new Point(0, localOffset.Y));
+                        node.Offset = node.Visible ? localOffset : new Point(0, localOffset.Y);
                         node.Width = Width - localOffset.X;
                         node.LayoutNodes();
                         localOffset.Y += node.Height;
@@ -1437,7 +1437,6 @@ namespace Dorvara.Gui.NodeViews
 
             if (draggingPane)
             {
-                int snapDelta = PaneSnapDelta;
                 // On release, a first sizer dragged within the snap threshold returns to Single
                 // layout. In Single layout, a drag that moves farther than PaneSnapDelta from the
                 // full width switches to dynamic panes and resets the scroll.
@@ -1448,7 +1447,7 @@ namespace Dorvara.Gui.NodeViews
                 }
                 else if (PaneLayout == PaneLayoutType.Single)
                 {
-                    if (Math.Abs(WidthWithScrollBar - PaneWidth) > snapDelta)
+                    if (Math.Abs(WidthWithScrollBar - PaneWidth) > PaneSnapDelta)
                     {
                         PaneLayout = PaneLayoutType.MultipleDynamic;
                         Offset = new PointF(0, 0);
@@ -2086,7 +2085,6 @@ namespace Dorvara.Gui.NodeViews
             NeedLayout = false;
 
             int availableWidth = WidthWithScrollBar;
-            int availableHeight = HeightWithScrollBar;
             // A PaneWidth of -1 means it has not been set yet, so it is filled from the current
             // client width on the first layout.
             if (PaneWidth == -1)
