@@ -513,7 +513,7 @@ namespace Dorvara.Gui.NodeViews
 		}
 		
 		int positionScrollBarDragStart;
-		PointF positionMouseDown = (PointF)new Point();
+		PointF positionMouseDown = new PointF();
 		protected override void OnMouseMove(MouseEventArgs e)
 		{
 			if (panningView)
@@ -530,7 +530,7 @@ namespace Dorvara.Gui.NodeViews
 				int paned = positionScrollBarDragStart - (location.Y - (int)positionMouseDown.Y);
 				// The drag distance is taken from the scroll value at mouse-down and clamped to
 				// the scrollbar range. Dragging down by 30 px from value 100 gives 70.
-				int newPosition = (int)Math.Min(VerticalScrollBar.Maximum, Math.Max(VerticalScrollBar.Minimum, paned));
+				int newPosition = Math.Min(VerticalScrollBar.Maximum, Math.Max(VerticalScrollBar.Minimum, paned));
 				VerticalScrollBar.Value = newPosition;
 				// The content offset is the negative scroll value, so the drawing and the list
 				// views move together.
