@@ -341,28 +341,28 @@ namespace Dorvara.Gui.NodeViews
 						position.Y += listSkin.DropRectangleHeight;
 					}
 
-					int noDragDropTargets = 0;
+					int categoryIndex = 0;
 					foreach (Node n in Nodes)
 					{
 						if (n is Category)
 						{
-							Category n1 = (Category)n;
-							n1.Offset = position;
-							n1.Width = Width - (int)position.X;
-							n1.LayoutNodes();
-							position.Y += n1.Height;
+							Category category = (Category)n;
+							category.Offset = position;
+							category.Width = Width - (int)position.X;
+							category.LayoutNodes();
+							position.Y += category.Height;
 
 							// Drop targets
 							if (isDropMode && this != categoryList.DragCategory)
 							{
-								if (categoryList.DragCategory == null || !categoryList.DragCategory.IsAncestorOf(n1))
+								if (categoryList.DragCategory == null || !categoryList.DragCategory.IsAncestorOf(category))
 								{
-									dropTargets.Add(new DropTarget(new Rectangle((int)position.X, (int)position.Y, Width, listSkin.DropRectangleHeight), this, noDragDropTargets + 1));
+									dropTargets.Add(new DropTarget(new Rectangle((int)position.X, (int)position.Y, Width, listSkin.DropRectangleHeight), this, categoryIndex + 1));
 								}
 							}
 							position.Y += listSkin.DropRectangleHeight;
 
-							noDragDropTargets++;
+							categoryIndex++;
 						}
 					}
 				}
@@ -399,19 +399,19 @@ namespace Dorvara.Gui.NodeViews
 
 					Point position = new Point(0, 0);
 				
-					int oldY = position.Y + listSkin.HeaderSize;
+					int listViewY = position.Y + listSkin.HeaderSize;
 					
 					int oldHeight = listViewLocal.Height;
 					
 					bool needWidthUpdate = !(listViewLocal.ListView.Width == Width);
-					bool needOffsetUpdate = !(listViewLocal.Offset.Y == oldY);
+					bool needOffsetUpdate = !(listViewLocal.Offset.Y == listViewY);
 					
 					// Only the width is applied here. The height is assigned in
 					// UpdateListViewPositions.
 					listViewLocal.ListView.SetBounds(0, 0, Width, 0, BoundsSpecified.Width);
 					int height = CategoryList.ListViewMaxHeight(listViewLocal.ListView);
 					
-					listViewLocal.Offset = new PointF(position.X, oldY);
+					listViewLocal.Offset = new PointF(position.X, listViewY);
 					listViewLocal.Height = height;
 				}
 			}
@@ -483,8 +483,8 @@ namespace Dorvara.Gui.NodeViews
 				}
 				set
 				{
-					float tmpValue;
-					Dorvara.Utilities.Color.ConvertRgbToHsv(value, out hue, out saturation, out tmpValue);
+					float brightness;
+					Dorvara.Utilities.Color.ConvertRgbToHsv(value, out hue, out saturation, out brightness);
 
 					// The list view tint keeps the hue but is nearly unsaturated (0.06), dark in a
 					// dark theme and light otherwise. The header shades are the same hue at
@@ -678,10 +678,10 @@ namespace Dorvara.Gui.NodeViews
 				Nodes.Insert(index, lvNode);
 
 				// Since it have a list view node it must also have an list view
-				ListView listViewItem = ListView;
-				if (listViewItem == null)
+				ListView listView = ListView;
+				if (listView == null)
 				{
-					listViewItem = AddListView();
+					listView = AddListView();
 				}
 
 				// Finally insert the ListViewItem
@@ -689,11 +689,11 @@ namespace Dorvara.Gui.NodeViews
 				lvItem.Tag = tag;
 				if (index != -1)
 				{
-					listViewItem.Items.Insert(index, lvItem);
+					listView.Items.Insert(index, lvItem);
 				}
 				else
 				{
-					listViewItem.Items.Add(lvItem);
+					listView.Items.Add(lvItem);
 				}
 				lvNode.Item = lvItem;
 				lvNode.Name = name;

@@ -413,7 +413,7 @@ namespace Dorvara.Gui.NodeViews
 			dropTargets.Add(new DropTarget(new Rectangle(position.X, position.Y, WidthWithScrollbar, listSkin.DropRectangleHeight), null, 0));
 			position.Y += listSkin.DropRectangleHeight;
 
-			int noDragDropTargets = 0;
+			int categoryIndex = 0;
 			foreach(Category n in Nodes)
 			{
 				n.Offset = position;
@@ -422,10 +422,10 @@ namespace Dorvara.Gui.NodeViews
 				position.Y += n.Height;
 
 				// Drop targets
-				dropTargets.Add(new DropTarget(new Rectangle(position.X, position.Y, WidthWithScrollbar, listSkin.DropRectangleHeight), null, noDragDropTargets + 1));
+				dropTargets.Add(new DropTarget(new Rectangle(position.X, position.Y, WidthWithScrollbar, listSkin.DropRectangleHeight), null, categoryIndex + 1));
 				position.Y += listSkin.DropRectangleHeight;
 
-				noDragDropTargets++;
+				categoryIndex++;
 			}
 			
 			contentHeight = position.Y - contentHeight;
@@ -527,10 +527,10 @@ namespace Dorvara.Gui.NodeViews
 		{
 			if (VerticalScrollBar != null && VerticalScrollBar.Visible)
 			{
-				int paned = positionScrollBarDragStart - (location.Y - (int)positionMouseDown.Y);
+				int pannedValue = positionScrollBarDragStart - (location.Y - (int)positionMouseDown.Y);
 				// The drag distance is taken from the scroll value at mouse-down and clamped to
 				// the scrollbar range. Dragging down by 30 px from value 100 gives 70.
-				int newPosition = Math.Min(VerticalScrollBar.Maximum, Math.Max(VerticalScrollBar.Minimum, paned));
+				int newPosition = Math.Min(VerticalScrollBar.Maximum, Math.Max(VerticalScrollBar.Minimum, pannedValue));
 				VerticalScrollBar.Value = newPosition;
 				// The content offset is the negative scroll value, so the drawing and the list
 				// views move together.
