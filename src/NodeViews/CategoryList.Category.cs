@@ -401,11 +401,6 @@ namespace Dorvara.Gui.NodeViews
 				
 					int listViewY = position.Y + listSkin.HeaderSize;
 					
-					int oldHeight = listViewLocal.Height;
-					
-					bool needWidthUpdate = !(listViewLocal.ListView.Width == Width);
-					bool needOffsetUpdate = !(listViewLocal.Offset.Y == listViewY);
-					
 					// Only the width is applied here. The height is assigned in
 					// UpdateListViewPositions.
 					listViewLocal.ListView.SetBounds(0, 0, Width, 0, BoundsSpecified.Width);

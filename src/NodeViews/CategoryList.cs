@@ -403,7 +403,6 @@ namespace Dorvara.Gui.NodeViews
 		void LayoutNodesPass()
 		{
 			Skin.CategoryListSkin listSkin = Skin.CategoryList;
-			bool hasVerticalScrollBar = VerticalScrollBar.Visible;
 
 			Point position = new Point(0, 0);
 			contentHeight = position.Y;
