@@ -128,7 +128,7 @@ namespace Dorvara.Gui.NodeViews
 				
 				int localContentHeight = ContentHeight;
 				
-				// Cash this here because the layout can be changed in between and display borders incorrectly while dragging
+				// Cache this here because the layout can be changed in between and display borders incorrectly while dragging
 				bool isDragged = categoryList.DragCategory == this;
 				bool isSelected = categoryList.Selection.Contains(this);
 				
