@@ -53,12 +53,12 @@ namespace Dorvara.Gui
 		/// <code>
 		/// using (graphicsContext.SetTransform(1, 1, new PointF(10, 10)))
 		/// {
-		///   graphicsContext.Graphics.FillRectangle(GraphicsBrushes.Black, 0, 0, 100, 100);
+		///   graphicsContext.Graphics.FillRectangle(Brushes.Black, 0, 0, 100, 100);
 		///   using (graphicsContext.SetTransform(1, 1, new PointF(20, 20)))
 		///   {
-		///     graphicsContext.Graphics.FillRectangle(GraphicsBrushes.Black, 0, 0, 100, 100);
+		///     graphicsContext.Graphics.FillRectangle(Brushes.Black, 0, 0, 100, 100);
 		///   }
-		///   graphicsContext.Graphics.FillRectangle(GraphicsBrushes.Black, 0, 0, 100, 100);
+		///   graphicsContext.Graphics.FillRectangle(Brushes.Black, 0, 0, 100, 100);
 		/// };
 		/// </code>
 		/// This function will render a rectangle 10 units away from the actual bounds of the node,
