@@ -11,20 +11,20 @@ namespace Dorvara.Gui
 	/// </summary>
 	public class GraphicsContext
 	{
+		Graphics graphics;
+		Matrix currentTransform = null;
 		/// <summary>
 		/// Keeps a stack of earlier Graphics transforms so nested pushes can be undone in reverse
 		/// order.
 		/// </summary>
-		Graphics graphics;
-		Matrix currentTransform = null;
 		Stack<Matrix> transformStack = new Stack<Matrix>();
 
+		/// <summary>
+		/// Pops the transform its SetTransform call pushed. Use it in a using block and dispose
+		/// it exactly once, innermost first.
+		/// </summary>
 		public class TransformContext : IDisposable
 		{
-			/// <summary>
-			/// Pops the transform its SetTransform call pushed. Use it in a using block and dispose
-			/// it exactly once, innermost first.
-			/// </summary>
 			GraphicsContext graphics;
 			internal TransformContext(GraphicsContext graphics)
 			{
