@@ -25,15 +25,15 @@ namespace Dorvara.Gui
 		/// </summary>
 		public class TransformContext : IDisposable
 		{
-			GraphicsContext graphics;
-			internal TransformContext(GraphicsContext graphics)
+			GraphicsContext graphicsContext;
+			internal TransformContext(GraphicsContext graphicsContext)
 			{
-				this.graphics = graphics;
+				this.graphicsContext = graphicsContext;
 			}
 
 			public void Dispose()
 			{
-				graphics.PopTransform();
+				graphicsContext.PopTransform();
 			}
 		}
 
