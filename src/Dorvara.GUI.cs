@@ -430,8 +430,8 @@ namespace Dorvara.Gui
 			// and is skipped; LinearGradientBrush cannot be built from an empty rectangle.
 			if (rightRectangle.Width > 0 && rightRectangle.Height > 0)
 			{
-				using (LinearGradientBrush topBrush = new LinearGradientBrush(rightRectangle, startColor, endColor, LinearGradientMode.Horizontal))
-					graphics.FillRectangle(topBrush, rightRectangle);
+				using (LinearGradientBrush rightBrush = new LinearGradientBrush(rightRectangle, startColor, endColor, LinearGradientMode.Horizontal))
+					graphics.FillRectangle(rightBrush, rightRectangle);
 			}
 
 			Rectangle bottomRectangle = new Rectangle(
@@ -441,8 +441,8 @@ namespace Dorvara.Gui
 					offset);
 			if (bottomRectangle.Width > 0 && bottomRectangle.Height > 0)
 			{
-				using (LinearGradientBrush leftBrush = new LinearGradientBrush(bottomRectangle, startColor, endColor, LinearGradientMode.Vertical))
-					graphics.FillRectangle(leftBrush, bottomRectangle);
+				using (LinearGradientBrush bottomBrush = new LinearGradientBrush(bottomRectangle, startColor, endColor, LinearGradientMode.Vertical))
+					graphics.FillRectangle(bottomBrush, bottomRectangle);
 			}
 
 
