@@ -14,7 +14,7 @@ namespace Dorvara.Gui
 		static Image gradientBottomLeft;
 
 		[System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-		extern static int SendMessage(IntPtr hwnd, int wordMessage, IntPtr wordParam, IntPtr longParam);
+		extern static int SendMessage(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam);
 
 		internal const int WM_SETREDRAW = 11;
 
@@ -495,9 +495,9 @@ namespace Dorvara.Gui
 		public static Bitmap CopyDataToBitmap(int width, int height, byte[] data)
 		{
 			Bitmap bmp = new Bitmap(width, height, PixelFormat.Format24bppRgb);
-			BitmapData BmpData = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.WriteOnly, bmp.PixelFormat);
-			System.Runtime.InteropServices.Marshal.Copy(data, 0, BmpData.Scan0, data.Length);
-			bmp.UnlockBits(BmpData);
+			BitmapData bmpData = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.WriteOnly, bmp.PixelFormat);
+			System.Runtime.InteropServices.Marshal.Copy(data, 0, bmpData.Scan0, data.Length);
+			bmp.UnlockBits(bmpData);
 
 			return bmp;
 		}
