@@ -548,7 +548,7 @@ namespace Dorvara.Gui
 
 		internal static PointF ToFloat(Point pt)
 		{
-			return new PointF((float)pt.X, (float)pt.Y);
+			return new PointF(pt.X, pt.Y);
 		}
 
 		internal static Stream LoadResource(string name)
