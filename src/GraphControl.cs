@@ -323,7 +323,7 @@ namespace Dorvara.Gui {
 
 			int j = 0;
 			foreach (Graph graph in graphs) {
-				int maxIndex = IndividualFunctionScales ? j : 0;
+				int scaleIndex = IndividualFunctionScales ? j : 0;
 				if (graph.Visible) {
 					graph.Points.Clear();
 					// Every visible graph uses the same loop bounds, so pointCount ends equal to
@@ -337,11 +337,11 @@ namespace Dorvara.Gui {
 							// The float cast makes values beyond float range count as infinite, so
 							// they are stored as gaps.
 							if (!double.IsNaN(value) && !float.IsInfinity((float)value)) {
-								if (value < minimumGraphValue[maxIndex]) {
-									minimumGraphValue[maxIndex] = value;
+								if (value < minimumGraphValue[scaleIndex]) {
+									minimumGraphValue[scaleIndex] = value;
 								}
-								if (value > maximumGraphValue[maxIndex]) {
-									maximumGraphValue[maxIndex] = value;
+								if (value > maximumGraphValue[scaleIndex]) {
+									maximumGraphValue[scaleIndex] = value;
 								}
 
 								graph.Points.Add((float)value);
