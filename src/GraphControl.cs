@@ -451,18 +451,18 @@ namespace Dorvara.Gui {
 					curDateTime = new DateTime(curDateTime.Year, curDateTime.Month, curDateTime.Day);
 					break;
 				case AxisScaleType.DayQuartersScale:
-					curDateTime = new DateTime(curDateTime.Year, curDateTime.Month, curDateTime.Day, ((int)(curDateTime.Hour / 6)) * 6, 0, 0);
+					curDateTime = new DateTime(curDateTime.Year, curDateTime.Month, curDateTime.Day, (curDateTime.Hour / 6) * 6, 0, 0);
 					break;
 				case AxisScaleType.WeeksScale:
 					// Days 1–6 snap to day 1, 7–13 to day 7, and so on. The Max keeps the day at
 					// least 1.
-					curDateTime = new DateTime(curDateTime.Year, curDateTime.Month, System.Math.Max(((int)(curDateTime.Day / 7)) * 7, 1));
+					curDateTime = new DateTime(curDateTime.Year, curDateTime.Month, System.Math.Max((curDateTime.Day / 7) * 7, 1));
 					break;
 				case AxisScaleType.HoursScale:
 					curDateTime = new DateTime(curDateTime.Year, curDateTime.Month, curDateTime.Day, curDateTime.Hour, 0, 0);
 					break;
 				case AxisScaleType.HourQuartersScale:
-					curDateTime = new DateTime(curDateTime.Year, curDateTime.Month, curDateTime.Day, curDateTime.Hour, ((int)(curDateTime.Minute / 15)) * 15, 0);
+					curDateTime = new DateTime(curDateTime.Year, curDateTime.Month, curDateTime.Day, curDateTime.Hour, (curDateTime.Minute / 15) * 15, 0);
 					break;
 				case AxisScaleType.MinutesScale:
 					curDateTime = new DateTime(curDateTime.Year, curDateTime.Month, curDateTime.Day, curDateTime.Hour, curDateTime.Minute, 0);
