@@ -89,7 +89,7 @@ namespace Dorvara.Gui
 
 			// Becomes true at the current view. Links after it are the views left behind and are
 			// greyed.
-			bool policy_soFarSoGood = false;
+			bool pastCurrentView = false;
 			foreach (NodeView view in revList)
 			{
 				LinkLabel button = new LinkLabel();
@@ -102,9 +102,9 @@ namespace Dorvara.Gui
 					// The current view's link is disabled, so clicking it cannot re-select that
 					// view.
 					button.Enabled = false;
-					policy_soFarSoGood = true;
+					pastCurrentView = true;
 				}
-				else if (policy_soFarSoGood)
+				else if (pastCurrentView)
 				{
 					//breadcrumbs after the current view
 					button.LinkColor = Color.DarkGray;
