@@ -38,9 +38,9 @@ namespace Dorvara.Gui
 		}
 
 		/// <summary>
-		/// Hides Form.Show. A stored answer is returned without showing the dialog.
+		/// A stored answer is returned without showing the dialog.
 		/// </summary>
-		public new DialogResult Show(Dictionary<string, DialogResult> messageStates)
+		public DialogResult Show(Dictionary<string, DialogResult> messageStates)
 		{
 			if (!messageStates.ContainsKey(message.Text))
 			{
