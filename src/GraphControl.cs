@@ -291,7 +291,7 @@ namespace Dorvara.Gui {
 				double yPos = (float)graphBounds.Height - ((curVal - (float)minimumGraphValue[graphIndex]) * (float)currentVerticalScale[graphIndex] + (float)graphVertMargin);
 				// The zero line is drawn darker than the other grid lines.
 				bool curIsAxis = (curVal == 0);
-				Pen pen = new Pen(curIsAxis ? Color.DarkGray : Color.FromArgb(200, 200, 200), curIsAxis ? 1 : 1);
+				Pen pen = new Pen(curIsAxis ? Color.DarkGray : Color.FromArgb(200, 200, 200), 1);
 				pen.DashStyle = DashStyle.Dash;
 				gc.DrawLine(pen, new Point(0, (int)yPos), new Point(Width - valueAxisWidth, (int)yPos));
 				pen.Dispose();
