@@ -179,8 +179,7 @@ namespace Dorvara.Gui
 		
 		void ComboBox_KeyPress(object sender, KeyPressEventArgs e)
 		{
-			var keyChar = e.KeyChar;
-			switch(keyChar)
+			switch(e.KeyChar)
 			{
 				case '\r':
 					ClosePopupMenu(true);
