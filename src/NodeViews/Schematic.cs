@@ -477,11 +477,11 @@ namespace Dorvara.Gui.NodeViews
                 nodeLineRest.AddRange(RootNodes);
                 nodeLineRest.Remove(RootAutoLayoutNode);
             }
-            List<SchematicRootNode> orphanNodes = new List<SchematicRootNode>(nodeLineRest);
-            foreach (SchematicRootNode orphanNode in orphanNodes)
+            List<SchematicRootNode> nodeLineRestCopy = new List<SchematicRootNode>(nodeLineRest);
+            foreach (SchematicRootNode looseNode in nodeLineRestCopy)
             {
-                if (!orphanNode.Visible || !IsVisible(orphanNode))
-                    nodeLineRest.Remove(orphanNode);
+                if (!looseNode.Visible || !IsVisible(looseNode))
+                    nodeLineRest.Remove(looseNode);
             }
             List<SchematicRootNode> nodeLine = new List<SchematicRootNode>(nodes);
 
@@ -541,15 +541,15 @@ namespace Dorvara.Gui.NodeViews
                 }
 
                 List<SchematicRootNode> verticalLine = new List<SchematicRootNode>();
-                orphanNodes = new List<SchematicRootNode>(nodeLineRest);
-                foreach (SchematicRootNode node in orphanNodes)
+                nodeLineRestCopy = new List<SchematicRootNode>(nodeLineRest);
+                foreach (SchematicRootNode node in nodeLineRestCopy)
                 {
-                    bool rootNodeWalk = false;
+                    bool joinsColumn = false;
                     // A loose node joins this column if it was placed here by an earlier layout.
                     // If it was never placed or was moved by hand (index -1), it joins when its
                     // centre X falls inside this column's span.
                     if (node.AutoLayoutColumnIndex == columnIndex)
-                        rootNodeWalk = true;
+                        joinsColumn = true;
                     else if (node.AutoLayoutColumnIndex == -1)
                     {
                         float nextX = (x + widthMax + paddingX);
@@ -559,10 +559,10 @@ namespace Dorvara.Gui.NodeViews
                         bool skipOneColumn = columnIndex == 0 && node.Offset.X > nextX;
 
                         float nodeCenterX = node.Offset.X + node.Width / 2;
-                        rootNodeWalk = (nodeCenterX >= x && nodeCenterX < nextX) || skipOneColumn;
+                        joinsColumn = (nodeCenterX >= x && nodeCenterX < nextX) || skipOneColumn;
                     }
 
-                    if (rootNodeWalk)
+                    if (joinsColumn)
                     {
                         verticalLine.Add(node);
                         nodeLineRest.Remove(node);
@@ -582,8 +582,8 @@ namespace Dorvara.Gui.NodeViews
                 // read when orphans are matched to columns below.
                 columnBounds.Add(new Rectangle((int)x, (int)y, (int)(widthMax + paddingX), 1000));
                 // Layout all downstream nodes that should be at the top of the column
-                List<SchematicRootNode> verticalLineDescendants = new List<SchematicRootNode>(verticalLine);
-                foreach (SchematicRootNode node in verticalLineDescendants)
+                List<SchematicRootNode> verticalLineCopy = new List<SchematicRootNode>(verticalLine);
+                foreach (SchematicRootNode node in verticalLineCopy)
                 {
                     if (node.AutoLayoutRowIndex == -1)
                     {
@@ -616,18 +616,18 @@ namespace Dorvara.Gui.NodeViews
                     // Loose nodes whose centre falls within the band the current node is about to
                     // take are placed before it, keeping roughly their vertical order. The band
                     // runs from y to y + node height + paddingY.
-                    verticalLineDescendants = new List<SchematicRootNode>(verticalLine);
-                    foreach (SchematicRootNode descendant in verticalLineDescendants)
+                    verticalLineCopy = new List<SchematicRootNode>(verticalLine);
+                    foreach (SchematicRootNode looseNode in verticalLineCopy)
                     {
-                        float descendantY = descendant.Offset.Y + descendant.Height / 2;
-                        if (descendantY >= y && descendantY < y + node.Height + paddingY)
+                        float looseNodeCenterY = looseNode.Offset.Y + looseNode.Height / 2;
+                        if (looseNodeCenterY >= y && looseNodeCenterY < y + node.Height + paddingY)
                         {
-                            descendant.Offset = new PointF(descendant.Offset.X, y);
-                            descendant.LayoutNodes();
-                            y += descendant.BodyBounds.Height + paddingY;
-                            descendant.AutoLayoutRowIndex = index++;
-                            nodeLine.Insert(descendant.AutoLayoutRowIndex, descendant);
-                            verticalLine.Remove(descendant);
+                            looseNode.Offset = new PointF(looseNode.Offset.X, y);
+                            looseNode.LayoutNodes();
+                            y += looseNode.BodyBounds.Height + paddingY;
+                            looseNode.AutoLayoutRowIndex = index++;
+                            nodeLine.Insert(looseNode.AutoLayoutRowIndex, looseNode);
+                            verticalLine.Remove(looseNode);
                         }
                     }
                     // With Top alignment, a node is not placed above the input it feeds in the
@@ -663,18 +663,18 @@ namespace Dorvara.Gui.NodeViews
                 // The next column is the set of distinct visible nodes feeding this column's
                 // inputs, excluding every node already placed or ignored.
                 CollectNextSiblings(nodeLine, nodeLineNext, allColumnsNodes, true);
-                orphanNodes = new List<SchematicRootNode>(nodeLineRest);
-                foreach (SchematicRootNode orphan in orphanNodes)
+                nodeLineRestCopy = new List<SchematicRootNode>(nodeLineRest);
+                foreach (SchematicRootNode looseNode in nodeLineRestCopy)
                 {
                     // Loose nodes remembered in the next column are inserted there, at their
                     // stored row when it is still in range.
-                    if (orphan.AutoLayoutColumnIndex == columns.Count)
+                    if (looseNode.AutoLayoutColumnIndex == columns.Count)
                     {
-                        if (orphan.AutoLayoutRowIndex != -1 && orphan.AutoLayoutRowIndex < nodeLineNext.Count)
-                            nodeLineNext.Insert(orphan.AutoLayoutRowIndex, orphan);
+                        if (looseNode.AutoLayoutRowIndex != -1 && looseNode.AutoLayoutRowIndex < nodeLineNext.Count)
+                            nodeLineNext.Insert(looseNode.AutoLayoutRowIndex, looseNode);
                         else
-                            nodeLineNext.Add(orphan);
-                        nodeLineRest.Remove(orphan);
+                            nodeLineNext.Add(looseNode);
+                        nodeLineRest.Remove(looseNode);
                     }
                 }
                 // If no node feeds this column, all remaining loose nodes become the next column
@@ -718,10 +718,10 @@ namespace Dorvara.Gui.NodeViews
                 }
             }
 
-            const int internalPortDockWidth = 50;
+            const int relaxationPassCount = 50;
 
             // Try to minimize wire direction changes
-            for (int k = 0; k < internalPortDockWidth; k++)
+            for (int k = 0; k < relaxationPassCount; k++)
             {
                 foreach (List<SchematicRootNode> column in columns)
                 {
@@ -752,20 +752,18 @@ namespace Dorvara.Gui.NodeViews
                             if (connectionCount > 0)
                                 heightBias /= connectionCount;
 
-                            List<ValueNode> outputs = new List<ValueNode>();
-                            // The list holds input-port value nodes despite its name;
-                            // CollectDescendantValueNodes is called with mustHaveInputPort.
-                            CollectDescendantValueNodes(node, true, false, outputs);
+                            List<ValueNode> inputs = new List<ValueNode>();
+                            CollectDescendantValueNodes(node, true, false, inputs);
                             int inputConnectionCount = 0;
-                            foreach (ValueNode input in outputs)
+                            foreach (ValueNode input in inputs)
                             {
                                 PointF to = input.LocalToView(input.InputTipPosition);
-                                ValueNode[] inputConnectionInputs = input.IndirectInputConnections;
-                                if (inputConnectionInputs != null)
+                                ValueNode[] sourceOutputs = input.IndirectInputConnections;
+                                if (sourceOutputs != null)
                                 {
-                                    foreach (ValueNode inputConnectionInput in inputConnectionInputs)
+                                    foreach (ValueNode sourceOutput in sourceOutputs)
                                     {
-                                        PointF fromA = inputConnectionInput.LocalToView(inputConnectionInput.OutputTipPosition);
+                                        PointF fromA = sourceOutput.LocalToView(sourceOutput.OutputTipPosition);
                                         heightBiasInverse += fromA.Y - to.Y;
                                         inputConnectionCount++;
                                     }
@@ -1323,11 +1321,11 @@ namespace Dorvara.Gui.NodeViews
             direction.Y /= directionLength;
             // The gradient is stretched 5 units past each end so the wire ends show the full
             // output and input colours.
-            PointF from2 = new PointF(from.X - direction.X * 5.0f, from.Y - direction.Y * 5.0f);
-            PointF to2 = new PointF(to.X + direction.X * 5.0f, to.Y + direction.Y * 5.0f);
+            PointF gradientFrom = new PointF(from.X - direction.X * 5.0f, from.Y - direction.Y * 5.0f);
+            PointF gradientTo = new PointF(to.X + direction.X * 5.0f, to.Y + direction.Y * 5.0f);
             // A zero-length wire cannot build a gradient brush, so a solid brush is used when the
             // ends meet.
-            using (Brush brush = from != to ? (Brush)new LinearGradientBrush(from2, to2, outputColorFinal, inputColorFinal) : new SolidBrush(outputColorFinal))
+            using (Brush brush = from != to ? (Brush)new LinearGradientBrush(gradientFrom, gradientTo, outputColorFinal, inputColorFinal) : new SolidBrush(outputColorFinal))
             using (Pen pen = new Pen(brush, Skin.Schematic.WireThickness))
             {
                 if (isWireHidden)
@@ -1955,12 +1953,12 @@ namespace Dorvara.Gui.NodeViews
         /// </summary>
         public void ZoomAt(PointF point, float amount)
         {
-            PointF delta = new PointF(point.X / Zoom, point.Y / Zoom);
+            PointF viewPointBefore = new PointF(point.X / Zoom, point.Y / Zoom);
             Zoom = Math.Max(MinimumZoom, Math.Min(MaximumZoom, originalZoom + amount));
-            PointF delta2 = new PointF(point.X / Zoom, point.Y / Zoom);
+            PointF viewPointAfter = new PointF(point.X / Zoom, point.Y / Zoom);
             // Moving the offset by the change in the point's view position keeps it under the
             // pointer.
-            Offset = new PointF(Offset.X + delta2.X - delta.X, Offset.Y + delta2.Y - delta.Y);
+            Offset = new PointF(Offset.X + viewPointAfter.X - viewPointBefore.X, Offset.Y + viewPointAfter.Y - viewPointBefore.Y);
         }
         /// <summary>
         /// Stores each moved node's grab offset. A free-floating port panel counts only while it is
@@ -2035,22 +2033,22 @@ namespace Dorvara.Gui.NodeViews
             get
             {
                 List<SchematicRootNode> result = new List<SchematicRootNode>();
-                bool isRootNode;
+                bool feedsSchematicNode;
                 foreach (SchematicRootNode rootNode in Nodes)
                 {
-                    isRootNode = false;
+                    feedsSchematicNode = false;
                     if (rootNode.Outputs != null)
                     {
                         foreach (ValueNode output in rootNode.Outputs)
                         {
                             if (output.OutputConnections != null && output.OutputConnections.Any(connection => connection.Root is SchematicNode))
                             {
-                                isRootNode = true;
+                                feedsSchematicNode = true;
                                 break;
                             }
                         }
                     }
-                    if (!isRootNode)
+                    if (!feedsSchematicNode)
                         result.Add(rootNode);
                 }
                 return result.ToArray();
@@ -2081,9 +2079,9 @@ namespace Dorvara.Gui.NodeViews
                     }
                 }
             }
-            HashSet<SchematicRootNode> tmpDestination = new HashSet<SchematicRootNode>(destination);
+            HashSet<SchematicRootNode> distinctNodes = new HashSet<SchematicRootNode>(destination);
             destination.Clear();
-            destination.AddRange(tmpDestination);
+            destination.AddRange(distinctNodes);
         }
 
         /// <summary>
@@ -2569,15 +2567,15 @@ namespace Dorvara.Gui.NodeViews
 
         void DrawRadar(Graphics graphics)
         {
-            int magnetReduceSize = 5;
+            int cornerRadius = 5;
 
             using (SolidBrush backgroundBrush = new SolidBrush(Color.FromArgb((int)(RadarTransparency * 255), RadarBackgroundColor)))
             {
                 // The background is drawn as two rectangles and a quarter pie so the lower-left
                 // corner is rounded.
-                graphics.FillRectangle(backgroundBrush, new Rectangle(radarBounds.X+magnetReduceSize, radarBounds.Y, radarBounds.Width-magnetReduceSize, radarBounds.Height));
-                graphics.FillRectangle(backgroundBrush, new Rectangle(radarBounds.X, radarBounds.Y, magnetReduceSize, radarBounds.Height-magnetReduceSize));
-                graphics.FillPie(backgroundBrush, new Rectangle(radarBounds.X, radarBounds.Bottom-magnetReduceSize*2, magnetReduceSize*2, magnetReduceSize*2), 90.0f, 90.0f);
+                graphics.FillRectangle(backgroundBrush, new Rectangle(radarBounds.X+cornerRadius, radarBounds.Y, radarBounds.Width-cornerRadius, radarBounds.Height));
+                graphics.FillRectangle(backgroundBrush, new Rectangle(radarBounds.X, radarBounds.Y, cornerRadius, radarBounds.Height-cornerRadius));
+                graphics.FillPie(backgroundBrush, new Rectangle(radarBounds.X, radarBounds.Bottom-cornerRadius*2, cornerRadius*2, cornerRadius*2), 90.0f, 90.0f);
                 
                 graphics.SmoothingMode = SmoothingMode.AntiAlias;
                 Utilities.DrawResizeGrip(graphics, RadarResizeGripBounds, Color.Black, Utilities.ResizeGripOrientation.SouthWest);
@@ -2591,7 +2589,7 @@ namespace Dorvara.Gui.NodeViews
                 clientBounds.Width = (int)(clientBounds.Width / Zoom);
                 clientBounds.Height = (int)(clientBounds.Height / Zoom);
 
-                using (Pen whitePen = new Pen(RadarViewRectangleColor))
+                using (Pen viewRectanglePen = new Pen(RadarViewRectangleColor))
                 {
                     // Current view
 
@@ -2611,10 +2609,10 @@ namespace Dorvara.Gui.NodeViews
                         clientBoundsMapped.Height = radarBounds.Bottom - clientBoundsMapped.Top;
                     clientBoundsMapped.Y = Math.Min(radarBounds.Bottom, Math.Max(clientBoundsMapped.Y, radarBounds.Y));
                     
-                    graphics.DrawRectangle(whitePen, clientBoundsMapped);
+                    graphics.DrawRectangle(viewRectanglePen, clientBoundsMapped);
                 }
 
-                using (SolidBrush whiteBrush = new SolidBrush(RadarNodesColor))
+                using (SolidBrush nodesBrush = new SolidBrush(RadarNodesColor))
                 {
                     // All nodes
                     foreach (Node node in Nodes)
@@ -2624,7 +2622,7 @@ namespace Dorvara.Gui.NodeViews
                         Rectangle nodeBounds = node.BodyBounds;
                         nodeBounds.X += (int)node.Offset.X;
                         nodeBounds.Y += (int)node.Offset.Y;
-                        graphics.FillRectangle(whiteBrush, TransformToRadar(nodeBounds));
+                        graphics.FillRectangle(nodesBrush, TransformToRadar(nodeBounds));
                     }
                 }
             }
@@ -3655,9 +3653,9 @@ namespace Dorvara.Gui.NodeViews
             {
                 get 
                 {
-                    List<ValueNode> inputValueNodes = new List<ValueNode>();
-                    CollectDescendantValueNodes(this, false, true, inputValueNodes);
-                    return inputValueNodes.ToArray();
+                    List<ValueNode> outputValueNodes = new List<ValueNode>();
+                    CollectDescendantValueNodes(this, false, true, outputValueNodes);
+                    return outputValueNodes.ToArray();
                 }
             }
 
@@ -3931,17 +3929,17 @@ namespace Dorvara.Gui.NodeViews
                 CollectDescendantValueNodes(this, false, false, descendantNodes);
 
                 Schematic owner = (Schematic)Owner;
-                IEnumerable<ValueNode> visibleDescendants;
-                // Despite the variable name, this holds the hidden value nodes: those filtered
-                // out, or all of them when the node is collapsed. They feed the hidden-port menus.
+                IEnumerable<ValueNode> hiddenDescendants;
+                // The hidden value nodes: those filtered out, or all of them when the node is
+                // collapsed. They feed the hidden-port menus.
                 if (!Collapsed)
-                    visibleDescendants = descendantNodes.Where(valueNode => !owner.IsVisible(valueNode)).ToArray();
+                    hiddenDescendants = descendantNodes.Where(valueNode => !owner.IsVisible(valueNode)).ToArray();
                 else
-                    visibleDescendants = descendantNodes;
+                    hiddenDescendants = descendantNodes;
 
-                InvisibleInputs.AddRange(visibleDescendants.Where(valueNode => valueNode.HasInputPort));
-                InvisibleOutputs.AddRange(visibleDescendants.Where(valueNode => valueNode.HasOutputPort));
-                InvisibleValueNodes.AddRange(visibleDescendants.Where(valueNode => !valueNode.HasInputPort && !valueNode.HasOutputPort));
+                InvisibleInputs.AddRange(hiddenDescendants.Where(valueNode => valueNode.HasInputPort));
+                InvisibleOutputs.AddRange(hiddenDescendants.Where(valueNode => valueNode.HasOutputPort));
+                InvisibleValueNodes.AddRange(hiddenDescendants.Where(valueNode => !valueNode.HasInputPort && !valueNode.HasOutputPort));
             }
 
             public override void LayoutNodes()
