@@ -178,7 +178,7 @@ namespace Dorvara.Gui.NodeViews
 
         public virtual void ZoomExtents()
         {
-            ZoomExtents((IEnumerable<Node>)Nodes);
+            ZoomExtents(Nodes);
         }
 
         public RectangleF ViewBounds
@@ -358,7 +358,7 @@ namespace Dorvara.Gui.NodeViews
                 LayoutNodes(new PointF(0.0f, 0.0f), null, RootAutoLayoutNode);
             else
             {
-                List<SchematicRootNode> rootNodes = new List<SchematicRootNode>(RootNodes.Cast<SchematicRootNode>());
+                List<SchematicRootNode> rootNodes = new List<SchematicRootNode>(RootNodes);
                 if (rootNodes == null)
                     return;
 
@@ -1284,7 +1284,7 @@ namespace Dorvara.Gui.NodeViews
                     result = input.Root.LocalToControl(input.Root.CollapsedInputsTipPosition);
             }
             else if (input.Parent is RollupNode && ((RollupNode)input.Parent).Collapsed)
-                result = (PointF)input.Parent.LocalToControl(((RollupNode)input.Parent).CollapsedInputsTipPosition);
+                result = input.Parent.LocalToControl(((RollupNode)input.Parent).CollapsedInputsTipPosition);
             else
                 result = input.LocalToControl(input.InputTipPosition);
             if (input.Root is InternalInputsNode && ((InternalInputsNode)input.Root).IsDockedToView)
@@ -1373,7 +1373,7 @@ namespace Dorvara.Gui.NodeViews
                                 if (input.Root is SchematicNode && input.Root.Collapsed)
                                     to = input.Root.LocalToControl(((SchematicNode)input.Root).CollapsedInputsTipPosition);
                                 else if (input.Parent is RollupNode && ((RollupNode)input.Parent).Collapsed)
-                                    to = (PointF)input.Parent.LocalToControl(((RollupNode)input.Parent).CollapsedInputsTipPosition);
+                                    to = input.Parent.LocalToControl(((RollupNode)input.Parent).CollapsedInputsTipPosition);
                                 else
                                     to = input.LocalToControl(input.InputTipPosition);
                                 to.X *= Zoom;
@@ -2073,8 +2073,8 @@ namespace Dorvara.Gui.NodeViews
                     {
                         foreach (ValueNode nextOutput in nextOutputs)
                         {
-                            if (nextOutput.Root is SchematicNode && (!visibleOnly || nextOutput.Root.Visible) && (ignore == null || !ignore.Contains((SchematicRootNode)(SchematicNode)nextOutput.Root)))
-                                destination.Add((SchematicRootNode)(SchematicNode)nextOutput.Root);
+                            if (nextOutput.Root is SchematicNode && (!visibleOnly || nextOutput.Root.Visible) && (ignore == null || !ignore.Contains(nextOutput.Root)))
+                                destination.Add(nextOutput.Root);
                         }
                     }
                 }
@@ -3734,7 +3734,7 @@ namespace Dorvara.Gui.NodeViews
 
             public RectangleF RectBodyControlNode(Controls.Control nodeControl)
             {
-                return (RectangleF)BodyBounds;
+                return BodyBounds;
             }
 
             public void Add(Controls.Control nodeControl)
@@ -3766,10 +3766,10 @@ namespace Dorvara.Gui.NodeViews
                                     Collapsed = newCollapse;
                                     if (Owner.Selection.Contains(this))
                                     {
-                                        Node[] nodes = Owner.Selection.OfType<SchematicNode>().ToArray();
+                                        SchematicNode[] nodes = Owner.Selection.OfType<SchematicNode>().ToArray();
                                         for (int i = 0; i < nodes.Length; i++)
                                         {
-                                            SchematicNode node = (SchematicNode)nodes[i];
+                                            SchematicNode node = nodes[i];
                                             if (node != this)
                                                 node.Collapsed = newCollapse;
                                         }
@@ -4898,7 +4898,7 @@ namespace Dorvara.Gui.NodeViews
 
             public RectangleF RectBodyControlNode(Controls.Control nodeControl)
             {
-                return (RectangleF)RectLocal(Area.ControlNode);
+                return RectLocal(Area.ControlNode);
             }
 
             protected override void OnNodeAdded(Node node)
