@@ -2392,9 +2392,9 @@ namespace Dorvara.Gui.NodeViews
             get
             {
                 Rectangle result = radarBounds;
-                result.Y = result.Height - 10;
-                result.Width = 10;
-                result.Height = 10;
+                result.Y = result.Height - RadarResizeRegionSize;
+                result.Width = RadarResizeRegionSize;
+                result.Height = RadarResizeRegionSize;
                 return result;
             }
         }
