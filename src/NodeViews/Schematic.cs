@@ -4682,9 +4682,8 @@ namespace Dorvara.Gui.NodeViews
                         if (Controls.Length > 0)
                         {
                             width -= owner.controlPadding;
-                            const int emptyNameLabelWidth = EmptyTextWidth;
                             if (HasNoText)
-                                width += emptyNameLabelWidth;
+                                width += EmptyTextWidth;
                         }
                     }
 
