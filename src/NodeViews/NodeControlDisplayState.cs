@@ -114,9 +114,9 @@ namespace Dorvara.Gui.NodeViews
 			if (nodeContainer is NodeView.Node)
 			{
 				NodeView.Node node = nodeContainer as NodeView.Node;
-				Int32 hash = GetTreeIndex(rootContainer, node, 1);
-				if (NodeCollapseStates.ContainsKey(hash)) return;
-				NodeCollapseStates.Add(hash, node.Collapsed);
+				Int32 treeIndex = GetTreeIndex(rootContainer, node, 1);
+				if (NodeCollapseStates.ContainsKey(treeIndex)) return;
+				NodeCollapseStates.Add(treeIndex, node.Collapsed);
 			}
 
 			if (nodeContainer.Nodes != null)
@@ -199,9 +199,9 @@ namespace Dorvara.Gui.NodeViews
 			if (nodeContainer is NodeView.Node)
 			{
 				NodeView.Node node = nodeContainer as NodeView.Node;
-				Int32 hash = GetTreeIndex(rootContainer, node, 1);
-				if (NodeCollapseStates.ContainsKey(hash))
-					node.Collapsed = NodeCollapseStates[hash];
+				Int32 treeIndex = GetTreeIndex(rootContainer, node, 1);
+				if (NodeCollapseStates.ContainsKey(treeIndex))
+					node.Collapsed = NodeCollapseStates[treeIndex];
 			}
 
 			if (nodeContainer.Nodes != null)
