@@ -225,7 +225,7 @@ namespace Dorvara.Gui.NodeViews
 				schematic.PushInternalPortsNodesToEnd();
 			}
 
-			view.Offset = new PointF((float)OffsetX, (float)OffsetY);
+			view.Offset = new PointF(OffsetX, OffsetY);
 			view.Zoom = Zoom;
 
 			// Offset and zoom are already applied if this throws.
