@@ -33,8 +33,7 @@ namespace Dorvara.Gui.NodeViews
 
         public void Restore(Schematic.SchematicRootNode node, bool restoreImageCollapseState)
         {
-            var nodeBounds = Position;
-            RestoreNodePosition(node, nodeBounds);
+            RestoreNodePosition(node, Position);
             // The collapse flag is applied only when the caller asks and the node is a
             // SchematicNode.
             if (node is Schematic.SchematicNode && restoreImageCollapseState)
