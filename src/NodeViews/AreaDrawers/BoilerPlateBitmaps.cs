@@ -26,21 +26,21 @@ namespace Dorvara.Gui.NodeViews.AreaDrawers
             if (boilerPlateBoundsBitmaps.ContainsKey(area.Name))
             {
 
-                Dictionary<int, Bitmap> stateToSpecialBounds = boilerPlateBoundsBitmaps[area.Name];
+                Dictionary<int, Bitmap> stateToBitmap = boilerPlateBoundsBitmaps[area.Name];
                 //Draw an existing bitmap
-                if (stateToSpecialBounds.ContainsKey(state))
+                if (stateToBitmap.ContainsKey(state))
                 {
-                    var specialBitmap = stateToSpecialBounds[state];
+                    var specialBitmap = stateToBitmap[state];
 
                     Utilities.DrawImageWithPadding(context.Graphics, specialBitmap, area.Bounds, area.ImagePadding);
 
                 }
                 //Draw the default bitmap
-                else if (stateToSpecialBounds.Count > 0)
+                else if (stateToBitmap.Count > 0)
                 {
                     // First() follows the dictionary's enumeration order, which is not guaranteed
                     // to be the order pieces were added.
-                    var defaultBitmap = stateToSpecialBounds.First().Value; //Use first as default bitmap
+                    var defaultBitmap = stateToBitmap.First().Value; //Use first as default bitmap
                     Utilities.DrawImageWithPadding(context.Graphics, defaultBitmap, area.Bounds, area.ImagePadding);
                 }
             }
@@ -122,19 +122,19 @@ namespace Dorvara.Gui.NodeViews.AreaDrawers
 
 
 
-                            Dictionary<int, Bitmap> stateToSpecialBounds;
+                            Dictionary<int, Bitmap> stateToBitmap;
                             if (areaBoundDrawer.boilerPlateBoundsBitmaps.ContainsKey(area.Name))
-                                stateToSpecialBounds = areaBoundDrawer.boilerPlateBoundsBitmaps[area.Name];
+                                stateToBitmap = areaBoundDrawer.boilerPlateBoundsBitmaps[area.Name];
                             else
                             {
-                                stateToSpecialBounds = new Dictionary<int, Bitmap>();
-                                areaBoundDrawer.boilerPlateBoundsBitmaps.Add(area.Name, stateToSpecialBounds);
+                                stateToBitmap = new Dictionary<int, Bitmap>();
+                                areaBoundDrawer.boilerPlateBoundsBitmaps.Add(area.Name, stateToBitmap);
                             }
 
                             // Only the first piece found for a state is kept; later images and
                             // nodes never replace it. Areas with negative position or empty size
                             // are skipped.
-                            if (!stateToSpecialBounds.ContainsKey(state) && area.Bounds.X >= 0 && area.Bounds.Y >= 0 && area.Bounds.Width > 0 && area.Bounds.Height > 0)
+                            if (!stateToBitmap.ContainsKey(state) && area.Bounds.X >= 0 && area.Bounds.Y >= 0 && area.Bounds.Width > 0 && area.Bounds.Height > 0)
                             {
                                 // Bounds scale by zoom and shift by the node offset, e.g. offset
                                 // (100,50), bounds X 10 at zoom 2 gives crop X 120.
@@ -143,7 +143,7 @@ namespace Dorvara.Gui.NodeViews.AreaDrawers
                                 // Pieces that are fully transparent are discarded, so another
                                 // image may supply that state.
                                 if (!Dorvara.Utilities.Bitmap.IsFullyTransparent(specialBitmap, 1))
-                                    stateToSpecialBounds.Add(state, specialBitmap);
+                                    stateToBitmap.Add(state, specialBitmap);
                                 else
                                     specialBitmap.Dispose();
                             }
@@ -162,12 +162,12 @@ namespace Dorvara.Gui.NodeViews.AreaDrawers
 
 
 
-            using (Graphics row = Graphics.FromImage(bitmap))
+            using (Graphics graphics = Graphics.FromImage(bitmap))
             {
                 // SourceCopy makes the transparent fill replace pixels; the default blending would
                 // leave them unchanged.
-                row.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
-                row.FillRectangle(Brushes.Transparent, cropArea);
+                graphics.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
+                graphics.FillRectangle(Brushes.Transparent, cropArea);
             }
             return specialBitmap;
         }
