@@ -557,9 +557,9 @@ namespace Dorvara.Gui.NodeViews.AreaDrawers
 			}
 			else if (node is InternalInputsNode)
 			{
-				InternalInputsNode ion = (InternalInputsNode)node;
+				InternalInputsNode iin = (InternalInputsNode)node;
 
-				NodeColors colors = GetNodeColors(ion.Root.Color);
+				NodeColors colors = GetNodeColors(iin.Root.Color);
 
 				switch (area.Name)
 				{
@@ -567,7 +567,7 @@ namespace Dorvara.Gui.NodeViews.AreaDrawers
 						// The direction is passed inverted compared with the outputs tab, so the
 						// input and output tabs show opposite triangles for the same collapsed
 						// state.
-						DrawTabTriangleButton(context.Graphics, rect, colors.Background, colors.Foreground, !ion.Collapsed);
+						DrawTabTriangleButton(context.Graphics, rect, colors.Background, colors.Foreground, !iin.Collapsed);
 						break;
 					case "HiddenInputs":
 						context.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
@@ -582,7 +582,7 @@ namespace Dorvara.Gui.NodeViews.AreaDrawers
 						}
 						rect.X += rect.Height / 3;
 						rect.Width -= rect.Height / 3;
-						DrawHiddenInputs(context.Graphics, ion, rect, colors, skin);
+						DrawHiddenInputs(context.Graphics, iin, rect, colors, skin);
 						break;
 					case "Body":
 						{
