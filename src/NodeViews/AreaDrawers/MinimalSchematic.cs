@@ -175,7 +175,7 @@ namespace Dorvara.Gui.NodeViews.AreaDrawers
 
 							// The left and top highlight is skipped only when the node and its
 							// image are both collapsed.
-							if (!node.Collapsed || !((SchematicNode)node).IsImageCollapsed)
+							if (!node.Collapsed || !sn.IsImageCollapsed)
 							{
 								using (Pen penBorderTopHighlight = new Pen(colors.BorderColorHighlight))
 								{
