@@ -1084,7 +1084,7 @@ namespace Dorvara.Gui.NodeViews {
       /// at load time, and the per-node values are applied here before evaluation.
       /// </summary>
       public int GetMinimumWidth(Dictionary<string, int> parameterValues) {
-        return Dorvara.Utilities.Evaluator.EvalToInteger(Area.ReplaceParameters(ActualMinimumWidth, parameterValues)); ;
+        return Dorvara.Utilities.Evaluator.EvalToInteger(Area.ReplaceParameters(ActualMinimumWidth, parameterValues));
       }
 
       public int GetMaximumWidth(Dictionary<string, int> parameterValues) {
@@ -1242,7 +1242,7 @@ namespace Dorvara.Gui.NodeViews {
       }
 
       public int GetTopValue(Dictionary<string, int> parameterValues) {
-        return Dorvara.Utilities.Evaluator.EvalToInteger(Area.ReplaceParameters(ActualTop, parameterValues)); ;
+        return Dorvara.Utilities.Evaluator.EvalToInteger(Area.ReplaceParameters(ActualTop, parameterValues));
       }
 
       public int GetRightValue(Dictionary<string, int> parameterValues) {
