@@ -133,12 +133,12 @@ namespace Dorvara.Gui.NodeViews.AreaDrawers
 		}
 
 		/// <summary>
-		/// Draws the 'NodeView.Node' argument area of the 'NodeView.Node' argument onto the 'GraphicsContext' argument
+		/// Draws the 'NodeView.Node.Area' argument of the 'NodeView.Node' argument onto the 'GraphicsContext' argument
 		/// </summary>
 		/// <param name="context">The 'GraphicsContext' of the 'NodeView' that owns the 'NodeView.Node' in question</param>
 		/// <param name="node">The 'NodeView.Node' in question</param>
 		/// <param name="area">The 'NodeView.Node.Area' to draw</param>
-		/// <param name="skin">The 'NodeView.Node.AreaSkin' of the area</param>
+		/// <param name="skin">The 'Skin.NodeSkin' of the node</param>
 		public override void DrawArea(GraphicsContext context, NodeView.Node node, NodeView.Node.Area area, NodeSkin skin)
 		{
 			Rectangle rect = area.Bounds;
