@@ -143,8 +143,6 @@ namespace Dorvara.Gui.NodeViews.Controls {
 		}
 
 		void TextBoxEditLabel_LostFocus(object sender, EventArgs e) {
-			var textbox = (System.Windows.Forms.TextBox)sender;
-			
 			UpdateValueFromTextBox();
 			
 			// The box is disposed before the Tab follow-up so the next node's BeginKeyboardEdit
@@ -161,7 +159,6 @@ namespace Dorvara.Gui.NodeViews.Controls {
 		}
 
 		void TextBox_KeyPress(object sender, KeyPressEventArgs e) {
-			var textbox = (System.Windows.Forms.TextBox)sender;
 			switch (e.KeyChar) {
 				case '\r':
 					e.Handled = true;
