@@ -41,8 +41,8 @@ namespace Dorvara.Gui.NodeViews.Controls {
 			using (var backBrush = new Drawing.SolidBrush(Owner.Skin.BackgroundColor))
 				graphics.FillRectangle(backBrush, bounds);
 			using (var shadowPen = new Drawing.Pen(Owner.Skin.BorderShadowColor))
-			using (var hillPen = new Drawing.Pen(Owner.Skin.BorderHighlightColor))
-				Utilities.Draw3DRect(graphics, shadowPen, hillPen, bounds);
+			using (var highlightPen = new Drawing.Pen(Owner.Skin.BorderHighlightColor))
+				Utilities.Draw3DRect(graphics, shadowPen, highlightPen, bounds);
 			
 			if (Icon != null) {
 				Utilities.Draw(graphics, Icon, Owner.Skin.IconColorMatrix, 0, 0, Height, Height, true);
@@ -138,7 +138,7 @@ namespace Dorvara.Gui.NodeViews.Controls {
 			base.BeginKeyboardEdit();
 		}
 		
-		void EditLabel_TabKeyDown(TabDetectingTextBox obj) {
+		void EditLabel_TabKeyDown(TabDetectingTextBox textBox) {
 			beginKeyboardEditForNextNode = true;
 		}
 
