@@ -182,7 +182,7 @@ namespace Dorvara.Gui.NodeViews.Controls {
 		void UpdateValueFromTextBox() {
 			value = editLabel.Text;
 			
-			// With Once the commit reports Done; with BeginUpdateEndCancel it closes the Begin
+			// With Once the commit reports ChangeState.Once; with BeginUpdateEndCancel it closes the Begin
 			// sent when editing started by reporting End.
 			ControlNodeValueChanged(ValueChangeBehaviour == ControlValueChangeBehaviour.Once ? ChangeState.Once : ChangeState.End);
 		}
