@@ -99,13 +99,13 @@ namespace Dorvara.Gui.NodeViews.Controls
 			
 			if (HighlightBorder)
 			{
-				var highlightColor = Pens.Red;
+				var highlightPen = Pens.Red;
 				int edgeLength = Height / 3;
 				int slotLength = Height / 3;
-				gfx.DrawLines(highlightColor, new Point[] { new Point(bodyBounds.X, bodyBounds.Y + slotLength), bodyBounds.Location, new Point(bodyBounds.X + edgeLength, bodyBounds.Y) });
-				gfx.DrawLines(highlightColor, new Point[] { new Point(bodyBounds.Right, bodyBounds.Y + slotLength), new Point(bodyBounds.Right, bodyBounds.Y), new Point(bodyBounds.Right - edgeLength, bodyBounds.Y) });
-				gfx.DrawLines(highlightColor, new Point[] { new Point(bodyBounds.Right, bodyBounds.Bottom - slotLength), new Point(bodyBounds.Right, bodyBounds.Bottom), new Point(bodyBounds.Right - edgeLength, bodyBounds.Bottom) });
-				gfx.DrawLines(highlightColor, new Point[] { new Point(bodyBounds.X, bodyBounds.Bottom - slotLength), new Point(bodyBounds.X, bodyBounds.Bottom), new Point(bodyBounds.X + edgeLength, bodyBounds.Bottom) });
+				gfx.DrawLines(highlightPen, new Point[] { new Point(bodyBounds.X, bodyBounds.Y + slotLength), bodyBounds.Location, new Point(bodyBounds.X + edgeLength, bodyBounds.Y) });
+				gfx.DrawLines(highlightPen, new Point[] { new Point(bodyBounds.Right, bodyBounds.Y + slotLength), new Point(bodyBounds.Right, bodyBounds.Y), new Point(bodyBounds.Right - edgeLength, bodyBounds.Y) });
+				gfx.DrawLines(highlightPen, new Point[] { new Point(bodyBounds.Right, bodyBounds.Bottom - slotLength), new Point(bodyBounds.Right, bodyBounds.Bottom), new Point(bodyBounds.Right - edgeLength, bodyBounds.Bottom) });
+				gfx.DrawLines(highlightPen, new Point[] { new Point(bodyBounds.X, bodyBounds.Bottom - slotLength), new Point(bodyBounds.X, bodyBounds.Bottom), new Point(bodyBounds.X + edgeLength, bodyBounds.Bottom) });
 			}
 
 			using (SolidBrush textBrush = new SolidBrush(dragging ? System.Drawing.Color.Black : Owner.Skin.ForegroundColor))
