@@ -167,8 +167,8 @@ namespace Dorvara.Gui.NodeViews.Controls
 					
 					control.Parent = Owner;
 					control.Focus();
-					control.LostFocus += new EventHandler(TextBoxEditLabel_LostFocus);
-					control.KeyPress += new KeyPressEventHandler(TextBox_KeyPress);
+					control.LostFocus += new EventHandler(Control_LostFocus);
+					control.KeyPress += new KeyPressEventHandler(Control_KeyPress);
 					control.ValueChanged += new EventHandler(Control_ValueChanged);
 					// Handlers are attached after focus is set so the focus change itself does not
 					// close the editor.
@@ -179,29 +179,29 @@ namespace Dorvara.Gui.NodeViews.Controls
 			base.OnMouseDown(e, args);
 		}
 
-		void TextBoxEditLabel_LostFocus(object sender, EventArgs e)
+		void Control_LostFocus(object sender, EventArgs e)
 		{
 			// Losing focus closes the editor without calling UpdateValueFromControl, so only live
 			// ValueChanged updates are kept.
-			RemoveTextBox();
+			RemoveControl();
 			OnLeave(e);
 		}
 
-		void TextBox_KeyPress(object sender, KeyPressEventArgs e)
+		void Control_KeyPress(object sender, KeyPressEventArgs e)
 		{
 			switch (e.KeyChar)
 			{
 				case '\r':
 					e.Handled = true;					
 					UpdateValueFromControl();
-					RemoveTextBox();
+					RemoveControl();
 					OnLeave(e);
 					break;
 				// Escape (27) closes the editor and puts back the value it had, which the live
 				// updates changed, reporting Cancel instead of the End that Enter sends.
 				case (char)27:
 					e.Handled = true;
-					RemoveTextBox();
+					RemoveControl();
 					OnLeave(e);
 					DateTimeValue = valueBeforeEdit;
 					ControlNodeValueChanged(ChangeState.Cancel);
@@ -217,11 +217,11 @@ namespace Dorvara.Gui.NodeViews.Controls
             ControlNodeValueChanged(ChangeState.End);
 		}
 
-		void RemoveTextBox()
+		void RemoveControl()
 		{
 			control.ValueChanged -= new EventHandler(Control_ValueChanged);
-			control.LostFocus -= new EventHandler(TextBoxEditLabel_LostFocus);
-			control.KeyPress -= new KeyPressEventHandler(TextBox_KeyPress);
+			control.LostFocus -= new EventHandler(Control_LostFocus);
+			control.KeyPress -= new KeyPressEventHandler(Control_KeyPress);
 			Font font = control.Font;
 			control.Dispose();
 			font.Dispose();
