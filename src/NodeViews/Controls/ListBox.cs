@@ -176,13 +176,13 @@ namespace Dorvara.Gui.NodeViews.Controls
 			{
 				// Subscribers get a chance to refill Items before the name lookup; an unknown name
 				// selects -1.
-				InvokeCurrentStateSetChanged();
+				InvokeBeforePopupShown();
 				var pair = Items.FirstOrDefault(item => item.Item1 == value);
 				SetSelectedItemIndex(pair != null ? Items.IndexOf(pair) : -1);
 			}
 		}
 		
-		private void InvokeCurrentStateSetChanged()
+		private void InvokeBeforePopupShown()
 		{
 			if(BeforePopupShown != null)
 			{
