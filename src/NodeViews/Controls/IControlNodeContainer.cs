@@ -3,7 +3,7 @@ using System.Drawing;
 namespace Dorvara.Gui.NodeViews.Controls
 {
 	/// <summary>
-	/// A node which wants to contain some ControlBase-derived control must implement this interface.
+	/// A node which wants to contain some Control-derived control must implement this interface.
 	/// </summary>
 	public interface IControlNodeContainer
 	{
