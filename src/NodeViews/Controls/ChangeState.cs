@@ -1,7 +1,7 @@
 namespace Dorvara.Gui.NodeViews.Controls
 {
 	/// <summary>
-	/// State that a control notifies when its value. More explicit than Boolean for changed/not changed.
+	/// State that a control notifies when its value changes. More explicit than Boolean for changed/not changed.
 	/// </summary>
 	public enum ChangeState {
 		/// <summary>
