@@ -454,7 +454,7 @@ namespace Dorvara.Gui.NodeViews
 					EndNodeRename(renameTextBox.Tag as Node, renameTextBox.Text);
 					e.Handled = true;
 					break;
-				case (char)27:
+				case (char)Keys.Escape:
 					// The flag makes the LostFocus caused by Hide skip EndNodeRename, so Escape
 					// throws away the typed text. A hidden box may keep the focus (Mono) and lose
 					// it later; LostFocus commits only while the box is shown.
@@ -893,7 +893,7 @@ namespace Dorvara.Gui.NodeViews
 					ResetExpansionTimer();
 					// One-shot timer of 1 s. Hovering the same node does not restart it; only a
 					// different node does.
-					expansionTimer = new Timer(ExpandNode, node, 1000, -1);
+					expansionTimer = new Timer(ExpandNode, node, 1000, Timeout.Infinite);
 					expansionTimerNode = node;
 				}
 		}
@@ -1119,9 +1119,9 @@ namespace Dorvara.Gui.NodeViews
 			if (ToolTip != null && !ToolTipObjectIsSame(obj)) {
 				ToolTip.Hide(this);
 				if (toolTipTimer != null) {
-					toolTipTimer.Change(ToolTip.InitialDelay, -1);
+					toolTipTimer.Change(ToolTip.InitialDelay, Timeout.Infinite);
 				} else
-					toolTipTimer = new Timer(ShowTooltip, null, ToolTip.InitialDelay, -1);
+					toolTipTimer = new Timer(ShowTooltip, null, ToolTip.InitialDelay, Timeout.Infinite);
 			}
 			toolTipObject = obj;
 		}
@@ -1575,7 +1575,7 @@ namespace Dorvara.Gui.NodeViews
 							// selected, starts renaming 400 ms later. The timer thread calls the
 							// object overload of StartNodeRename, which uses Invoke to run it on
 							// the UI thread.
-							renameTimer = new Timer(StartNodeRename, nodeHit, 400, -1);
+							renameTimer = new Timer(StartNodeRename, nodeHit, 400, Timeout.Infinite);
 						} else {
 							ResetRenaming();
 							nodeWaitingForSecondRenameClick = nodeHit;
