@@ -126,7 +126,7 @@ namespace Dorvara.Gui.NodeViews.Controls
 
 		void Editor_KeyPress(object sender, KeyPressEventArgs e)
 		{
-			if (e.KeyChar == '\r' || e.KeyChar == (char)27) {
+			if (e.KeyChar == '\r' || e.KeyChar == (char)Keys.Escape) {
 				e.Handled = true;
 				EndKeyboardEdit(e.KeyChar == '\r');
 			}

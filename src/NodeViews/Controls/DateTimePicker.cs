@@ -197,9 +197,9 @@ namespace Dorvara.Gui.NodeViews.Controls
 					RemoveControl();
 					OnLeave(e);
 					break;
-				// Escape (27) closes the editor and puts back the value it had, which the live
+				// Escape closes the editor and puts back the value it had, which the live
 				// updates changed, reporting Cancel instead of the End that Enter sends.
-				case (char)27:
+				case (char)Keys.Escape:
 					e.Handled = true;
 					RemoveControl();
 					OnLeave(e);
