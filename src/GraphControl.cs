@@ -399,7 +399,6 @@ namespace Dorvara.Gui {
 		private void PaintTimeAxis(Graphics graphics) {
 			int timeAxisWidth = timeAxisBounds.Width;
 			int x1 = 0;
-			int x2 = x1 + timeAxisWidth;
 
 			var timeAxisRect = new Rectangle(x1, timeAxisBounds.Y, timeAxisWidth, timeAxisHeigh);
 			graphics.FillRectangle(Brushes.PowderBlue, timeAxisRect);
@@ -487,7 +486,6 @@ namespace Dorvara.Gui {
 					- Dorvara.Utilities.DateTime.ToEpochTime(Window.Start)) / secRange) * timeAxisRect.Width) + timeAxisRect.X;
 				if (xPos > 0) {
 					var str = curDate.ToString(curScaleFormat);
-					var size = graphics.MeasureString(str, font);
 					graphics.DrawString(str, font, Brushes.Black, xPos, timeAxisBounds.Y);
 					graphics.DrawLine(Pens.Black, new Point(xPos, timeAxisBounds.Y), new Point(xPos, timeAxisBounds.Y - 3));
 				}
