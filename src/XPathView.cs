@@ -866,7 +866,6 @@ namespace Dorvara.Gui
 		ContexMenuStripWithAllImages metaXpathButtonDropDownMenu = new ContexMenuStripWithAllImages();
 		void metaXpathButtonDropDown_Click(object sender, EventArgs e)
 		{
-			Button buttonClicked = (Button)sender;
 			metaXpathButtonDropDownMenu.ShowItemToolTips = true;
 			// The menu is rebuilt on every click so it always reflects the latest button set.
 			metaXpathButtonDropDownMenu.Items.Clear();
@@ -894,7 +893,6 @@ namespace Dorvara.Gui
 		
 		void instanceXPathButton_Click(object sender, EventArgs e)
 		{
-			Button buttonClicked = (Button)sender;
 			if (InvokeRequired)
 			{
 				this.Invoke(new Action(PressInstanceXPathButton));
